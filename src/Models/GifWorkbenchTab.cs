@@ -1,0 +1,10 @@
+namespace PhotoAny.Models;
+
+/// <summary>
+/// Split is zero, so it is the default tab.
+/// </summary>
+public enum GifWorkbenchTab
+{
+    Split,
+    Merge
+}

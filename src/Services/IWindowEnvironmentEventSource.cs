@@ -1,0 +1,11 @@
+using System;
+
+namespace PhotoAny.Services;
+
+/// <summary>
+/// Disposing the source should stop any further Changed events.
+/// </summary>
+internal interface IWindowEnvironmentEventSource : IDisposable
+{
+    event Action<WindowEnvironmentChangeKind> Changed;
+}
