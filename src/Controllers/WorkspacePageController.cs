@@ -806,7 +806,7 @@ internal sealed class WorkspacePageController
                     : string.Format(L("ReferenceList.DeleteConfirmFormat"), BuildReferenceTitle(reference)),
                 L("Buttons.Delete"),
                 L("Buttons.Cancel"),
-                isDanger: true))
+                danger: true))
         {
             return;
         }
@@ -894,7 +894,7 @@ internal sealed class WorkspacePageController
                 string.Format(L("ReferenceSelection.DeleteSelectedConfirmFormat"), ids.Count),
                 L("Buttons.Delete"),
                 L("Buttons.Cancel"),
-                isDanger: true))
+                danger: true))
         {
             return;
         }
@@ -1752,7 +1752,7 @@ internal sealed class WorkspacePageController
                 string.Format(L("Workspace.DeleteConfirmFormat"), _getWorkspaceDisplayName(summary.Name)),
                 L("Buttons.Delete"),
                 L("Buttons.Cancel"),
-                isDanger: true))
+                danger: true))
         {
             return;
         }

@@ -492,8 +492,8 @@ namespace PhotoAny.Services
                             return;
                         }
 
-                        // Both a licensed and a trial status count as success.
-                        if (result.Status is LicenseStatus.ActiveLicensed or LicenseStatus.ActiveTrial)
+                        // Both an active and a grace status count as success.
+                        if (result.Status is LicenseStatus.Active or LicenseStatus.Grace)
                         {
                             TelemetryService.Track("activation_succeeded");
                             DialogResult = true;

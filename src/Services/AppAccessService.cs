@@ -60,18 +60,18 @@ internal static class AppAccessService
     {
         var settings = LicenseSettingsService.Load();
         var effectiveState = LicenseService.Instance.GetEffectiveLicenseState(settings);
-        // When the effective check reports an error, a locally stored Active or GracePeriod state
+        // When the effective check reports an error, a locally stored Active or Grace state
         // is used instead, so a failed check does not lock out a paying user.
-        if (effectiveState.Status == LicenseStatus.Error)
+        if (effectiveState.Status == LicenseStatus.Failed)
         {
             var localState = LicenseService.Instance.GetLocalLicenseState(settings);
-            if (localState.Status is LicenseStatus.Active or LicenseStatus.GracePeriod)
+            if (localState.Status is LicenseStatus.Active or LicenseStatus.Grace)
             {
                 effectiveState = localState;
             }
         }
 
-        if (effectiveState.Status is LicenseStatus.Active or LicenseStatus.GracePeriod)
+        if (effectiveState.Status is LicenseStatus.Active or LicenseStatus.Grace)
         {
             var localRecord = LicenseService.Instance.GetLocalLicenseRecordSnapshot();
             if (localRecord is not null)
@@ -127,7 +127,7 @@ internal static class AppAccessService
 
         return new AppAccessState
         {
-            Kind = hasRemainingTime ? AppAccessKind.Trial : AppAccessKind.TrialExpired,
+            Kind = hasRemainingTime ? AppAccessKind.TrialActive : AppAccessKind.TrialExpired,
             TrialStartedAtUtc = trial.StartedAtUtc,
             TrialExpiresAtUtc = trial.ExpiresAtUtc,
             TrialRemainingDays = hasRemainingTime ? Math.Max(1, (int)Math.Ceiling(remaining.TotalDays)) : 0,

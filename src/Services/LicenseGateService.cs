@@ -53,7 +53,7 @@ public static class LicenseGateService
                     new AppDialogService.DialogOption(L("Access.Activate"), ActivateResult, AppDialogService.DialogButtonRole.Secondary, true),
                     new AppDialogService.DialogOption(L(canStartTrial ? "Access.StartTrial" : "Access.TrialEnded"), TrialResult, AppDialogService.DialogButtonRole.Primary, canStartTrial)
                 ],
-                cancelResult: ExitResult);
+                defaultResult: ExitResult);
 
             if (string.Equals(result, ActivateResult, StringComparison.Ordinal))
             {

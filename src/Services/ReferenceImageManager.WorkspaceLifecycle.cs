@@ -1135,7 +1135,7 @@ public sealed class ReferenceImageManager
 
         try
         {
-            var palette = await Task.Run(() => ColorPaletteProcessor.Analyze(source));
+            var palette = await Task.Run(() => ColorPaletteProcessor.Analyze(source, 8, CancellationToken.None));
             var rendered = ColorPaletteProcessor.RenderCard(palette);
             await SaveWorkbenchImageAsNewAsync(workspaceId, rendered);
         }
@@ -1349,7 +1349,7 @@ public sealed class ReferenceImageManager
                 message,
                 LocalizationService.Get("Buttons.Delete", language),
                 LocalizationService.Get("Buttons.Cancel", language),
-                isWarning: true))
+                danger: true))
         {
             return false;
         }
@@ -2226,7 +2226,7 @@ public sealed class ReferenceImageManager
         var activeConsoleSession = WTSGetActiveConsoleSessionId();
         // Logs only on a display change while the process is in the active console session and not
         // remote. uint.MaxValue means no console session is attached.
-        if (reason == WindowEnvironmentChangeKind.DisplayChanged &&
+        if (reason == WindowEnvironmentChangeKind.DisplaySettingsChanged &&
             !SystemParameters.IsRemoteSession &&
             activeConsoleSession != uint.MaxValue &&
             sessionId == (int)activeConsoleSession)
@@ -2481,7 +2481,7 @@ public sealed class ReferenceImageManager
                     LocalizationService.Get(state.IsTextBox ? "ReferenceList.DeleteTextBoxConfirm" : "ReferenceList.DeleteConfirm", LocalizationService.CurrentLanguage),
                     LocalizationService.Get("Buttons.Delete", LocalizationService.CurrentLanguage),
                     LocalizationService.Get("Buttons.Cancel", LocalizationService.CurrentLanguage),
-                    isWarning: true))
+                    danger: true))
             {
                 _ = DeleteReference(state.Id, out _);
             }

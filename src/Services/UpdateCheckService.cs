@@ -380,13 +380,13 @@ public static class UpdateCheckService
         bool available = current < latest;
         // Example: current 1.2, latest 1.5, minimum 1.3 gives required. With no minimum,
         // ForceUpdate counts only when a newer version exists, so ForceUpdate on 1.5 while running
-        // 1.5 gives UpToDate.
+        // 1.5 gives NoUpdate.
         bool required = (minimum is not null && current < minimum) || (result.ForceUpdate && available);
         UpdatePolicyStatus status = required
             ? UpdatePolicyStatus.RequiredUpdate
             : available
                 ? UpdatePolicyStatus.OptionalUpdate
-                : UpdatePolicyStatus.UpToDate;
+                : UpdatePolicyStatus.NoUpdate;
 
         return new UpdateCheckState
         {

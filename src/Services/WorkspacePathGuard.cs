@@ -1,7 +1,6 @@
 using System.Drawing.Imaging;
 using System.IO;
 using System.IO.Compression;
-using PhotoAny.Diagnostics;
 using PhotoAny.Models;
 
 namespace PhotoAny.Services;

@@ -133,8 +133,7 @@ public partial class MaterialLibraryPageView : UserControl
             rowData.Name,
             rowData.CountText,
             string.Equals(rowData.Id, _selectedFolderId, StringComparison.OrdinalIgnoreCase),
-            rowData.IsPinned,
-            showReorderHandle: true);
+            rowData.IsPinned);
 
         var row = rowView.Root;
         row.AllowDrop = true;
@@ -603,7 +602,7 @@ public partial class MaterialLibraryPageView : UserControl
                 L("MaterialLibrary.DeleteFolderConfirm"),
                 L("Buttons.Delete"),
                 L("Buttons.Cancel"),
-                actionIsDanger: true))
+                danger: true))
         {
             return;
         }
@@ -638,7 +637,7 @@ public partial class MaterialLibraryPageView : UserControl
                 L("MaterialLibrary.DeleteConfirm"),
                 L("Buttons.Delete"),
                 L("Buttons.Cancel"),
-                actionIsDanger: true))
+                danger: true))
         {
             return;
         }
@@ -928,7 +927,7 @@ public partial class MaterialLibraryPageView : UserControl
             Window.GetWindow(this),
             L("MaterialLibrary.CreateFolderTitle"),
             L("MaterialLibrary.FolderNamePrompt"),
-            defaultValue: string.Empty,
+            initialValue: string.Empty,
             confirmText: L("MaterialLibrary.CreateFolderButton"),
             cancelText: L("Buttons.Cancel"));
         if (string.IsNullOrWhiteSpace(title))

@@ -1,5 +1,6 @@
 namespace PhotoAny.Windows;
 
+using System.IO;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;

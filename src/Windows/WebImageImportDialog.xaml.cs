@@ -557,10 +557,10 @@ namespace PhotoAny.Windows
         private CoreWebView2WebResourceResponse CreateBlockedWebResourceResponse()
         {
             return BrowserView.CoreWebView2.Environment.CreateWebResourceResponse(
-                content: null,
-                statusCode: 403,
-                reasonPhrase: "Blocked",
-                headers: "Content-Type: text/plain\r\nCache-Control: no-store");
+                Content: null,
+                StatusCode: 403,
+                ReasonPhrase: "Blocked",
+                Headers: "Content-Type: text/plain\r\nCache-Control: no-store");
         }
 
         /// <summary>
