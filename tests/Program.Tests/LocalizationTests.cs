@@ -1,0 +1,73 @@
+using System.Text.RegularExpressions;
+using PhotoAny.Models;
+using PhotoAny.Services;
+using Xunit;
+
+namespace PhotoAny.Tests;
+
+public class LocalizationTests
+{
+    [Fact]
+    public void Get_SwitchesWithTheLanguage_AndFallsBackToEnglish()
+    {
+        var zh = LocalizationService.Get("Buttons.Cancel", AppLanguage.ChineseSimplified);
+        var en = LocalizationService.Get("Buttons.Cancel", AppLanguage.English);
+
+        Assert.Equal("Cancel", en);
+        Assert.NotEqual(en, zh);
+        Assert.Matches(@"\p{IsCJKUnifiedIdeographs}", zh);
+        Assert.Equal(en, LocalizationService.Get("Buttons.Cancel", AppLanguage.Japanese));
+        Assert.Equal(en, LocalizationService.Get("Buttons.Cancel", AppLanguage.Korean));
+        Assert.Equal("No.Such.Key", LocalizationService.Get("No.Such.Key", AppLanguage.English));
+    }
+
+    [Fact]
+    public void TranslateKnownText_TranslatesXamlPhrases_AndLeavesUnknownText()
+    {
+        var zh = LocalizationService.TranslateKnownText("Import images", AppLanguage.ChineseSimplified);
+
+        Assert.NotEqual("Import images", zh);
+        Assert.Equal("Import images", LocalizationService.TranslateKnownText(zh, AppLanguage.English));
+        Assert.Equal("Not a phrase of the program", LocalizationService.TranslateKnownText("Not a phrase of the program", AppLanguage.ChineseSimplified));
+    }
+
+    [Fact]
+    public void EveryKeyLiteralInTheSources_HasAnEntry()
+    {
+        var src = FindSourceRoot();
+        var keyCall = new Regex(@"\b(?:L|T|Get|localize)\(\s*""([A-Z][A-Za-z0-9]*(?:\.[A-Za-z0-9]+)+)""");
+        var locTag = new Regex(@"""loc:([^""]+)""");
+        var missing = new SortedSet<string>();
+        foreach (var file in Directory.EnumerateFiles(src, "*.*", SearchOption.AllDirectories)
+                     .Where(path => path.EndsWith(".cs") || path.EndsWith(".xaml"))
+                     .Where(path => !path.Contains($"{Path.DirectorySeparatorChar}obj{Path.DirectorySeparatorChar}")
+                                    && !path.Contains($"{Path.DirectorySeparatorChar}bin{Path.DirectorySeparatorChar}")))
+        {
+            var text = File.ReadAllText(file);
+            foreach (Match match in keyCall.Matches(text).Concat(locTag.Matches(text)))
+            {
+                var key = match.Groups[1].Value;
+                if (!LocalizationService.HasKey(key))
+                {
+                    missing.Add($"{Path.GetFileName(file)}: {key}");
+                }
+            }
+        }
+
+        Assert.Empty(missing);
+    }
+
+    internal static string FindSourceRoot()
+    {
+        for (var dir = new DirectoryInfo(AppContext.BaseDirectory); dir is not null; dir = dir.Parent)
+        {
+            var candidate = Path.Combine(dir.FullName, "src");
+            if (File.Exists(Path.Combine(candidate, "Program.csproj")))
+            {
+                return candidate;
+            }
+        }
+
+        throw new DirectoryNotFoundException("src/Program.csproj not found above the test folder.");
+    }
+}
