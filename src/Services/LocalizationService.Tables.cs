@@ -57,7 +57,12 @@ public static partial class LocalizationService
             ["FileDialog.AllFiles"] = new("所有文件", "All files"),
             ["FileDialog.ImageFiles"] = new("图片文件", "Image files"),
 
+            ["FloatingDock.Collapse"] = new("收起快捷面板", "Collapse the shortcut dock"),
+            ["FloatingDock.ColorPicker"] = new("屏幕取色", "Screen color picker"),
+            ["FloatingDock.Expand"] = new("展开快捷面板", "Open the shortcut dock"),
             ["FloatingDock.OnlyOneWorkspace"] = new("当前只有一个工作区，无法切换。", "There is only one workspace, so there is nothing to switch to."),
+            ["FloatingDock.OpenControlPanel"] = new("打开控制面板", "Open control panel"),
+            ["FloatingDock.Title"] = new("快捷面板", "Shortcut dock"),
 
             ["GifWorkbench.CheckSplitSettings"] = new("请检查 GIF 拆分设置。", "Please check the GIF split settings."),
             ["GifWorkbench.FrameDelay"] = new("帧间隔", "Frame delay"),
@@ -365,6 +370,10 @@ public static partial class LocalizationService
             ["Shortcuts.ValidationNameSeparator"] = new("、", ", "),
             ["Shortcuts.ValidationWheelNotAllowedFormat"] = new("“{0}”不能使用鼠标滚轮。", "\"{0}\" cannot use the mouse wheel."),
             ["Shortcuts.ValidationWheelRequiredFormat"] = new("“{0}”必须使用鼠标滚轮（滚轮上或滚轮下）。", "\"{0}\" must use the mouse wheel (Wheel Up or Wheel Down)."),
+
+            ["Tray.Exit"] = new("退出", "Exit"),
+            ["Tray.HideToTray"] = new("隐藏到托盘", "Hide to tray"),
+            ["Tray.OpenControlPanel"] = new("打开控制面板", "Open control panel"),
 
             ["UpdateGate.CachedReason"] = new("此前已检测到必需的更新，更新前无法继续使用当前版本。", "A required update was found earlier. This version can't be used until you update."),
             ["UpdateGate.Cancelling"] = new("正在取消…", "Cancelling…"),
