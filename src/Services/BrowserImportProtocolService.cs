@@ -138,24 +138,7 @@ internal static class BrowserImportProtocolService
             using var response = await PublicNetworkAccessPolicy.SendGetWithRedirectsAsync(
                 httpClient,
                 request.ImageUri,
-                targetUri =>
-                {
-                    var httpRequest = new HttpRequestMessage(HttpMethod.Get, targetUri);
-                    httpRequest.Headers.Accept.ParseAdd(
-                        "image/avif,image/webp,image/png,image/jpeg,image/gif,image/bmp;q=0.9,*/*;q=0.1");
-                    httpRequest.Headers.UserAgent.ParseAdd(
-                        "PhotoAny/1.0 BrowserImport");
-
-                    // The referrer is sent only when the hop uses the same scheme as the page, so
-                    // an https page is never sent to an http target.
-                    if (request.PageUri is not null &&
-                        string.Equals(request.PageUri.Scheme, targetUri.Scheme, StringComparison.OrdinalIgnoreCase))
-                    {
-                        httpRequest.Headers.Referrer = request.PageUri;
-                    }
-
-                    return httpRequest;
-                },
+                targetUri => CreateImageRequest(targetUri, request.PageUri),
                 effectiveToken).ConfigureAwait(false);
             var rawResponse = response.Response;
             if (!rawResponse.IsSuccessStatusCode)
@@ -242,6 +225,29 @@ internal static class BrowserImportProtocolService
     }
 
     /// <summary>
+    /// Builds the GET for one hop of an image download; the web image import dialog's downloads use
+    /// it too.
+    /// </summary>
+    internal static HttpRequestMessage CreateImageRequest(Uri targetUri, Uri? pageUri)
+    {
+        var httpRequest = new HttpRequestMessage(HttpMethod.Get, targetUri);
+        httpRequest.Headers.Accept.ParseAdd(
+            "image/avif,image/webp,image/png,image/jpeg,image/gif,image/bmp;q=0.9,*/*;q=0.1");
+        httpRequest.Headers.UserAgent.ParseAdd(
+            "PhotoAny/1.0 BrowserImport");
+
+        // The referrer is sent only when the hop uses the same scheme as the page, so
+        // an https page is never sent to an http target.
+        if (pageUri is not null &&
+            string.Equals(pageUri.Scheme, targetUri.Scheme, StringComparison.OrdinalIgnoreCase))
+        {
+            httpRequest.Headers.Referrer = pageUri;
+        }
+
+        return httpRequest;
+    }
+
+    /// <summary>
     /// Best effort: null, blank or missing paths and any delete error are all ignored.
     /// </summary>
     internal static void TryDelete(string? path)
@@ -263,7 +269,7 @@ internal static class BrowserImportProtocolService
         }
     }
 
-    private static bool TryResolveExtension(Uri finalUri, string? mediaType, out string extension)
+    internal static bool TryResolveExtension(Uri finalUri, string? mediaType, out string extension)
     {
         if (!string.IsNullOrWhiteSpace(mediaType) &&
             MediaTypeExtensions.TryGetValue(mediaType, out extension!))

@@ -202,6 +202,15 @@ public sealed class MaterialLibraryStore
         try
         {
             Directory.Move(folderPath, targetPath);
+            // Pin and order are keyed by the folder's path, so they follow it to the new name.
+            var metadata = LoadMetadata();
+            var entry = metadata.Folders.FirstOrDefault(item => string.Equals(item.FolderId, folderPath, StringComparison.OrdinalIgnoreCase));
+            if (entry is not null)
+            {
+                entry.FolderId = targetPath;
+                SaveMetadata(metadata);
+            }
+
             return targetPath;
         }
         catch (Exception ex)
