@@ -2246,7 +2246,7 @@ public sealed class ReferenceImageManager
             // Recovery re-applies the intended state: shown unless masked, and taking the pointer
             // path according to the lock flag.
             var shouldBeVisible = !IsReferenceMasked(state);
-            var shouldReceivePointer = state.IsLocked;
+            var shouldReceivePointer = !state.IsLocked;
             var result = window.RecoverWindowEnvironment(shouldBeVisible, shouldReceivePointer);
             if (result.OffscreenRecovered)
             {
@@ -2539,7 +2539,7 @@ public sealed class ReferenceImageManager
         WorkspaceReferenceState state)
     {
         var shouldBeVisible = !IsReferenceMasked(state);
-        var shouldReceivePointer = state.IsLocked;
+        var shouldReceivePointer = !state.IsLocked;
         var result = window.RecoverWindowEnvironment(shouldBeVisible, shouldReceivePointer);
 
         // For a masked reference, success means staying hidden. It is reported as WindowCreated
