@@ -154,7 +154,7 @@ internal static class PdfDocumentService
         return new EncodedPdfPage(stream.ToArray(), pixelWidth, pixelHeight);
     }
 
-    private static void WritePdf(string path, IReadOnlyList<EncodedPdfPage> pages)
+    internal static void WritePdf(string path, IReadOnlyList<EncodedPdfPage> pages)
     {
         using var stream = new FileStream(path, FileMode.CreateNew, FileAccess.Write, FileShare.None);
         using var writer = new BinaryWriter(stream, Encoding.ASCII, leaveOpen: true);
@@ -178,21 +178,7 @@ internal static class PdfDocumentService
             var pageObject = 3 + index * 3;
             var imageObject = pageObject + 1;
             var contentObject = pageObject + 2;
-            // Pages are landscape A4 only when strictly wider than tall; square images get
-            // portrait.
-            var landscape = page.PixelWidth > page.PixelHeight;
-            var pageWidth = landscape ? A4LongSide : A4ShortSide;
-            var pageHeight = landscape ? A4ShortSide : A4LongSide;
-            var maxWidth = pageWidth - PageMargin * 2;
-            var maxHeight = pageHeight - PageMargin * 2;
-            // The image is fitted inside a 24-point margin and centred. For 1000×500 px: the page
-            // is 841.89×595.28, scale = min(793.89/1000, 547.28/500) = 0.79389, the image is
-            // 793.89×396.945, x = 24, and y ≈ 99.168.
-            var scale = Math.Min(maxWidth / page.PixelWidth, maxHeight / page.PixelHeight);
-            var imageWidth = page.PixelWidth * scale;
-            var imageHeight = page.PixelHeight * scale;
-            var x = (pageWidth - imageWidth) / 2;
-            var y = (pageHeight - imageHeight) / 2;
+            var (pageWidth, pageHeight, x, y, imageWidth, imageHeight) = ComputePageLayout(page.PixelWidth, page.PixelHeight);
 
             WriteObject(writer, offsets, pageObject,
                 $"<< /Type /Page /Parent 2 0 R /MediaBox [0 0 {F(pageWidth)} {F(pageHeight)}] " +
@@ -223,6 +209,25 @@ internal static class PdfDocumentService
         writer.Write(Encoding.ASCII.GetBytes($"trailer\n<< /Size {objectCount + 1} /Root 1 0 R >>\nstartxref\n{xrefPosition}\n%%EOF\n"));
     }
 
+    /// <summary>
+    /// Page size and image placement in points. Pages are landscape A4 only when the image is
+    /// strictly wider than tall; square images get portrait. The image is fitted inside a 24-point
+    /// margin and centred. For 1000×500 px: the page is 841.89×595.28, scale = min(793.89/1000,
+    /// 547.28/500) = 0.79389, the image is 793.89×396.945, x = 24, and y ≈ 99.168.
+    /// </summary>
+    internal static PdfPageLayout ComputePageLayout(int pixelWidth, int pixelHeight)
+    {
+        var landscape = pixelWidth > pixelHeight;
+        var pageWidth = landscape ? A4LongSide : A4ShortSide;
+        var pageHeight = landscape ? A4ShortSide : A4LongSide;
+        var maxWidth = pageWidth - PageMargin * 2;
+        var maxHeight = pageHeight - PageMargin * 2;
+        var scale = Math.Min(maxWidth / pixelWidth, maxHeight / pixelHeight);
+        var imageWidth = pixelWidth * scale;
+        var imageHeight = pixelHeight * scale;
+        return new PdfPageLayout(pageWidth, pageHeight, (pageWidth - imageWidth) / 2, (pageHeight - imageHeight) / 2, imageWidth, imageHeight);
+    }
+
     private static void WriteObject(BinaryWriter writer, long[] offsets, int objectNumber, string body)
     {
         // The offset is recorded before the "obj" header, because the xref points to the start of
@@ -247,5 +252,8 @@ internal static class PdfDocumentService
     /// </summary>
     private static string F(double value) => value.ToString("0.###", CultureInfo.InvariantCulture);
 
-    private sealed record EncodedPdfPage(byte[] JpegBytes, int PixelWidth, int PixelHeight);
+    internal sealed record EncodedPdfPage(byte[] JpegBytes, int PixelWidth, int PixelHeight);
 }
+
+/// <summary>Page size and image rectangle of one PDF page, in points from the bottom-left corner.</summary>
+internal readonly record struct PdfPageLayout(double PageWidth, double PageHeight, double ImageX, double ImageY, double ImageWidth, double ImageHeight);

@@ -19,7 +19,7 @@ namespace PhotoAny.Windows {
     /// <summary>
     /// ImageWorkbenchDialog
     /// </summary>
-    public partial class ImageWorkbenchDialog : System.Windows.Window, System.Windows.Markup.IComponentConnector, System.Windows.Markup.IStyleConnector {
+    public partial class ImageWorkbenchDialog : System.Windows.Window {
         
         private void LoadActiveItemState() {
             if (_activeItem == null)
@@ -214,7 +214,7 @@ namespace PhotoAny.Windows {
         /// <summary>
         /// Ctrl shortcuts go through the buttons' click events so the same enabled checks and
         /// handlers apply as for a mouse click. Ctrl+Shift+S picks the save-and-create-references
-        /// button.
+        /// button. Plain Tab and Shift+Tab switch between the visible tabs.
         /// </summary>
         private void ImageWorkbenchDialog_PreviewKeyDown(object sender, KeyEventArgs e) {
             if (Keyboard.Modifiers.HasFlag(ModifierKeys.Control))
@@ -248,6 +248,32 @@ namespace PhotoAny.Windows {
 
                     return;
                 }
+            }
+
+            // Plain Tab (or Shift+Tab) is taken over for switching tabs; Ctrl or Alt combinations
+            // fall through so the TabControl's own Ctrl+Tab handling and other shortcuts still work.
+            // Marking the key handled stops normal focus traversal, so Tab never moves keyboard
+            // focus between controls anywhere in this window, text boxes included.
+            if (e.Key == Key.Tab && (Keyboard.Modifiers & (ModifierKeys.Control | ModifierKeys.Alt)) == 0)
+            {
+                e.Handled = true;
+                int delta = Keyboard.Modifiers.HasFlag(ModifierKeys.Shift) ? -1 : 1;
+                int count = WorkbenchTabs.Items.Count;
+                // Adding the count before the modulo keeps the index non-negative when going back
+                // from the first tab; collapsed tabs are stepped over, and with no selection (-1)
+                // Tab starts from the first tab.
+                int index = WorkbenchTabs.SelectedIndex;
+                for (int step = 0; step < count; step++)
+                {
+                    index = (index + delta + count) % count;
+                    if (WorkbenchTabs.Items[index] is TabItem { Visibility: Visibility.Visible })
+                    {
+                        WorkbenchTabs.SelectedIndex = index;
+                        break;
+                    }
+                }
+
+                return;
             }
 
             if (e.Key == Key.Escape)

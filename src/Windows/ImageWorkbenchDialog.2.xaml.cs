@@ -13,7 +13,6 @@ using System.Windows.Media.Imaging;
 using System.Linq;
 using PhotoAny.Models;
 using PhotoAny.Services;
-using PhotoAny.Utilities;
 using Brushes = System.Windows.Media.Brushes;
 using Button = System.Windows.Controls.Button;
 using CheckBox = System.Windows.Controls.CheckBox;
@@ -21,7 +20,6 @@ using Clipboard = System.Windows.Clipboard;
 using Color = System.Windows.Media.Color;
 using Cursors = System.Windows.Input.Cursors;
 using DragEventArgs = System.Windows.DragEventArgs;
-using StringToVisibilityConverter = PhotoAny.Converters.StringToVisibilityConverter;
 using MessageBox = System.Windows.MessageBox;
 using MessageBoxButton = System.Windows.MessageBoxButton;
 using MessageBoxImage = System.Windows.MessageBoxImage;
@@ -162,10 +160,12 @@ public partial class ImageWorkbenchDialog : Window
         ImportRecognizedTextButton.Visibility = SelectedWorkbenchTab == ImageWorkbenchTab.TextRecognition
             ? Visibility.Visible
             : Visibility.Collapsed;
+        // Saving writes the edited images, so it is offered on the tabs that edit them; the output
+        // tabs export their text and frames instead.
         var editTab = SelectedWorkbenchTab is ImageWorkbenchTab.Edit or ImageWorkbenchTab.Crop
             or ImageWorkbenchTab.BackgroundRemoval;
-        SaveWorkbenchButton.Visibility = editTab || home ? Visibility.Collapsed : Visibility.Visible;
-        SaveAndCreateReferencesButton.Visibility = editTab || home ? Visibility.Collapsed : Visibility.Visible;
+        SaveWorkbenchButton.Visibility = editTab ? Visibility.Visible : Visibility.Collapsed;
+        SaveAndCreateReferencesButton.Visibility = editTab ? Visibility.Visible : Visibility.Collapsed;
         SaveLineArtAsButton.Visibility = Visibility.Collapsed;
         ImportLineArtButton.Visibility = Visibility.Collapsed;
         SaveColorPaletteAsButton.Visibility = Visibility.Collapsed;

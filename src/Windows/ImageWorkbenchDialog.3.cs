@@ -657,6 +657,7 @@ public partial class ImageWorkbenchDialog : Window
         _isRendering = false;
         _applyAfterRender = false;
         _renderShouldMarkChanges = false;
+        _renderPreserveActualSize = true;
     }
 
     private async Task RestoreWorkbenchItemForSelectedTabAsync(WorkbenchImageItem item, CancellationToken cancellationToken)
@@ -703,7 +704,7 @@ public partial class ImageWorkbenchDialog : Window
                     item.BackgroundFeather,
                     item.RemoveEnclosedBackground,
                     item.BackgroundSeeds,
-                    item.UseCustomBackgroundColor ? item.CustomBackgroundColor : null,
+                    item.UseCustomBackgroundColor ? item.CustomBackgroundColor : (WinMedia.Color?)null,
                     cancellationToken)
                 : edited;
             return (adjusted, CreateCroppedOutput(adjusted, item.NormalizedCrop));

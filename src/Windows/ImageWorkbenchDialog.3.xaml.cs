@@ -46,7 +46,7 @@ public partial class ImageWorkbenchDialog : Window
                 if (string.IsNullOrWhiteSpace(item.SourcePath) || !File.Exists(item.SourcePath)) continue;
                 var output = await GifProcessingService.DecodeFramesAsync(
                     item.SourcePath,
-                    maximumMode ? GifSplitMode.MaximumFrameCount : GifSplitMode.FixedInterval,
+                    maximumMode ? GifSplitMode.MaximumFrameCount : GifSplitMode.FrameInterval,
                     value);
                 // The decoder can return more than one frame for the same SourceFrameIndex; only
                 // the first per source index is kept, so exported frame numbering has no

@@ -1,7 +1,11 @@
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
+using System.Windows.Data;
 using System.Windows.Input;
+using System.Windows.Media;
+using PhotoAny.Models;
+using PhotoAny.Services;
 using Path = System.Windows.Shapes.Path;
 
 namespace PhotoAny.Windows;
@@ -120,46 +124,65 @@ public partial class ImageWorkbenchDialog : Window
     internal Button ImportColorPaletteButton;
     internal Path CropWindowDimmingOverlay;
 
-    public ImageWorkbenchDialog()
-    {
-        InitializeComponent();
-    }
-
     /// <summary>
     /// Builds the whole visual tree in code, and every internal field must be assigned here before
-    /// any handler that reads it can fire.
+    /// any handler that reads it can fire. Texts are localisation keys in Tag (the language pass
+    /// fills Content, Header or Text from them) or fixed phrases the pass translates. The footer is
+    /// built last: UpdateActionAvailability only looks past its null checks once those buttons
+    /// exist, so everything it reads is created before them.
     /// </summary>
     private void InitializeComponent()
     {
+        Width = 1180;
+        Height = 780;
+        MinWidth = 960;
+        MinHeight = 620;
+        WindowStartupLocation = WindowStartupLocation.CenterScreen;
+        SetResourceReference(ForegroundProperty, "TextMain");
+        // Named sliders are found again by FindName from the adjustment rows' Tag, which needs a
+        // name scope on the window because no XAML reader creates one.
+        NameScope.SetNameScope(this, new NameScope());
         PreviewKeyDown += ImageWorkbenchDialog_PreviewKeyDown;
 
-        WorkbenchRootGrid = new Grid();
+        WorkbenchRootGrid = new Grid { Margin = new Thickness(12) };
         WorkbenchRootGrid.SizeChanged += WorkbenchRootGrid_SizeChanged;
-        WorkbenchRootGrid.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
+        WorkbenchRootGrid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(280) });
         WorkbenchRootGrid.ColumnDefinitions.Add(new ColumnDefinition());
         WorkbenchRootGrid.RowDefinitions.Add(new RowDefinition());
         WorkbenchRootGrid.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
 
         // Image list with drag and drop
-        ChooseWorkbenchImagesButton = CreateButton(ChooseWorkbenchImagesButton_Click);
-        ClearWorkbenchImagesButton = CreateButton(ClearWorkbenchImagesButton_Click);
-        WorkbenchImageList = new ListBox();
-        WorkbenchImageList.SelectionChanged += WorkbenchImageList_SelectionChanged;
-        SelectAllWorkbenchImagesButton = CreateButton(SelectAllWorkbenchImagesButton_Click);
-        UnselectAllWorkbenchImagesButton = CreateButton(UnselectAllWorkbenchImagesButton_Click);
-        WorkbenchImageCountText = new TextBlock();
-
-        var imageListBorder = new Border
+        ChooseWorkbenchImagesButton = CreateButton("ImageWorkbench.ChooseImages", ChooseWorkbenchImagesButton_Click);
+        ClearWorkbenchImagesButton = CreateButton("ImageWorkbench.DeleteSelected", ClearWorkbenchImagesButton_Click);
+        SelectAllWorkbenchImagesButton = CreateButton("WebImageImport.SelectAll", SelectAllWorkbenchImagesButton_Click);
+        UnselectAllWorkbenchImagesButton = CreateButton("WebImageImport.ClearSelection", UnselectAllWorkbenchImagesButton_Click);
+        WorkbenchImageCountText = new TextBlock
         {
-            AllowDrop = true,
-            Child = CreateStack(
-                ChooseWorkbenchImagesButton,
-                ClearWorkbenchImagesButton,
-                WorkbenchImageList,
-                SelectAllWorkbenchImagesButton,
-                UnselectAllWorkbenchImagesButton,
-                WorkbenchImageCountText)
+            Tag = LocalizationService.NoLocalizeTag,
+            VerticalAlignment = VerticalAlignment.Center,
+            Margin = new Thickness(0, 6, 0, 0)
         };
+        WorkbenchImageCountText.SetResourceReference(TextBlock.ForegroundProperty, "TextSub");
+        WorkbenchImageList = new ListBox
+        {
+            HorizontalContentAlignment = HorizontalAlignment.Stretch,
+            ItemTemplate = CreateImageItemTemplate(),
+            Margin = new Thickness(0, 8, 0, 8)
+        };
+        ScrollViewer.SetHorizontalScrollBarVisibility(WorkbenchImageList, ScrollBarVisibility.Disabled);
+        WorkbenchImageList.SelectionChanged += WorkbenchImageList_SelectionChanged;
+        var dropHint = new TextBlock { Text = "Drop images here", TextAlignment = TextAlignment.Center, Margin = new Thickness(0, 0, 0, 4) };
+        dropHint.SetResourceReference(TextBlock.ForegroundProperty, "TextSub");
+
+        var imageListPanel = new DockPanel { LastChildFill = true };
+        AddDocked(imageListPanel, CreateRow(ChooseWorkbenchImagesButton, ClearWorkbenchImagesButton), Dock.Top);
+        AddDocked(imageListPanel, CreateRow(SelectAllWorkbenchImagesButton, UnselectAllWorkbenchImagesButton), Dock.Top);
+        AddDocked(imageListPanel, WorkbenchImageCountText, Dock.Top);
+        AddDocked(imageListPanel, dropHint, Dock.Bottom);
+        imageListPanel.Children.Add(WorkbenchImageList);
+        var imageListBorder = CreateCard(imageListPanel);
+        imageListBorder.AllowDrop = true;
+        imageListBorder.Margin = new Thickness(0, 0, 12, 0);
         imageListBorder.DragEnter += WorkbenchImageList_DragEnter;
         imageListBorder.DragOver += WorkbenchImageList_DragEnter;
         imageListBorder.Drop += WorkbenchImageList_Drop;
@@ -168,28 +191,36 @@ public partial class ImageWorkbenchDialog : Window
         WorkbenchTabs = new TabControl();
         WorkbenchTabs.SelectionChanged += WorkbenchTabs_SelectionChanged;
 
-        // Home
-        WorkflowItemsControl = new ItemsControl();
-        HomeTab = CreateTab(WorkflowItemsControl);
+        // Home: the workflows, plus sending the active GIF to the GIF workbench
+        WorkflowItemsControl = new ItemsControl { ItemTemplate = CreateWorkflowItemTemplate() };
+        var openGifSplitButton = CreateButton("ImageWorkbench.OpenGifSplit", OpenGifSplitButton_Click);
+        openGifSplitButton.HorizontalAlignment = HorizontalAlignment.Left;
+        var homePanel = new DockPanel { Margin = new Thickness(12) };
+        AddDocked(homePanel, CreateRow(openGifSplitButton), Dock.Top);
+        homePanel.Children.Add(new ScrollViewer { Content = WorkflowItemsControl, VerticalScrollBarVisibility = ScrollBarVisibility.Auto });
+        HomeTab = CreateTab("ImageWorkbench.HomeTab", homePanel);
 
         // Crop
-        CropPreviewImage = new Image();
-        CropDimTop = new Border();
-        CropDimLeft = new Border();
-        CropDimRight = new Border();
-        CropDimBottom = new Border();
-        CropSelectionBorder = new Border();
+        CropPreviewImage = CreatePreviewImage();
+        CropDimTop = CreateCropDim();
+        CropDimLeft = CreateCropDim();
+        CropDimRight = CreateCropDim();
+        CropDimBottom = CreateCropDim();
+        CropSelectionBorder = new Border { BorderThickness = new Thickness(2), Background = Brushes.Transparent, Cursor = Cursors.SizeAll };
+        CropSelectionBorder.SetResourceReference(Border.BorderBrushProperty, "Brand");
         CropSelectionBorder.MouseLeftButtonDown += CropSelection_MouseLeftButtonDown;
-        CropHandleTopLeft = CreateCropHandle();
-        CropHandleTop = CreateCropHandle();
-        CropHandleTopRight = CreateCropHandle();
-        CropHandleLeft = CreateCropHandle();
-        CropHandleRight = CreateCropHandle();
-        CropHandleBottomLeft = CreateCropHandle();
-        CropHandleBottom = CreateCropHandle();
-        CropHandleBottomRight = CreateCropHandle();
+        CropHandleTopLeft = CreateCropHandle("TopLeft", Cursors.SizeNWSE);
+        CropHandleTop = CreateCropHandle("Top", Cursors.SizeNS);
+        CropHandleTopRight = CreateCropHandle("TopRight", Cursors.SizeNESW);
+        CropHandleLeft = CreateCropHandle("Left", Cursors.SizeWE);
+        CropHandleRight = CreateCropHandle("Right", Cursors.SizeWE);
+        CropHandleBottomLeft = CreateCropHandle("BottomLeft", Cursors.SizeNESW);
+        CropHandleBottom = CreateCropHandle("Bottom", Cursors.SizeNS);
+        CropHandleBottomRight = CreateCropHandle("BottomRight", Cursors.SizeNWSE);
 
-        CropOverlayCanvas = new Canvas();
+        // The transparent background lets a drag start anywhere over the image, not only on
+        // drawn children.
+        CropOverlayCanvas = new Canvas { Background = Brushes.Transparent, Cursor = Cursors.Cross, ClipToBounds = true };
         CropOverlayCanvas.MouseLeftButtonDown += CropOverlay_MouseLeftButtonDown;
         CropOverlayCanvas.MouseMove += CropOverlay_MouseMove;
         CropOverlayCanvas.MouseLeftButtonUp += CropOverlay_MouseLeftButtonUp;
@@ -201,197 +232,257 @@ public partial class ImageWorkbenchDialog : Window
             CropHandleBottomLeft, CropHandleBottom, CropHandleBottomRight);
 
         CropPreviewHost = CreatePreviewHost(CropPreviewImage, CropOverlayCanvas);
-        CropOriginalSizeText = new TextBlock();
-        CropCurrentSizeText = new TextBlock();
+        CropOriginalSizeText = CreateInfoText();
+        CropCurrentSizeText = CreateInfoText();
 
-        CropResultPreviewImage = new Image();
-        CropResultSplitOverlayCanvas = new Canvas();
+        CropResultPreviewImage = CreatePreviewImage();
+        CropResultSplitOverlayCanvas = new Canvas { IsHitTestVisible = false, ClipToBounds = true };
         CropResultPreviewHost = CreatePreviewHost(CropResultPreviewImage, CropResultSplitOverlayCanvas);
 
-        var trimWhitespaceButton = CreateButton(TrimWhitespaceButton_Click);
-        CropSplitWidthTextBox = new TextBox();
+        var trimWhitespaceButton = CreateButton("ImageWorkbench.TrimWhitespace", TrimWhitespaceButton_Click);
+        CropSplitWidthTextBox = new TextBox { Text = "180", Width = 72 };
         CropSplitWidthTextBox.TextChanged += CropSplitSizeTextBox_TextChanged;
-        CropSplitHeightTextBox = new TextBox();
+        CropSplitHeightTextBox = new TextBox { Text = "180", Width = 72 };
         CropSplitHeightTextBox.TextChanged += CropSplitSizeTextBox_TextChanged;
-        PreviewCropSplitButton = CreateButton(SizeSplitButton_Click);
-        ApplyCropSplitButton = CreateButton(ApplyCropSplitButton_Click);
-        CropAspectRatioComboBox = new ComboBox();
-        CropAspectRatioComboBox.SelectionChanged += CropAspectRatioComboBox_SelectionChanged;
-        CropWidthTextBox = new TextBox();
-        CropWidthTextBox.TextChanged += CropSizeTextBox_TextChanged;
-        CropHeightTextBox = new TextBox();
-        CropHeightTextBox.TextChanged += CropSizeTextBox_TextChanged;
-        SaveCropButton = CreateButton(SaveCropButton_Click);
-        CancelCropButton = CreateButton(CancelCropButton_Click);
+        PreviewCropSplitButton = CreateButton(null, SizeSplitButton_Click);
+        PreviewCropSplitButton.Content = L("ImageWorkbench.StartSizeSplit");
+        ApplyCropSplitButton = CreateButton("ImageWorkbench.ApplySplit", ApplyCropSplitButton_Click);
+        // The handler reads each entry's DataContext: "custom", "original" or a "W:H" ratio, with
+        // "custom" first because typing a size selects index 0.
+        CropAspectRatioComboBox = new ComboBox { Width = 160, HorizontalAlignment = HorizontalAlignment.Left };
+        CropAspectRatioComboBox.Items.Add(new ComboBoxItem { DataContext = "custom", Tag = "ImageWorkbench.AspectCustom" });
+        CropAspectRatioComboBox.Items.Add(new ComboBoxItem { DataContext = "original", Tag = "ImageWorkbench.AspectOriginal" });
+        foreach (var ratio in new[] { "1:1", "4:3", "3:4", "16:9", "9:16" })
+        {
+            CropAspectRatioComboBox.Items.Add(new ComboBoxItem { DataContext = ratio, Content = ratio, Tag = LocalizationService.NoLocalizeTag });
+        }
 
-        CropTab = CreateTab(CreateStack(
-            CropPreviewHost,
+        CropAspectRatioComboBox.SelectedIndex = 0;
+        CropAspectRatioComboBox.SelectionChanged += CropAspectRatioComboBox_SelectionChanged;
+        CropWidthTextBox = new TextBox { Width = 72 };
+        CropWidthTextBox.TextChanged += CropSizeTextBox_TextChanged;
+        CropHeightTextBox = new TextBox { Width = 72 };
+        CropHeightTextBox.TextChanged += CropSizeTextBox_TextChanged;
+        SaveCropButton = CreateButton("ImageWorkbench.ApplyCrop", SaveCropButton_Click);
+        CancelCropButton = CreateButton("Buttons.Cancel", CancelCropButton_Click);
+        var restoreCropButton = CreateButton("ImageWorkbench.RestoreButton", ResetAllButton_Click);
+
+        var cropControls = CreateStack(
+            CreateLabel("ImageWorkbench.CropTab", header: true),
             CropOriginalSizeText,
             CropCurrentSizeText,
-            CropResultPreviewHost,
-            trimWhitespaceButton,
-            CropSplitWidthTextBox,
-            CropSplitHeightTextBox,
-            PreviewCropSplitButton,
-            ApplyCropSplitButton,
+            CreateLabel("ImageWorkbench.AspectRatio"),
             CropAspectRatioComboBox,
-            CropWidthTextBox,
-            CropHeightTextBox,
-            SaveCropButton,
-            CancelCropButton));
+            CreateRow(CreateLabel("ImageWorkbench.CropWidth"), CropWidthTextBox, CreateLabel("ImageWorkbench.CropHeight"), CropHeightTextBox),
+            CreateRow(trimWhitespaceButton),
+            CreateRow(SaveCropButton, CancelCropButton, restoreCropButton),
+            CreateLabel("ImageWorkbench.SizeSplitTitle", header: true),
+            CreateRow(CreatePhrase("Tile width"), CropSplitWidthTextBox, CreatePhrase("Tile height"), CropSplitHeightTextBox),
+            CreateRow(PreviewCropSplitButton, ApplyCropSplitButton),
+            CreateLabel("ImageWorkbench.ResultPreview"),
+            CropResultPreviewHost);
+        CropResultPreviewHost.Height = 200;
+        CropTab = CreateTab("ImageWorkbench.CropTab", CreateToolLayout(CropPreviewHost, cropControls));
 
-        // Edit
-        HueSlider = new Slider();
-        SaturationSlider = new Slider();
-        BrightnessSlider = new Slider();
-        ContrastSlider = new Slider();
-        SharpenSlider = new Slider();
+        // Edit: slider ranges are 0..100 around the neutral 50 that GetCurrentEditSettings maps to
+        // signed settings; sharpen starts at 0.
+        HueSlider = CreateSlider(nameof(HueSlider), 0, 100, 50);
+        SaturationSlider = CreateSlider(nameof(SaturationSlider), 0, 100, 50);
+        BrightnessSlider = CreateSlider(nameof(BrightnessSlider), 0, 100, 50);
+        ContrastSlider = CreateSlider(nameof(ContrastSlider), 0, 100, 50);
+        SharpenSlider = CreateSlider(nameof(SharpenSlider), 0, 100, 0);
 
         EditControlsPanel = CreateStack(
-            CreateAdjustmentRow(HueSlider),
-            CreateAdjustmentRow(SaturationSlider),
-            CreateAdjustmentRow(BrightnessSlider),
-            CreateAdjustmentRow(ContrastSlider),
-            CreateAdjustmentRow(SharpenSlider));
+            CreateAdjustmentRow("ImageWorkbench.Hue", HueSlider),
+            CreateAdjustmentRow("ImageWorkbench.Saturation", SaturationSlider),
+            CreateAdjustmentRow("ImageWorkbench.Brightness", BrightnessSlider),
+            CreateAdjustmentRow("ImageWorkbench.Contrast", ContrastSlider),
+            CreateAdjustmentRow("ImageWorkbench.Sharpen", SharpenSlider));
 
-        CropToolButton = CreateButton(CropToolButton_Click);
-        ApplyEditButton = CreateButton(ApplySettingsButton_Click);
-        RestoreEditButton = CreateButton(ResetCurrentSettingsButton_Click);
-        BatchApplyEditButton = CreateButton(BatchApplySettingsButton_Click);
-        RestoreAllEditButton = CreateButton(BatchResetSettingsButton_Click);
-        EditOriginalPreviewImage = new Image();
-        EditPreviewImage = new Image();
+        CropToolButton = CreateButton("ImageWorkbench.CropTab", CropToolButton_Click);
+        ApplyEditButton = CreateButton("ImageWorkbench.ApplyButton", ApplySettingsButton_Click);
+        RestoreEditButton = CreateButton("ImageWorkbench.RestoreButton", ResetCurrentSettingsButton_Click);
+        BatchApplyEditButton = CreateButton("ImageWorkbench.BatchApply", BatchApplySettingsButton_Click);
+        RestoreAllEditButton = CreateButton("ImageWorkbench.RestoreAll", BatchResetSettingsButton_Click);
+        EditOriginalPreviewImage = CreatePreviewImage();
+        EditPreviewImage = CreatePreviewImage();
         EditPreviewHost = CreatePreviewHost(EditPreviewImage);
 
-        EditTab = CreateTab(CreateStack(
+        var editControls = CreateStack(
+            CreateLabel("ImageWorkbench.EditTab", header: true),
             EditControlsPanel,
-            CropToolButton,
-            ApplyEditButton,
-            RestoreEditButton,
-            BatchApplyEditButton,
-            RestoreAllEditButton,
-            EditOriginalPreviewImage,
-            EditPreviewHost));
+            CreateRow(ApplyEditButton, RestoreEditButton),
+            CreateRow(BatchApplyEditButton, RestoreAllEditButton),
+            CreateRow(CropToolButton));
+        EditTab = CreateTab("ImageWorkbench.EditTab", CreateToolLayout(CreateComparison(EditOriginalPreviewImage, EditPreviewHost), editControls));
 
-        // Background removal
-        BackgroundColorModeComboBox = new ComboBox();
+        // Background removal: index 0 of the colour mode is automatic, 1 the custom colour.
+        BackgroundColorModeComboBox = new ComboBox { Width = 200, HorizontalAlignment = HorizontalAlignment.Left };
+        BackgroundColorModeComboBox.Items.Add(new ComboBoxItem { Tag = "ImageWorkbench.BackgroundAuto" });
+        BackgroundColorModeComboBox.Items.Add(new ComboBoxItem { Tag = "ImageWorkbench.BackgroundCustom" });
+        BackgroundColorModeComboBox.SelectedIndex = 0;
         BackgroundColorModeComboBox.SelectionChanged += BackgroundColorModeComboBox_SelectionChanged;
-        ChooseBackgroundColorButton = CreateButton(ChooseBackgroundColorButton_Click);
-        BackgroundColorSwatch = new Border();
-        PickBackgroundColorButton = CreateButton(PickBackgroundColorButton_Click);
-        CustomBackgroundColorPanel = new Grid();
-        CustomBackgroundColorPanel.ColumnDefinitions.Add(new ColumnDefinition());
+        ChooseBackgroundColorButton = CreateButton("ImageWorkbench.ChooseColor", ChooseBackgroundColorButton_Click);
+        BackgroundColorSwatch = new Border
+        {
+            Width = 24,
+            Height = 24,
+            Margin = new Thickness(8, 0, 8, 0),
+            BorderThickness = new Thickness(1),
+            CornerRadius = new CornerRadius(3),
+            VerticalAlignment = VerticalAlignment.Center
+        };
+        BackgroundColorSwatch.SetResourceReference(Border.BorderBrushProperty, "BorderSoft");
+        PickBackgroundColorButton = CreateButton("ImageWorkbench.PickColor", PickBackgroundColorButton_Click);
+        CustomBackgroundColorPanel = new Grid { Margin = new Thickness(0, 6, 0, 0), Visibility = Visibility.Collapsed };
+        CustomBackgroundColorPanel.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
         CustomBackgroundColorPanel.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
         CustomBackgroundColorPanel.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
         AddToGrid(CustomBackgroundColorPanel, ChooseBackgroundColorButton, 0, 0);
         AddToGrid(CustomBackgroundColorPanel, BackgroundColorSwatch, 0, 1);
         AddToGrid(CustomBackgroundColorPanel, PickBackgroundColorButton, 0, 2);
 
-        BackgroundToleranceSlider = new Slider();
+        // Tolerance runs 0..100 as BackgroundRemovalProcessor expects, feather 0..24 pixels.
+        BackgroundToleranceSlider = CreateSlider(nameof(BackgroundToleranceSlider), 0, 100, DefaultBackgroundTolerance);
         BackgroundToleranceSlider.ValueChanged += BackgroundRemovalSlider_ValueChanged;
-        RemoveEnclosedBackgroundCheckBox = new CheckBox();
+        RemoveEnclosedBackgroundCheckBox = new CheckBox { Tag = "ImageWorkbench.RemoveEnclosed", IsChecked = true, Margin = new Thickness(0, 8, 0, 0) };
         RemoveEnclosedBackgroundCheckBox.Checked += BackgroundRemovalOption_Changed;
         RemoveEnclosedBackgroundCheckBox.Unchecked += BackgroundRemovalOption_Changed;
-        BackgroundFeatherSlider = new Slider();
+        BackgroundFeatherSlider = CreateSlider(nameof(BackgroundFeatherSlider), 0, 24, DefaultBackgroundFeather);
         BackgroundFeatherSlider.ValueChanged += BackgroundRemovalSlider_ValueChanged;
-        ApplyBackgroundRemovalButton = CreateButton(ApplySettingsButton_Click);
-        RestoreBackgroundButton = CreateButton(ResetCurrentSettingsButton_Click);
-        BatchApplyBackgroundButton = CreateButton(BatchApplySettingsButton_Click);
-        RestoreAllBackgroundButton = CreateButton(BatchResetSettingsButton_Click);
-        BackgroundOriginalPreviewImage = new Image();
-        BackgroundRemovalPreviewImage = new Image();
-        BackgroundRemovalOverlayCanvas = new Canvas();
+        var previewRemovalButton = CreateButton("ImageWorkbench.PreviewRemoval", BackgroundRemovalToolButton_Click);
+        var resetRemovalButton = CreateButton("ImageWorkbench.ResetParameters", ResetBackgroundRemovalButton_Click);
+        ApplyBackgroundRemovalButton = CreateButton("ImageWorkbench.ApplyButton", ApplySettingsButton_Click);
+        RestoreBackgroundButton = CreateButton("ImageWorkbench.RestoreButton", ResetCurrentSettingsButton_Click);
+        BatchApplyBackgroundButton = CreateButton("ImageWorkbench.BatchApply", BatchApplySettingsButton_Click);
+        RestoreAllBackgroundButton = CreateButton("ImageWorkbench.RestoreAll", BatchResetSettingsButton_Click);
+        BackgroundOriginalPreviewImage = CreatePreviewImage();
+        BackgroundRemovalPreviewImage = CreatePreviewImage();
+        BackgroundRemovalOverlayCanvas = new Canvas { Background = Brushes.Transparent, Cursor = Cursors.Hand, ClipToBounds = true };
         BackgroundRemovalOverlayCanvas.MouseLeftButtonDown += BackgroundRemovalOverlay_MouseLeftButtonDown;
         BackgroundRemovalPreviewHost = CreatePreviewHost(BackgroundRemovalPreviewImage, BackgroundRemovalOverlayCanvas);
+        // A checkerboard behind the result shows which parts became transparent.
+        BackgroundRemovalPreviewHost.Background = CreateCheckerBrush();
 
-        BackgroundRemovalTab = CreateTab(CreateStack(
+        var seedHint = CreateLabel("ImageWorkbench.SeedHint");
+        seedHint.TextWrapping = TextWrapping.Wrap;
+        seedHint.SetResourceReference(TextBlock.ForegroundProperty, "TextSub");
+        var backgroundControls = CreateStack(
+            CreateLabel("ImageWorkbench.BackgroundRemovalTab", header: true),
+            CreatePhrase("Background color"),
             BackgroundColorModeComboBox,
             CustomBackgroundColorPanel,
+            CreateLabel("ImageWorkbench.Tolerance"),
             BackgroundToleranceSlider,
-            RemoveEnclosedBackgroundCheckBox,
+            CreateLabel("ImageWorkbench.Feather"),
             BackgroundFeatherSlider,
-            ApplyBackgroundRemovalButton,
-            RestoreBackgroundButton,
-            BatchApplyBackgroundButton,
-            RestoreAllBackgroundButton,
-            BackgroundOriginalPreviewImage,
-            BackgroundRemovalPreviewHost));
+            RemoveEnclosedBackgroundCheckBox,
+            seedHint,
+            CreateRow(previewRemovalButton, resetRemovalButton),
+            CreateRow(ApplyBackgroundRemovalButton, RestoreBackgroundButton),
+            CreateRow(BatchApplyBackgroundButton, RestoreAllBackgroundButton));
+        BackgroundRemovalTab = CreateTab(
+            "ImageWorkbench.BackgroundRemovalTab",
+            CreateToolLayout(CreateComparison(BackgroundOriginalPreviewImage, BackgroundRemovalPreviewHost), backgroundControls));
 
-        // Text recognition
-        TextRecognitionPreviewImage = new Image();
-        OcrModeComboBox = new ComboBox();
-        OcrResultTextBox = new TextBox();
+        // Text recognition: the mode order matches GetSelectedOcrMode.
+        TextRecognitionPreviewImage = CreatePreviewImage();
+        OcrModeComboBox = new ComboBox { Width = 200, HorizontalAlignment = HorizontalAlignment.Left };
+        foreach (var key in new[] { "ImageWorkbench.OcrModeAuto", "ImageWorkbench.OcrModeChinese", "ImageWorkbench.OcrModeEnglish", "ImageWorkbench.OcrModeNumbers" })
+        {
+            OcrModeComboBox.Items.Add(new ComboBoxItem { Tag = key });
+        }
+
+        OcrModeComboBox.SelectedIndex = 0;
+        OcrResultTextBox = CreateOutputTextBox(readOnly: false);
         OcrResultTextBox.TextChanged += OcrResultTextBox_TextChanged;
-        CopyRecognizedTextButton = CreateButton(CopyRecognizedTextButton_Click);
-        RecognizeAllTextButton = CreateButton(RecognizeAllTextButton_Click);
-        RecognizeTextButton = CreateButton(RecognizeTextButton_Click);
+        CopyRecognizedTextButton = CreateButton("ImageWorkbench.CopyText", CopyRecognizedTextButton_Click);
+        RecognizeAllTextButton = CreateButton("ImageWorkbench.RecognizeSelected", RecognizeAllTextButton_Click);
+        RecognizeTextButton = CreateButton("ImageWorkbench.Recognize", RecognizeTextButton_Click);
 
-        TextRecognitionTab = CreateTab(CreateStack(
-            TextRecognitionPreviewImage,
+        var ocrControls = new DockPanel();
+        AddDocked(ocrControls, CreateStack(
+            CreateLabel("ImageWorkbench.TextRecognitionTab", header: true),
+            CreateLabel("ImageWorkbench.OcrMode"),
             OcrModeComboBox,
-            OcrResultTextBox,
-            CopyRecognizedTextButton,
-            RecognizeAllTextButton,
-            RecognizeTextButton));
+            CreateRow(RecognizeTextButton, RecognizeAllTextButton),
+            CreateRow(CopyRecognizedTextButton)), Dock.Top);
+        ocrControls.Children.Add(OcrResultTextBox);
+        TextRecognitionTab = CreateTab("ImageWorkbench.TextRecognitionTab", CreateToolLayout(CreatePreviewHost(TextRecognitionPreviewImage), ocrControls));
 
-        // Line art
-        LineArtSensitivitySlider = new Slider();
+        // Line art and colour palette are produced from the reference menu; their tabs stay
+        // hidden here, as do their footer buttons.
+        LineArtSensitivitySlider = CreateSlider(nameof(LineArtSensitivitySlider), 0, 100, 58);
         LineArtSensitivitySlider.ValueChanged += LineArtSlider_ValueChanged;
-        LineArtStrengthSlider = new Slider();
+        LineArtStrengthSlider = CreateSlider(nameof(LineArtStrengthSlider), 0, 100, 64);
         LineArtStrengthSlider.ValueChanged += LineArtSlider_ValueChanged;
-        LineArtPreviewImage = new Image();
+        LineArtPreviewImage = CreatePreviewImage();
+        LineArtTab = CreateTab("ImageWorkbench.LineArtTab", CreateToolLayout(
+            CreatePreviewHost(LineArtPreviewImage),
+            CreateStack(
+                CreateLabel("ImageWorkbench.LineArtSensitivity"),
+                LineArtSensitivitySlider,
+                CreateLabel("ImageWorkbench.LineArtStrength"),
+                LineArtStrengthSlider)));
+        LineArtTab.Visibility = Visibility.Collapsed;
 
-        LineArtTab = CreateTab(CreateStack(
-            LineArtSensitivitySlider,
-            LineArtStrengthSlider,
-            LineArtPreviewImage));
-
-        // Color palette
-        ColorCountSlider = new Slider();
+        ColorCountSlider = CreateSlider(nameof(ColorCountSlider), 4, 12, 8);
+        ColorCountSlider.IsSnapToTickEnabled = true;
+        ColorCountSlider.TickFrequency = 1;
         ColorCountSlider.ValueChanged += ColorCountSlider_ValueChanged;
-        ColorPalettePreviewImage = new Image();
-
-        ColorPaletteTab = CreateTab(CreateStack(
-            ColorCountSlider,
-            ColorPalettePreviewImage));
+        ColorPalettePreviewImage = CreatePreviewImage();
+        ColorPaletteTab = CreateTab("ImageWorkbench.ColorPaletteTab", CreateToolLayout(
+            CreatePreviewHost(ColorPalettePreviewImage),
+            CreateStack(CreateLabel("ImageWorkbench.ColorCount"), ColorCountSlider)));
+        ColorPaletteTab.Visibility = Visibility.Collapsed;
 
         // SVG trace
-        SvgSourcePreviewImage = new Image();
-        SvgCodeTextBox = new TextBox();
-        CopySvgButton = CreateButton(CopySvgButton_Click);
-        GenerateAllSvgButton = CreateButton(GenerateAllSvgButton_Click);
-        GenerateSvgButton = CreateButton(GenerateSvgButton_Click);
+        SvgSourcePreviewImage = CreatePreviewImage();
+        SvgCodeTextBox = CreateOutputTextBox(readOnly: true);
+        SvgCodeTextBox.FontFamily = new FontFamily("Consolas");
+        CopySvgButton = CreateButton("ImageWorkbench.CopySvg", CopySvgButton_Click);
+        GenerateAllSvgButton = CreateButton("ImageWorkbench.GenerateSelectedSvg", GenerateAllSvgButton_Click);
+        GenerateSvgButton = CreateButton("ImageWorkbench.GenerateSvg", GenerateSvgButton_Click);
 
-        SvgTraceTab = CreateTab(CreateStack(
-            SvgSourcePreviewImage,
-            SvgCodeTextBox,
-            CopySvgButton,
-            GenerateAllSvgButton,
-            GenerateSvgButton));
+        var svgControls = new DockPanel();
+        AddDocked(svgControls, CreateStack(
+            CreateLabel("ImageWorkbench.SvgTraceTab", header: true),
+            CreateRow(GenerateSvgButton, GenerateAllSvgButton),
+            CreateRow(CopySvgButton)), Dock.Top);
+        svgControls.Children.Add(SvgCodeTextBox);
+        SvgTraceTab = CreateTab("ImageWorkbench.SvgTraceTab", CreateToolLayout(CreatePreviewHost(SvgSourcePreviewImage), svgControls));
 
-        // GIF split
-        GifSplitFramesItemsControl = new ItemsControl();
-        WorkbenchGifMaximumModeRadioButton = new RadioButton();
+        // GIF split: maximum-frame mode is the default; the handlers enable the matching box.
+        GifSplitFramesItemsControl = new ItemsControl { ItemTemplate = CreateGifFrameTemplate() };
+        GifSplitFramesItemsControl.ItemsPanel = new ItemsPanelTemplate(new FrameworkElementFactory(typeof(WrapPanel)));
+        WorkbenchGifMaximumModeRadioButton = new RadioButton { GroupName = "WorkbenchGifSplitMode", Tag = "ImageWorkbench.GifMaximumMode", IsChecked = true };
+        WorkbenchGifMaximumOutputTextBox = new TextBox { Text = "20", Width = 72, HorizontalAlignment = HorizontalAlignment.Left, Margin = new Thickness(22, 4, 0, 8) };
+        WorkbenchGifIntervalModeRadioButton = new RadioButton { GroupName = "WorkbenchGifSplitMode", Tag = "ImageWorkbench.GifIntervalMode" };
+        WorkbenchGifFrameIntervalTextBox = new TextBox { Text = "2", Width = 72, IsEnabled = false, HorizontalAlignment = HorizontalAlignment.Left, Margin = new Thickness(22, 4, 0, 8) };
+        WorkbenchGifEstimateText = CreateInfoText();
+        WorkbenchGifEstimateText.TextWrapping = TextWrapping.Wrap;
         WorkbenchGifMaximumModeRadioButton.Checked += WorkbenchGifSplitSettings_Changed;
-        WorkbenchGifMaximumOutputTextBox = new TextBox();
         WorkbenchGifMaximumOutputTextBox.TextChanged += WorkbenchGifSplitSettings_Changed;
-        WorkbenchGifIntervalModeRadioButton = new RadioButton();
         WorkbenchGifIntervalModeRadioButton.Checked += WorkbenchGifSplitSettings_Changed;
-        WorkbenchGifFrameIntervalTextBox = new TextBox();
         WorkbenchGifFrameIntervalTextBox.TextChanged += WorkbenchGifSplitSettings_Changed;
-        WorkbenchGifEstimateText = new TextBlock();
-        var splitAllGifButton = CreateButton(SplitAllGifButton_Click);
-        var splitCurrentGifButton = CreateButton(SplitCurrentGifButton_Click);
+        var splitAllGifButton = CreateButton("ImageWorkbench.SplitSelectedGifs", SplitAllGifButton_Click);
+        var splitCurrentGifButton = CreateButton("ImageWorkbench.SplitGif", SplitCurrentGifButton_Click);
 
-        GifSplitTab = CreateTab(CreateStack(
-            GifSplitFramesItemsControl,
+        var gifControls = CreateStack(
+            CreateLabel("ImageWorkbench.GifSplitTab", header: true),
             WorkbenchGifMaximumModeRadioButton,
             WorkbenchGifMaximumOutputTextBox,
             WorkbenchGifIntervalModeRadioButton,
             WorkbenchGifFrameIntervalTextBox,
             WorkbenchGifEstimateText,
-            splitAllGifButton,
-            splitCurrentGifButton));
+            CreateRow(splitCurrentGifButton, splitAllGifButton));
+        var framesView = CreateCard(new ScrollViewer
+        {
+            Content = GifSplitFramesItemsControl,
+            VerticalScrollBarVisibility = ScrollBarVisibility.Auto,
+            HorizontalScrollBarVisibility = ScrollBarVisibility.Disabled
+        });
+        GifSplitTab = CreateTab("ImageWorkbench.GifSplitTab", CreateToolLayout(framesView, gifControls));
 
         WorkbenchTabs.Items.Add(HomeTab);
         WorkbenchTabs.Items.Add(CropTab);
@@ -405,33 +496,50 @@ public partial class ImageWorkbenchDialog : Window
         AddToGrid(WorkbenchRootGrid, WorkbenchTabs, 0, 1);
 
         // Status and actions
-        WorkbenchStatusText = new TextBlock();
-        WorkbenchProgressBar = new ProgressBar();
-        ExportWorkbenchButton = CreateButton(ExportWorkbenchButton_Click);
-        ImportRecognizedTextButton = CreateButton(ImportRecognizedTextButton_Click);
-        SaveWorkbenchButton = CreateButton(SaveWorkbenchButton_Click);
-        SaveAndCreateReferencesButton = CreateButton(SaveAndCreateReferencesButton_Click);
-        SaveLineArtAsButton = CreateButton(SaveLineArtAsButton_Click);
-        ImportLineArtButton = CreateButton(ImportLineArtButton_Click);
-        SaveColorPaletteAsButton = CreateButton(SaveColorPaletteAsButton_Click);
-        ImportColorPaletteButton = CreateButton(ImportColorPaletteButton_Click);
+        WorkbenchStatusText = new TextBlock
+        {
+            Tag = LocalizationService.NoLocalizeTag,
+            VerticalAlignment = VerticalAlignment.Center,
+            TextTrimming = TextTrimming.CharacterEllipsis
+        };
+        WorkbenchProgressBar = new ProgressBar
+        {
+            IsIndeterminate = true,
+            Width = 120,
+            Height = 6,
+            Margin = new Thickness(8, 0, 8, 0),
+            Visibility = Visibility.Collapsed
+        };
+        var closeButton = CreateButton(null, CancelButton_Click);
+        closeButton.Content = "Close";
+        ExportWorkbenchButton = CreateButton("ImageWorkbench.Export", ExportWorkbenchButton_Click);
+        ImportRecognizedTextButton = CreateButton("ImageWorkbench.ImportToWorkspace", ImportRecognizedTextButton_Click);
+        SaveWorkbenchButton = CreateButton("ImageWorkbench.SaveButton", SaveWorkbenchButton_Click);
+        SaveAndCreateReferencesButton = CreateButton("ImageWorkbench.SaveAsNew", SaveAndCreateReferencesButton_Click);
+        SaveLineArtAsButton = CreateButton("ImageWorkbench.SaveAs", SaveLineArtAsButton_Click);
+        ImportLineArtButton = CreateButton("ImageWorkbench.ImportToWorkspace", ImportLineArtButton_Click);
+        SaveColorPaletteAsButton = CreateButton("ImageWorkbench.SaveAs", SaveColorPaletteAsButton_Click);
+        ImportColorPaletteButton = CreateButton("ImageWorkbench.ImportToWorkspace", ImportColorPaletteButton_Click);
 
-        var statusPanel = CreateStack(
-            WorkbenchStatusText,
-            WorkbenchProgressBar,
+        var footer = new DockPanel { Margin = new Thickness(0, 12, 0, 0), LastChildFill = true };
+        var actions = CreateRow(
+            closeButton,
             ExportWorkbenchButton,
             ImportRecognizedTextButton,
-            SaveWorkbenchButton,
-            SaveAndCreateReferencesButton,
             SaveLineArtAsButton,
             ImportLineArtButton,
             SaveColorPaletteAsButton,
-            ImportColorPaletteButton);
-        statusPanel.Orientation = Orientation.Horizontal;
-        AddToGrid(WorkbenchRootGrid, statusPanel, 1, 0);
-        Grid.SetColumnSpan(statusPanel, 2);
+            ImportColorPaletteButton,
+            SaveAndCreateReferencesButton,
+            SaveWorkbenchButton);
+        actions.Margin = new Thickness(0);
+        AddDocked(footer, actions, Dock.Right);
+        AddDocked(footer, WorkbenchProgressBar, Dock.Right);
+        footer.Children.Add(WorkbenchStatusText);
+        AddToGrid(WorkbenchRootGrid, footer, 1, 0);
+        Grid.SetColumnSpan(footer, 2);
 
-        CropWindowDimmingOverlay = new Path { IsHitTestVisible = false };
+        CropWindowDimmingOverlay = new Path { IsHitTestVisible = false, Visibility = Visibility.Collapsed };
         AddToGrid(WorkbenchRootGrid, CropWindowDimmingOverlay, 0, 0);
         Grid.SetRowSpan(CropWindowDimmingOverlay, 2);
         Grid.SetColumnSpan(CropWindowDimmingOverlay, 2);
@@ -439,24 +547,75 @@ public partial class ImageWorkbenchDialog : Window
         Content = WorkbenchRootGrid;
     }
 
-    private StackPanel CreateAdjustmentRow(Slider slider)
+    /// <summary>
+    /// One labelled slider row: the label, a value box and -/+ step buttons above the slider. The
+    /// buttons and the box name the slider in Tag (FindName looks it up), the buttons carry their
+    /// step in CommandParameter, and the box shows the slider value through a binding that
+    /// CommitAdjustmentValue refreshes.
+    /// </summary>
+    private Grid CreateAdjustmentRow(string labelKey, Slider slider)
     {
-        var valueTextBox = new TextBox();
+        var valueTextBox = new TextBox { Tag = slider.Name, Width = 48, TextAlignment = TextAlignment.Right, VerticalContentAlignment = VerticalAlignment.Center };
+        valueTextBox.SetBinding(TextBox.TextProperty, new Binding(nameof(Slider.Value)) { Source = slider, Mode = BindingMode.OneWay, StringFormat = "0" });
         valueTextBox.LostKeyboardFocus += AdjustmentValueTextBox_LostKeyboardFocus;
         valueTextBox.PreviewKeyDown += AdjustmentValueTextBox_PreviewKeyDown;
-        // Both step buttons share one click handler, so it has to tell decrease from increase by
-        // the sender alone.
-        var decreaseButton = CreateButton(AdjustmentStepButton_Click);
-        var increaseButton = CreateButton(AdjustmentStepButton_Click);
-        // The slider and its text box are not linked here; keeping the box and slider in step is
-        // left to the shared handlers, which get no row reference from this method.
+        var decreaseButton = CreateStepButton("-", slider.Name, "-1");
+        var increaseButton = CreateStepButton("+", slider.Name, "1");
         slider.ValueChanged += AdjustmentSlider_ValueChanged;
-        return CreateStack(valueTextBox, decreaseButton, increaseButton, slider);
+
+        var row = new Grid { Margin = new Thickness(0, 0, 0, 10) };
+        row.ColumnDefinitions.Add(new ColumnDefinition());
+        row.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
+        row.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
+        row.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
+        row.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
+        row.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
+        var label = CreateLabel(labelKey);
+        label.VerticalAlignment = VerticalAlignment.Center;
+        AddToGrid(row, label, 0, 0);
+        AddToGrid(row, decreaseButton, 0, 1);
+        AddToGrid(row, valueTextBox, 0, 2);
+        AddToGrid(row, increaseButton, 0, 3);
+        AddToGrid(row, slider, 1, 0);
+        Grid.SetColumnSpan(slider, 4);
+        return row;
+    }
+
+    private Button CreateStepButton(string text, string sliderName, string step)
+    {
+        var button = CreateButton(null, AdjustmentStepButton_Click);
+        button.Content = text;
+        button.Tag = sliderName;
+        button.CommandParameter = step;
+        button.Width = 26;
+        button.Margin = new Thickness(4, 0, 4, 0);
+        return button;
+    }
+
+    /// <summary>
+    /// Named so FindName can reach it from the adjustment rows; the range and value are set before
+    /// any handler is attached, so building the tree raises no render.
+    /// </summary>
+    private Slider CreateSlider(string name, double minimum, double maximum, double value)
+    {
+        var slider = new Slider
+        {
+            Name = name,
+            Minimum = minimum,
+            Maximum = maximum,
+            Value = value,
+            SmallChange = 1,
+            LargeChange = 10,
+            IsMoveToPointEnabled = true,
+            Margin = new Thickness(0, 4, 0, 4)
+        };
+        RegisterName(name, slider);
+        return slider;
     }
 
     private Grid CreatePreviewHost(params UIElement[] children)
     {
-        var host = new Grid();
+        var host = new Grid { MinHeight = 160 };
         // Every preview host shares one size handler, including the crop, background and
         // crop-result hosts, so that handler must cope with any of these grids as the sender.
         host.SizeChanged += EditPreviewHost_SizeChanged;
@@ -464,24 +623,294 @@ public partial class ImageWorkbenchDialog : Window
         return host;
     }
 
-    private Thumb CreateCropHandle()
+    /// <summary>
+    /// Uniform stretch centred in the host, which is the layout CalculateDisplayedImageRect
+    /// assumes when it maps overlay points to image pixels.
+    /// </summary>
+    private static Image CreatePreviewImage()
     {
-        var handle = new Thumb();
+        var image = new Image { Stretch = Stretch.Uniform, HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center };
+        RenderOptions.SetBitmapScalingMode(image, BitmapScalingMode.HighQuality);
+        return image;
+    }
+
+    /// <summary>
+    /// Original on the left, result on the right, each under its caption.
+    /// </summary>
+    private Grid CreateComparison(UIElement original, UIElement result)
+    {
+        var grid = new Grid();
+        grid.ColumnDefinitions.Add(new ColumnDefinition());
+        grid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(12) });
+        grid.ColumnDefinitions.Add(new ColumnDefinition());
+        grid.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
+        grid.RowDefinitions.Add(new RowDefinition());
+        AddToGrid(grid, CreateLabel("ImageWorkbench.OriginalImage"), 0, 0);
+        AddToGrid(grid, CreateLabel("ImageWorkbench.ResultPreview"), 0, 2);
+        AddToGrid(grid, CreateCard(original), 1, 0);
+        AddToGrid(grid, CreateCard(result), 1, 2);
+        return grid;
+    }
+
+    /// <summary>
+    /// A tab body: the preview fills the left and the controls sit in a fixed column on the right.
+    /// </summary>
+    private static Grid CreateToolLayout(UIElement preview, UIElement controls)
+    {
+        var grid = new Grid { Margin = new Thickness(12) };
+        grid.ColumnDefinitions.Add(new ColumnDefinition());
+        grid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(320) });
+        var controlsHost = controls is DockPanel
+            ? controls
+            : new ScrollViewer { Content = controls, VerticalScrollBarVisibility = ScrollBarVisibility.Auto };
+        ((FrameworkElement)controlsHost).Margin = new Thickness(12, 0, 0, 0);
+        // Cards and the side-by-side comparison (the only previews with columns) are placed as
+        // they are; a bare preview gets a card.
+        AddToGrid(grid, preview is Border or Grid { ColumnDefinitions.Count: > 0 } ? preview : CreateCard(preview), 0, 0);
+        AddToGrid(grid, controlsHost, 0, 1);
+        return grid;
+    }
+
+    private static Border CreateCard(UIElement child)
+    {
+        var border = new Border
+        {
+            Child = child,
+            Padding = new Thickness(8),
+            BorderThickness = new Thickness(1),
+            CornerRadius = new CornerRadius(6)
+        };
+        border.SetResourceReference(Border.BackgroundProperty, "SurfaceSubtle");
+        border.SetResourceReference(Border.BorderBrushProperty, "BorderSoft");
+        return border;
+    }
+
+    private static Border CreateCropDim()
+    {
+        return new Border { Background = new SolidColorBrush(Color.FromArgb(0x80, 0, 0, 0)), IsHitTestVisible = false };
+    }
+
+    /// <summary>
+    /// The Tag names the edges the handle moves (CropHandle_DragDelta reads it), and the fixed
+    /// size is what PositionCropHandle centres on the selection corner or edge.
+    /// </summary>
+    private Thumb CreateCropHandle(string edges, Cursor cursor)
+    {
+        var handle = new Thumb { Tag = edges, Width = 12, Height = 12, Cursor = cursor };
+        handle.SetResourceReference(Control.BackgroundProperty, "Brand");
         handle.DragDelta += CropHandle_DragDelta;
         handle.DragCompleted += CropHandle_DragCompleted;
         return handle;
     }
 
-    private static Button CreateButton(RoutedEventHandler click)
+    private static TextBox CreateOutputTextBox(bool readOnly)
     {
-        var button = new Button();
+        return new TextBox
+        {
+            AcceptsReturn = true,
+            AcceptsTab = false,
+            IsReadOnly = readOnly,
+            TextWrapping = TextWrapping.Wrap,
+            VerticalScrollBarVisibility = ScrollBarVisibility.Auto,
+            VerticalContentAlignment = VerticalAlignment.Top,
+            MinHeight = 160,
+            Margin = new Thickness(0, 8, 0, 0)
+        };
+    }
+
+    private static DrawingBrush CreateCheckerBrush()
+    {
+        var squares = new GeometryGroup();
+        squares.Children.Add(new RectangleGeometry(new Rect(0, 0, 8, 8)));
+        squares.Children.Add(new RectangleGeometry(new Rect(8, 8, 8, 8)));
+        var drawing = new DrawingGroup();
+        drawing.Children.Add(new GeometryDrawing(Brushes.White, null, new RectangleGeometry(new Rect(0, 0, 16, 16))));
+        drawing.Children.Add(new GeometryDrawing(new SolidColorBrush(Color.FromRgb(0xDD, 0xDD, 0xDD)), null, squares));
+        var brush = new DrawingBrush(drawing)
+        {
+            TileMode = TileMode.Tile,
+            Viewport = new Rect(0, 0, 16, 16),
+            ViewportUnits = BrushMappingMode.Absolute
+        };
+        brush.Freeze();
+        return brush;
+    }
+
+    /// <summary>
+    /// Image list entry: check box, thumbnail, name and remove button. Bound texts carry the
+    /// NoLocalize tag so the language pass does not overwrite their bindings.
+    /// </summary>
+    private DataTemplate CreateImageItemTemplate()
+    {
+        // Docked left to right: check box, thumbnail; the remove button on the right; the name
+        // fills what is left.
+        var row = new FrameworkElementFactory(typeof(DockPanel));
+        row.SetValue(MarginProperty, new Thickness(2));
+        row.SetValue(DockPanel.LastChildFillProperty, true);
+
+        var checkBox = new FrameworkElementFactory(typeof(CheckBox));
+        checkBox.SetValue(DockPanel.DockProperty, Dock.Left);
+        checkBox.SetValue(VerticalAlignmentProperty, VerticalAlignment.Center);
+        checkBox.SetBinding(System.Windows.Controls.Primitives.ToggleButton.IsCheckedProperty, new Binding(nameof(WorkbenchImageItem.IsChecked)) { Mode = BindingMode.TwoWay });
+        checkBox.AddHandler(System.Windows.Controls.Primitives.ButtonBase.ClickEvent, new RoutedEventHandler(WorkbenchImageCheckBox_Click));
+        row.AppendChild(checkBox);
+
+        var thumbnail = new FrameworkElementFactory(typeof(Image));
+        thumbnail.SetValue(DockPanel.DockProperty, Dock.Left);
+        thumbnail.SetValue(WidthProperty, 44d);
+        thumbnail.SetValue(HeightProperty, 44d);
+        thumbnail.SetValue(MarginProperty, new Thickness(6, 0, 0, 0));
+        thumbnail.SetValue(Image.StretchProperty, Stretch.Uniform);
+        thumbnail.SetBinding(Image.SourceProperty, new Binding(nameof(WorkbenchImageItem.WorkingImage)));
+        row.AppendChild(thumbnail);
+
+        var remove = new FrameworkElementFactory(typeof(Button));
+        remove.SetValue(DockPanel.DockProperty, Dock.Right);
+        remove.SetValue(TagProperty, LocalizationService.NoLocalizeTag);
+        remove.SetValue(VerticalAlignmentProperty, VerticalAlignment.Center);
+        remove.SetValue(PaddingProperty, new Thickness(6, 1, 6, 1));
+        remove.SetBinding(ContentControl.ContentProperty, new Binding(nameof(WorkbenchImageItem.DeleteActionText)));
+        remove.SetBinding(System.Windows.Controls.Primitives.ButtonBase.CommandParameterProperty, new Binding());
+        remove.AddHandler(System.Windows.Controls.Primitives.ButtonBase.ClickEvent, new RoutedEventHandler(RemoveWorkbenchImageButton_Click));
+        row.AppendChild(remove);
+
+        var name = new FrameworkElementFactory(typeof(TextBlock));
+        name.SetValue(TagProperty, LocalizationService.NoLocalizeTag);
+        name.SetValue(VerticalAlignmentProperty, VerticalAlignment.Center);
+        name.SetValue(TextBlock.TextTrimmingProperty, TextTrimming.CharacterEllipsis);
+        name.SetValue(MarginProperty, new Thickness(6, 0, 6, 0));
+        name.SetBinding(TextBlock.TextProperty, new Binding(nameof(WorkbenchImageItem.Name)));
+        name.SetBinding(ToolTipProperty, new Binding(nameof(WorkbenchImageItem.Name)));
+        row.AppendChild(name);
+        return new DataTemplate(typeof(WorkbenchImageItem)) { VisualTree = row };
+    }
+
+    /// <summary>
+    /// Workflow card: title, description, the settings that apply to its kind and the
+    /// Pin/Edit/Delete/Start buttons, each passing the workflow as CommandParameter.
+    /// </summary>
+    private DataTemplate CreateWorkflowItemTemplate()
+    {
+        var visibility = new BooleanToVisibilityConverter();
+        var card = new FrameworkElementFactory(typeof(Border));
+        card.SetValue(Border.PaddingProperty, new Thickness(12));
+        card.SetValue(MarginProperty, new Thickness(0, 0, 0, 10));
+        card.SetValue(Border.BorderThicknessProperty, new Thickness(1));
+        card.SetValue(Border.CornerRadiusProperty, new CornerRadius(6));
+        card.SetResourceReference(Border.BackgroundProperty, "SurfaceSubtle");
+        card.SetResourceReference(Border.BorderBrushProperty, "BorderSoft");
+
+        var stack = new FrameworkElementFactory(typeof(StackPanel));
+        stack.AppendChild(CreateBoundText(nameof(WorkbenchWorkflowItem.Title), FontWeights.SemiBold, null));
+        stack.AppendChild(CreateBoundText(nameof(WorkbenchWorkflowItem.Description), FontWeights.Normal, null));
+        stack.AppendChild(CreateBoundText(nameof(WorkbenchWorkflowItem.CurrentSettingsText), FontWeights.SemiBold, null));
+        stack.AppendChild(CreateBoundText(nameof(WorkbenchWorkflowItem.BackgroundColorSummary), FontWeights.Normal, new Binding(nameof(WorkbenchWorkflowItem.IsTransparentTrim)) { Converter = visibility }));
+        stack.AppendChild(CreateBoundText(nameof(WorkbenchWorkflowItem.GifTileSummary), FontWeights.Normal, new Binding(nameof(WorkbenchWorkflowItem.IsSpriteSheetToGif)) { Converter = visibility }));
+        stack.AppendChild(CreateBoundText(nameof(WorkbenchWorkflowItem.GifPlaybackSummary), FontWeights.Normal, new Binding(nameof(WorkbenchWorkflowItem.IsSpriteSheetToGif)) { Converter = visibility }));
+
+        var buttons = new FrameworkElementFactory(typeof(StackPanel));
+        buttons.SetValue(StackPanel.OrientationProperty, Orientation.Horizontal);
+        buttons.SetValue(MarginProperty, new Thickness(0, 8, 0, 0));
+        buttons.AppendChild(CreateBoundButton(nameof(WorkbenchWorkflowItem.PinActionText), PinWorkflowButton_Click));
+        buttons.AppendChild(CreateBoundButton(nameof(WorkbenchWorkflowItem.EditActionText), EditWorkflowButton_Click));
+        buttons.AppendChild(CreateBoundButton(nameof(WorkbenchWorkflowItem.DeleteActionText), DeleteWorkflowButton_Click));
+        buttons.AppendChild(CreateBoundButton(nameof(WorkbenchWorkflowItem.StartActionText), RunWorkflowButton_Click));
+        stack.AppendChild(buttons);
+        card.AppendChild(stack);
+        return new DataTemplate(typeof(WorkbenchWorkflowItem)) { VisualTree = card };
+    }
+
+    private static FrameworkElementFactory CreateBoundText(string path, FontWeight weight, Binding? visibility)
+    {
+        var text = new FrameworkElementFactory(typeof(TextBlock));
+        text.SetValue(TagProperty, LocalizationService.NoLocalizeTag);
+        text.SetValue(TextBlock.FontWeightProperty, weight);
+        text.SetValue(TextBlock.TextWrappingProperty, TextWrapping.Wrap);
+        text.SetValue(MarginProperty, new Thickness(0, 2, 0, 2));
+        text.SetBinding(TextBlock.TextProperty, new Binding(path));
+        if (visibility is not null)
+        {
+            text.SetBinding(VisibilityProperty, visibility);
+        }
+
+        return text;
+    }
+
+    private static FrameworkElementFactory CreateBoundButton(string contentPath, RoutedEventHandler click)
+    {
+        var button = new FrameworkElementFactory(typeof(Button));
+        button.SetValue(TagProperty, LocalizationService.NoLocalizeTag);
+        button.SetValue(MarginProperty, new Thickness(0, 0, 8, 0));
+        button.SetValue(PaddingProperty, new Thickness(10, 3, 10, 3));
+        button.SetBinding(ContentControl.ContentProperty, new Binding(contentPath));
+        button.SetBinding(System.Windows.Controls.Primitives.ButtonBase.CommandParameterProperty, new Binding());
+        button.AddHandler(System.Windows.Controls.Primitives.ButtonBase.ClickEvent, click);
+        return button;
+    }
+
+    /// <summary>
+    /// GIF frame tile: the decoded full frame, shown at thumbnail size.
+    /// </summary>
+    private static DataTemplate CreateGifFrameTemplate()
+    {
+        var border = new FrameworkElementFactory(typeof(Border));
+        border.SetValue(MarginProperty, new Thickness(0, 0, 8, 8));
+        border.SetValue(Border.PaddingProperty, new Thickness(4));
+        border.SetValue(Border.BorderThicknessProperty, new Thickness(1));
+        border.SetResourceReference(Border.BorderBrushProperty, "BorderSoft");
+        var image = new FrameworkElementFactory(typeof(Image));
+        image.SetValue(WidthProperty, 112d);
+        image.SetValue(HeightProperty, 112d);
+        image.SetValue(Image.StretchProperty, Stretch.Uniform);
+        image.SetBinding(Image.SourceProperty, new Binding(nameof(GifDecodedFrame.Image)));
+        border.AppendChild(image);
+        return new DataTemplate(typeof(GifDecodedFrame)) { VisualTree = border };
+    }
+
+    /// <summary>
+    /// A button whose text comes from the localisation key in Tag; null leaves the text to the
+    /// caller.
+    /// </summary>
+    private static Button CreateButton(string? key, RoutedEventHandler click)
+    {
+        var button = new Button { Tag = key, Padding = new Thickness(10, 4, 10, 4), Margin = new Thickness(0, 0, 8, 0), MinWidth = 64 };
         button.Click += click;
         return button;
     }
 
-    private static TabItem CreateTab(object content)
+    private static TextBlock CreateLabel(string key, bool header = false)
     {
-        return new TabItem { Content = content };
+        return new TextBlock
+        {
+            Tag = key,
+            Margin = new Thickness(0, header ? 0 : 8, 0, 4),
+            FontWeight = header ? FontWeights.SemiBold : FontWeights.Normal,
+            FontSize = header ? 15 : 12,
+            TextWrapping = TextWrapping.Wrap
+        };
+    }
+
+    /// <summary>
+    /// A label whose text is a fixed phrase the language pass translates.
+    /// </summary>
+    private static TextBlock CreatePhrase(string phrase)
+    {
+        return new TextBlock { Text = phrase, Margin = new Thickness(0, 8, 6, 4), VerticalAlignment = VerticalAlignment.Center };
+    }
+
+    /// <summary>
+    /// A text set by code (sizes, estimates); NoLocalize keeps the language pass off it.
+    /// </summary>
+    private static TextBlock CreateInfoText()
+    {
+        var text = new TextBlock { Tag = LocalizationService.NoLocalizeTag, Margin = new Thickness(0, 4, 0, 0) };
+        text.SetResourceReference(TextBlock.ForegroundProperty, "TextSub");
+        return text;
+    }
+
+    private static TabItem CreateTab(string headerKey, object content)
+    {
+        return new TabItem { Tag = headerKey, Content = content };
     }
 
     private static StackPanel CreateStack(params UIElement[] children)
@@ -489,6 +918,28 @@ public partial class ImageWorkbenchDialog : Window
         var panel = new StackPanel();
         AddChildren(panel, children);
         return panel;
+    }
+
+    private static WrapPanel CreateRow(params UIElement[] children)
+    {
+        var panel = new WrapPanel { Margin = new Thickness(0, 6, 0, 0) };
+        foreach (var child in children)
+        {
+            if (child is FrameworkElement element && element is not Button)
+            {
+                element.VerticalAlignment = VerticalAlignment.Center;
+            }
+
+            panel.Children.Add(child);
+        }
+
+        return panel;
+    }
+
+    private static void AddDocked(DockPanel panel, UIElement element, Dock dock)
+    {
+        DockPanel.SetDock(element, dock);
+        panel.Children.Add(element);
     }
 
     private static void AddChildren(Panel panel, params UIElement[] children)
@@ -502,24 +953,5 @@ public partial class ImageWorkbenchDialog : Window
         Grid.SetRow(element, row);
         Grid.SetColumn(element, column);
         grid.Children.Add(element);
-    }
-
-    private void ImageWorkbenchDialog_PreviewKeyDown(object sender, System.Windows.Input.KeyEventArgs e)
-    {
-        // Plain Tab (or Shift+Tab) is taken over for switching tabs; Ctrl or Alt combinations fall
-        // through so the TabControl's own Ctrl+Tab handling and other shortcuts still work.
-        if (e.Key != System.Windows.Input.Key.Tab ||
-            (System.Windows.Input.Keyboard.Modifiers & (System.Windows.Input.ModifierKeys.Control | System.Windows.Input.ModifierKeys.Alt)) != 0)
-            return;
-
-        // Marking the key handled stops normal focus traversal, so Tab never moves keyboard focus
-        // between controls anywhere in this window, text boxes included.
-        e.Handled = true;
-        var delta = (System.Windows.Input.Keyboard.Modifiers & System.Windows.Input.ModifierKeys.Shift) == System.Windows.Input.ModifierKeys.Shift ? -1 : 1;
-        // Adding Items.Count before the modulo keeps the index non-negative when going back from
-        // the first tab: with 9 tabs and index 0, Shift+Tab gives (0 - 1 + 9) % 9 = 8. With no
-        // selection (-1) Tab gives (-1 + 1 + 9) % 9 = 0.
-        var nextIndex = (WorkbenchTabs.SelectedIndex + delta + WorkbenchTabs.Items.Count) % WorkbenchTabs.Items.Count;
-        WorkbenchTabs.SelectedIndex = nextIndex;
     }
 }

@@ -1,7 +1,6 @@
 using Microsoft.Win32;
 using MessageBox = System.Windows.MessageBox;
 using PhotoAny.Models;
-using PhotoAny.ViewModels;
 using PhotoAny.Services;
 using System;
 using System.Collections.Generic;

@@ -1,7 +1,6 @@
 using System.IO;
 using PhotoAny.Models;
 using PhotoAny.Services;
-using PhotoAny.Svg;
 using System.Collections.Generic;
 using System.Globalization;
 using System.IO.Compression;
@@ -54,7 +53,8 @@ public partial class ImageWorkbenchDialog
                         1,
                         true,
                         Array.Empty<BackgroundRemovalProcessor.Seed>(),
-                        backgroundColor);
+                        backgroundColor,
+                        CancellationToken.None);
                     var trimmed = TrimTransparentImage(processed);
                     // An item that ends up fully transparent throws, so the whole run fails
                     // instead of producing an empty PNG.
@@ -438,7 +438,7 @@ public partial class ImageWorkbenchDialog
                 L("ImageWorkbench.DiscardMessage"),
                 L("ImageWorkbench.DiscardButton"),
                 L("Buttons.Cancel"),
-                destructive: true,
+                danger: true,
                 364d))
         {
             e.Cancel = true;
@@ -492,6 +492,8 @@ public partial class ImageWorkbenchDialog
 
         SetBackgroundRemovalMode(false);
         SetCropMode(true);
+        // The crop overlay lives on the crop tab, so the tool opens it there.
+        SelectTab(ImageWorkbenchTab.Crop);
     }
 
     private void SetCropMode(bool isActive)

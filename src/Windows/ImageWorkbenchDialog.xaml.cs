@@ -86,7 +86,12 @@ public partial class ImageWorkbenchDialog
         textBox.GetBindingExpression(TextBox.TextProperty)?.UpdateTarget();
     }
 
-    private void QueueRender(bool markChanged = true)
+    /// <summary>
+    /// refreshOutput asks for the rendered result to mark the item changed; immediate renders now
+    /// instead of after the debounce; preserveActualSize false lets the previews re-measure, as
+    /// after switching items.
+    /// </summary>
+    private void QueueRender(bool refreshOutput = true, bool immediate = false, bool preserveActualSize = true)
     {
         _renderCancellation?.Cancel();
         // The generation counter lets a finished render tell it has been superseded even if
@@ -95,11 +100,21 @@ public partial class ImageWorkbenchDialog
         _renderFailed = false;
         // OR-ed in so that a render queued without marking changes cannot erase a pending request
         // from an earlier call to mark them.
-        _renderShouldMarkChanges |= markChanged;
+        _renderShouldMarkChanges |= refreshOutput;
+        // AND-ed in for the same reason: one queued request to re-measure survives later calls
+        // that would keep the size.
+        _renderPreserveActualSize &= preserveActualSize;
         _isRendering = true;
         UpdateActionAvailability();
         WorkbenchStatusText.Text = L("ImageWorkbench.RenderingPreview");
         WorkbenchStatusText.Tag = "NoLocalize";
+        if (immediate)
+        {
+            _renderDebounceTimer.Stop();
+            RenderDebounceTimer_Tick(this, EventArgs.Empty);
+            return;
+        }
+
         // Restarting is skipped while the timer runs, so rapid slider changes collapse into one
         // render per tick.
         if (!_renderDebounceTimer.IsEnabled)
@@ -119,12 +134,7 @@ public partial class ImageWorkbenchDialog
         var renderItem = _activeItem;
         var source = _originalImage;
         var crop = _normalizedCrop;
-        var settings = new Services.ImageEditProcessor.Settings(
-            (HueSlider.Value - 50d) * 3.6d,
-            (SaturationSlider.Value - 50d) * 2d,
-            (BrightnessSlider.Value - 50d) * 2d,
-            (ContrastSlider.Value - 50d) * 2d,
-            SharpenSlider.Value);
+        var settings = GetCurrentEditSettings();
         var removeBackground = _isBackgroundRemovalEnabled;
         var backgroundTolerance = BackgroundToleranceSlider.Value;
         var backgroundFeather = (int)Math.Round(BackgroundFeatherSlider.Value);
@@ -137,8 +147,10 @@ public partial class ImageWorkbenchDialog
             ? _customBackgroundColor
             : (Color?)null;
         var markChanges = _renderShouldMarkChanges;
-        // Reset before awaiting so a render queued during this one starts with a fresh flag.
+        var preserveActualSize = _renderPreserveActualSize;
+        // Reset before awaiting so a render queued during this one starts with fresh flags.
         _renderShouldMarkChanges = false;
+        _renderPreserveActualSize = true;
 
         try
         {
@@ -181,7 +193,7 @@ public partial class ImageWorkbenchDialog
 
             // Changes are only marked when something actually differs from the neutral settings,
             // so resetting every control back does not leave the item dirty.
-            ApplyRenderedImages(output, adjusted, markChanges && HasActiveEdits());
+            ApplyRenderedImages(output, adjusted, markChanges && HasActiveEdits(), preserveActualSize);
             // A pending apply request waits for the render that reflects the latest settings
             // before committing.
             if (_applyAfterRender)
@@ -254,10 +266,16 @@ public partial class ImageWorkbenchDialog
         return cropped;
     }
 
+    /// <summary>
+    /// preserveActualSize true keeps the previews' laid-out size, so the overlays are redrawn at
+    /// once; false (an item switch) lets the previews re-measure for the new image first and
+    /// redraws the overlays after that layout pass.
+    /// </summary>
     private void ApplyRenderedImages(
         BitmapSource output,
         BitmapSource adjustedPreview,
-        bool markChanged)
+        bool markChanged = false,
+        bool preserveActualSize = true)
     {
         _workingImage = output;
         _adjustedPreview = adjustedPreview;
@@ -282,6 +300,16 @@ public partial class ImageWorkbenchDialog
         }
 
         HasUnsavedChanges = _images.Any(item => item.HasChanges);
+        if (!preserveActualSize)
+        {
+            Dispatcher.BeginInvoke(
+                () =>
+                {
+                    UpdateCropVisuals();
+                    UpdateBackgroundRemovalMarkers();
+                },
+                System.Windows.Threading.DispatcherPriority.Loaded);
+        }
 
         BackgroundRemovalPreviewImage.Source = output;
         TextRecognitionPreviewImage.Source = output;

@@ -578,7 +578,7 @@ public sealed class PdfPageItem : System.ComponentModel.INotifyPropertyChanged
     /// <param name="preview">预览图片</param>
     /// <param name="input">导出输入</param>
     /// <param name="statusText">状态文本</param>
-    public PdfPageItem(string displayName, string detail, BitmapSource preview, PdfPageInput input, string statusText)
+    public PdfPageItem(string displayName, string detail, BitmapSource? preview, PdfPageInput input, string statusText)
     {
         DisplayName = displayName;
         Detail = detail;
@@ -600,7 +600,7 @@ public sealed class PdfPageItem : System.ComponentModel.INotifyPropertyChanged
     /// <summary>
     /// 获取页面预览
     /// </summary>
-    public BitmapSource Preview { get; }
+    public BitmapSource? Preview { get; }
 
     /// <summary>
     /// 获取页面导出输入
