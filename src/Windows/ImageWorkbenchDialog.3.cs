@@ -362,34 +362,22 @@ public partial class ImageWorkbenchDialog : Window
     }
 
     /// <summary>
-    /// Cuts the source into tiles row by row from the top, and within each row from the right edge
-    /// leftwards, so any narrower remainder tile sits at the left edge and any shorter one in the
-    /// bottom row. Example: a 250x150 source with 100x100 tiles gives, in order, x=150..250,
-    /// 50..150, 0..50 for the top row, then the same columns at height 50. Callers clamp the sizes
-    /// to at least 1, because a zero step would never advance either loop.
+    /// Cuts the source into the tiles laid out by WorkbenchPixelMath.TilesFromTopRight.
     /// </summary>
     private static IReadOnlyList<BitmapSource> CreateTilesFromTopRight(BitmapSource source, int requestedWidth, int requestedHeight)
     {
         var tiles = new List<BitmapSource>();
-        for (var top = 0; top < source.PixelHeight; top += requestedHeight)
+        foreach (var (x, top, width, height) in WorkbenchPixelMath.TilesFromTopRight(source.PixelWidth, source.PixelHeight, requestedWidth, requestedHeight))
         {
-            var height = Math.Min(requestedHeight, source.PixelHeight - top);
-            for (var right = source.PixelWidth; right > 0; right -= requestedWidth)
+            var tile = new CroppedBitmap(source, new Int32Rect(x, top, width, height));
+            // Frozen tiles can be read from other threads and later stored directly on the new
+            // items.
+            if (tile.CanFreeze)
             {
-                // Clamps the left edge at 0 so the last tile in a row takes only the remaining
-                // width rather than starting at a negative x.
-                var x = Math.Max(0, right - requestedWidth);
-                var width = right - x;
-                var tile = new CroppedBitmap(source, new Int32Rect(x, top, width, height));
-                // Frozen tiles can be read from other threads and later stored directly on the new
-                // items.
-                if (tile.CanFreeze)
-                {
-                    tile.Freeze();
-                }
-
-                tiles.Add(tile);
+                tile.Freeze();
             }
+
+            tiles.Add(tile);
         }
 
         return tiles;
@@ -410,121 +398,10 @@ public partial class ImageWorkbenchDialog : Window
         var stride = checked(width * 4);
         var pixels = new byte[checked(stride * height)];
         image.CopyPixels(pixels, stride, 0);
-
-        var transparentBorderPixels = 0;
-        var opaqueBorderPixels = 0;
-        // Histogram of border colours quantised to 4 bits per channel, giving 4096 buckets indexed
-        // as red<<8 | green<<4 | blue.
-        var colorCounts = new int[16 * 16 * 16];
-        void SampleBorder(int x, int y)
-        {
-            var offset = y * stride + x * 4;
-            // Pixels with alpha of 12 or less count as transparent and are kept out of the colour
-            // histogram.
-            if (pixels[offset + 3] <= 12)
-            {
-                transparentBorderPixels++;
-                return;
-            }
-
-            opaqueBorderPixels++;
-            // The byte order is blue, green, red, alpha, so offset+2 is red and offset is blue.
-            var key = ((pixels[offset + 2] >> 4) << 8)
-                | ((pixels[offset + 1] >> 4) << 4)
-                | (pixels[offset] >> 4);
-            colorCounts[key]++;
-        }
-
-        // The top and bottom rows are sampled here; the side columns below skip the corners so no
-        // pixel is counted twice. The height and width checks stop a one-pixel image from being
-        // sampled twice.
-        for (var x = 0; x < width; x++)
-        {
-            SampleBorder(x, 0);
-            if (height > 1)
-            {
-                SampleBorder(x, height - 1);
-            }
-        }
-
-        for (var y = 1; y < height - 1; y++)
-        {
-            SampleBorder(0, y);
-            if (width > 1)
-            {
-                SampleBorder(width - 1, y);
-            }
-        }
-
-        // When most of the border is transparent, content means any visible pixel; otherwise it
-        // means a visible pixel far enough from the dominant border colour.
-        var detectTransparentContent = transparentBorderPixels > opaqueBorderPixels;
-        var backgroundKey = 0;
-        // Ties keep the lowest key, and with no opaque border pixels the key stays 0, which is
-        // only used in the opaque branch.
-        for (var key = 1; key < colorCounts.Length; key++)
-        {
-            if (colorCounts[key] > colorCounts[backgroundKey])
-            {
-                backgroundKey = key;
-            }
-        }
-
-        // Rebuilds the bucket's centre colour: bucket value v maps to v*16+8. For example, key
-        // 0xFFF gives 248,248,248.
-        var backgroundRed = (byte)(((backgroundKey >> 8) & 0x0F) * 16 + 8);
-        var backgroundGreen = (byte)(((backgroundKey >> 4) & 0x0F) * 16 + 8);
-        var backgroundBlue = (byte)(((backgroundKey & 0x0F) * 16) + 8);
-        // A squared RGB distance threshold, compared without a square root.
-        const int toleranceSquared = 1452;
-        var left = width;
-        var top = height;
-        var right = -1;
-        var bottom = -1;
-        for (var y = 0; y < height; y++)
-        {
-            var row = y * stride;
-            for (var x = 0; x < width; x++)
-            {
-                var offset = row + x * 4;
-                var alpha = pixels[offset + 3];
-                var contentDetected = detectTransparentContent
-                    ? alpha > 12
-                    : alpha > 12 && ColorDistanceSquared(
-                        pixels[offset + 2],
-                        pixels[offset + 1],
-                        pixels[offset],
-                        backgroundRed,
-                        backgroundGreen,
-                        backgroundBlue) > toleranceSquared;
-                if (!contentDetected)
-                {
-                    continue;
-                }
-
-                left = Math.Min(left, x);
-                top = Math.Min(top, y);
-                right = Math.Max(right, x);
-                bottom = Math.Max(bottom, y);
-            }
-        }
-
-        // right stays at -1 when nothing is found, so the comparison fails and Empty is returned.
-        // Otherwise the bounds are inclusive, hence the +1.
-        return right >= left && bottom >= top
-            ? new Int32Rect(left, top, right - left + 1, bottom - top + 1)
+        return WorkbenchPixelMath.FindContentBounds(pixels, width, height, stride) is { } bounds
+            ? new Int32Rect(bounds.X, bounds.Y, bounds.Width, bounds.Height)
             : Int32Rect.Empty;
     }
-
-    private static int ColorDistanceSquared(byte red, byte green, byte blue, byte backgroundRed,
-        byte backgroundGreen, byte backgroundBlue)
-    {
-        var redDelta = red - backgroundRed;
-        var greenDelta = green - backgroundGreen;
-        var blueDelta = blue - backgroundBlue;
-        return redDelta * redDelta + greenDelta * greenDelta + blueDelta * blueDelta;
-    }
-
     private void ResetAllButton_Click(object sender, RoutedEventArgs e)
     {
         ResetCurrentSettingsButton_Click(sender, e);
@@ -775,5 +652,154 @@ public partial class ImageWorkbenchDialog : Window
     {
         SaveActiveItemState();
         return GetListItems().ToArray();
+    }
+}
+
+internal static partial class WorkbenchPixelMath
+{
+    /// <summary>
+    /// Cuts a width×height area into tiles row by row from the top, and within each row from the
+    /// right edge leftwards, so any narrower remainder tile sits at the left edge and any shorter
+    /// one in the bottom row. Example: 250x150 with 100x100 tiles gives, in order, x=150..250,
+    /// 50..150, 0..50 for the top row, then the same columns at height 50. Callers clamp the sizes
+    /// to at least 1, because a zero step would never advance either loop.
+    /// </summary>
+    internal static IReadOnlyList<(int X, int Y, int Width, int Height)> TilesFromTopRight(int sourceWidth, int sourceHeight, int requestedWidth, int requestedHeight)
+    {
+        var tiles = new List<(int X, int Y, int Width, int Height)>();
+        for (var top = 0; top < sourceHeight; top += requestedHeight)
+        {
+            var height = Math.Min(requestedHeight, sourceHeight - top);
+            for (var right = sourceWidth; right > 0; right -= requestedWidth)
+            {
+                // Clamps the left edge at 0 so the last tile in a row takes only the remaining
+                // width rather than starting at a negative x.
+                var x = Math.Max(0, right - requestedWidth);
+                tiles.Add((x, top, right - x, height));
+            }
+        }
+
+        return tiles;
+    }
+
+    /// <summary>
+    /// Finds the smallest pixel rectangle of Bgra32 pixels that differs from the border
+    /// background. Returns null when no pixel counts as content, which the callers report as
+    /// nothing to trim.
+    /// </summary>
+    internal static (int X, int Y, int Width, int Height)? FindContentBounds(byte[] pixels, int width, int height, int stride)
+    {
+        var transparentBorderPixels = 0;
+        var opaqueBorderPixels = 0;
+        // Histogram of border colours quantised to 4 bits per channel, giving 4096 buckets indexed
+        // as red<<8 | green<<4 | blue.
+        var colorCounts = new int[16 * 16 * 16];
+        void SampleBorder(int x, int y)
+        {
+            var offset = y * stride + x * 4;
+            // Pixels with alpha of 12 or less count as transparent and are kept out of the colour
+            // histogram.
+            if (pixels[offset + 3] <= 12)
+            {
+                transparentBorderPixels++;
+                return;
+            }
+
+            opaqueBorderPixels++;
+            // The byte order is blue, green, red, alpha, so offset+2 is red and offset is blue.
+            var key = ((pixels[offset + 2] >> 4) << 8)
+                | ((pixels[offset + 1] >> 4) << 4)
+                | (pixels[offset] >> 4);
+            colorCounts[key]++;
+        }
+
+        // The top and bottom rows are sampled here; the side columns below skip the corners so no
+        // pixel is counted twice. The height and width checks stop a one-pixel image from being
+        // sampled twice.
+        for (var x = 0; x < width; x++)
+        {
+            SampleBorder(x, 0);
+            if (height > 1)
+            {
+                SampleBorder(x, height - 1);
+            }
+        }
+
+        for (var y = 1; y < height - 1; y++)
+        {
+            SampleBorder(0, y);
+            if (width > 1)
+            {
+                SampleBorder(width - 1, y);
+            }
+        }
+
+        // When most of the border is transparent, content means any visible pixel; otherwise it
+        // means a visible pixel far enough from the dominant border colour.
+        var detectTransparentContent = transparentBorderPixels > opaqueBorderPixels;
+        var backgroundKey = 0;
+        // Ties keep the lowest key, and with no opaque border pixels the key stays 0, which is
+        // only used in the opaque branch.
+        for (var key = 1; key < colorCounts.Length; key++)
+        {
+            if (colorCounts[key] > colorCounts[backgroundKey])
+            {
+                backgroundKey = key;
+            }
+        }
+
+        // Rebuilds the bucket's centre colour: bucket value v maps to v*16+8. For example, key
+        // 0xFFF gives 248,248,248.
+        var backgroundRed = (byte)(((backgroundKey >> 8) & 0x0F) * 16 + 8);
+        var backgroundGreen = (byte)(((backgroundKey >> 4) & 0x0F) * 16 + 8);
+        var backgroundBlue = (byte)(((backgroundKey & 0x0F) * 16) + 8);
+        // A squared RGB distance threshold, compared without a square root.
+        const int toleranceSquared = 1452;
+        var left = width;
+        var top = height;
+        var right = -1;
+        var bottom = -1;
+        for (var y = 0; y < height; y++)
+        {
+            var row = y * stride;
+            for (var x = 0; x < width; x++)
+            {
+                var offset = row + x * 4;
+                var alpha = pixels[offset + 3];
+                var contentDetected = detectTransparentContent
+                    ? alpha > 12
+                    : alpha > 12 && ColorDistanceSquared(
+                        pixels[offset + 2],
+                        pixels[offset + 1],
+                        pixels[offset],
+                        backgroundRed,
+                        backgroundGreen,
+                        backgroundBlue) > toleranceSquared;
+                if (!contentDetected)
+                {
+                    continue;
+                }
+
+                left = Math.Min(left, x);
+                top = Math.Min(top, y);
+                right = Math.Max(right, x);
+                bottom = Math.Max(bottom, y);
+            }
+        }
+
+        // right stays at -1 when nothing is found, so the comparison fails and Empty is returned.
+        // Otherwise the bounds are inclusive, hence the +1.
+        return right >= left && bottom >= top
+            ? (left, top, right - left + 1, bottom - top + 1)
+            : null;
+    }
+
+    private static int ColorDistanceSquared(byte red, byte green, byte blue, byte backgroundRed,
+        byte backgroundGreen, byte backgroundBlue)
+    {
+        var redDelta = red - backgroundRed;
+        var greenDelta = green - backgroundGreen;
+        var blueDelta = blue - backgroundBlue;
+        return redDelta * redDelta + greenDelta * greenDelta + blueDelta * blueDelta;
     }
 }

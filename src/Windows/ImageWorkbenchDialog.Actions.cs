@@ -243,26 +243,15 @@ public partial class ImageWorkbenchDialog
 
     private static IReadOnlyList<BitmapSource> CreateTilesLeftToRightTopToBottom(BitmapSource source, int requestedWidth, int requestedHeight)
     {
-        // A tile larger than the sheet is clamped to the sheet size. Edge tiles keep whatever is
-        // left over, so the last row and column can be smaller.
-        var tileWidth = Math.Clamp(requestedWidth, 1, source.PixelWidth);
-        var tileHeight = Math.Clamp(requestedHeight, 1, source.PixelHeight);
         var tiles = new List<BitmapSource>();
-        // Example: a 100x50 sheet with 32x32 tiles gives columns of width 32, 32, 32 and 4, and
-        // rows of height 32 and 18, which makes 8 frames.
-        for (var y = 0; y < source.PixelHeight; y += tileHeight)
+        foreach (var (x, y, width, height) in WorkbenchPixelMath.TilesLeftToRightTopToBottom(source.PixelWidth, source.PixelHeight, requestedWidth, requestedHeight))
         {
-            var height = Math.Min(tileHeight, source.PixelHeight - y);
-            for (var x = 0; x < source.PixelWidth; x += tileWidth)
+            var tile = new CroppedBitmap(source, new Int32Rect(x, y, width, height));
+            if (tile.CanFreeze)
             {
-                var width = Math.Min(tileWidth, source.PixelWidth - x);
-                var tile = new CroppedBitmap(source, new Int32Rect(x, y, width, height));
-                if (tile.CanFreeze)
-                {
-                    tile.Freeze();
-                }
-                tiles.Add(tile);
+                tile.Freeze();
             }
+            tiles.Add(tile);
         }
 
         return tiles;
@@ -774,5 +763,31 @@ public partial class ImageWorkbenchDialog
         }
 
         QueueRender(refreshOutput: true);
+    }
+}
+
+internal static partial class WorkbenchPixelMath
+{
+    /// <summary>
+    /// Sprite sheet frames, read left to right and top to bottom. A tile larger than the sheet is
+    /// clamped to the sheet size; edge tiles keep whatever is left over, so the last row and
+    /// column can be smaller. Example: a 100x50 sheet with 32x32 tiles gives columns of width 32,
+    /// 32, 32 and 4, and rows of height 32 and 18, which makes 8 frames.
+    /// </summary>
+    internal static IReadOnlyList<(int X, int Y, int Width, int Height)> TilesLeftToRightTopToBottom(int sourceWidth, int sourceHeight, int requestedWidth, int requestedHeight)
+    {
+        var tileWidth = Math.Clamp(requestedWidth, 1, sourceWidth);
+        var tileHeight = Math.Clamp(requestedHeight, 1, sourceHeight);
+        var tiles = new List<(int X, int Y, int Width, int Height)>();
+        for (var y = 0; y < sourceHeight; y += tileHeight)
+        {
+            var height = Math.Min(tileHeight, sourceHeight - y);
+            for (var x = 0; x < sourceWidth; x += tileWidth)
+            {
+                tiles.Add((x, y, Math.Min(tileWidth, sourceWidth - x), height));
+            }
+        }
+
+        return tiles;
     }
 }

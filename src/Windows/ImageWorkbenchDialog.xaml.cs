@@ -359,16 +359,12 @@ public partial class ImageWorkbenchDialog
     }
 
     /// <summary>
-    /// Floors the start and ceils the end so partial pixels are kept, and forces at least 1×1
-    /// inside the image. E.g. crop X 0.25, Right 0.51 on width 100 gives x=25, width 26.
+    /// The normalised crop in pixels of an image of the given size (see WorkbenchPixelMath).
     /// </summary>
     private static Int32Rect ToPixelCrop(Rect crop, int width, int height)
     {
-        var x = Math.Clamp((int)Math.Floor(crop.X * width), 0, Math.Max(0, width - 1));
-        var y = Math.Clamp((int)Math.Floor(crop.Y * height), 0, Math.Max(0, height - 1));
-        var right = Math.Clamp((int)Math.Ceiling(crop.Right * width), x + 1, width);
-        var bottom = Math.Clamp((int)Math.Ceiling(crop.Bottom * height), y + 1, height);
-        return new Int32Rect(x, y, right - x, bottom - y);
+        var (x, y, cropWidth, cropHeight) = WorkbenchPixelMath.ToPixelCrop(crop.X, crop.Y, crop.Right, crop.Bottom, width, height);
+        return new Int32Rect(x, y, cropWidth, cropHeight);
     }
 
     private void CropOverlay_MouseLeftButtonDown(object sender, MouseButtonEventArgs e)
@@ -845,5 +841,25 @@ public partial class ImageWorkbenchDialog
                 displayRect.Right,
                 displayY));
         }
+    }
+}
+
+/// <summary>
+/// The workbench's crop, tile and trim arithmetic over plain numbers and Bgra32 bytes, kept out of
+/// the window class so it needs no WPF type.
+/// </summary>
+internal static partial class WorkbenchPixelMath
+{
+    /// <summary>
+    /// Floors the start and ceils the end so partial pixels are kept, and forces at least 1×1
+    /// inside the image. E.g. crop X 0.25, Right 0.51 on width 100 gives x=25, width 26.
+    /// </summary>
+    internal static (int X, int Y, int Width, int Height) ToPixelCrop(double left, double top, double right, double bottom, int width, int height)
+    {
+        var x = Math.Clamp((int)Math.Floor(left * width), 0, Math.Max(0, width - 1));
+        var y = Math.Clamp((int)Math.Floor(top * height), 0, Math.Max(0, height - 1));
+        var pixelRight = Math.Clamp((int)Math.Ceiling(right * width), x + 1, width);
+        var pixelBottom = Math.Clamp((int)Math.Ceiling(bottom * height), y + 1, height);
+        return (x, y, pixelRight - x, pixelBottom - y);
     }
 }
