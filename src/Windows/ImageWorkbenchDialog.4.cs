@@ -152,10 +152,10 @@ public partial class ImageWorkbenchDialog : Window
         WorkbenchRootGrid.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
 
         // Image list with drag and drop
-        ChooseWorkbenchImagesButton = CreateButton("ImageWorkbench.ChooseImages", ChooseWorkbenchImagesButton_Click);
-        ClearWorkbenchImagesButton = CreateButton("ImageWorkbench.DeleteSelected", ClearWorkbenchImagesButton_Click);
-        SelectAllWorkbenchImagesButton = CreateButton("WebImageImport.SelectAll", SelectAllWorkbenchImagesButton_Click);
-        UnselectAllWorkbenchImagesButton = CreateButton("WebImageImport.ClearSelection", UnselectAllWorkbenchImagesButton_Click);
+        ChooseWorkbenchImagesButton = CreateButton("loc:ImageWorkbench.ChooseImages", ChooseWorkbenchImagesButton_Click);
+        ClearWorkbenchImagesButton = CreateButton("loc:ImageWorkbench.DeleteSelected", ClearWorkbenchImagesButton_Click);
+        SelectAllWorkbenchImagesButton = CreateButton("loc:WebImageImport.SelectAll", SelectAllWorkbenchImagesButton_Click);
+        UnselectAllWorkbenchImagesButton = CreateButton("loc:WebImageImport.ClearSelection", UnselectAllWorkbenchImagesButton_Click);
         WorkbenchImageCountText = new TextBlock
         {
             Tag = LocalizationService.NoLocalizeTag,
@@ -193,12 +193,12 @@ public partial class ImageWorkbenchDialog : Window
 
         // Home: the workflows, plus sending the active GIF to the GIF workbench
         WorkflowItemsControl = new ItemsControl { ItemTemplate = CreateWorkflowItemTemplate() };
-        var openGifSplitButton = CreateButton("ImageWorkbench.OpenGifSplit", OpenGifSplitButton_Click);
+        var openGifSplitButton = CreateButton("loc:ImageWorkbench.OpenGifSplit", OpenGifSplitButton_Click);
         openGifSplitButton.HorizontalAlignment = HorizontalAlignment.Left;
         var homePanel = new DockPanel { Margin = new Thickness(12) };
         AddDocked(homePanel, CreateRow(openGifSplitButton), Dock.Top);
         homePanel.Children.Add(new ScrollViewer { Content = WorkflowItemsControl, VerticalScrollBarVisibility = ScrollBarVisibility.Auto });
-        HomeTab = CreateTab("ImageWorkbench.HomeTab", homePanel);
+        HomeTab = CreateTab("loc:ImageWorkbench.HomeTab", homePanel);
 
         // Crop
         CropPreviewImage = CreatePreviewImage();
@@ -239,19 +239,19 @@ public partial class ImageWorkbenchDialog : Window
         CropResultSplitOverlayCanvas = new Canvas { IsHitTestVisible = false, ClipToBounds = true };
         CropResultPreviewHost = CreatePreviewHost(CropResultPreviewImage, CropResultSplitOverlayCanvas);
 
-        var trimWhitespaceButton = CreateButton("ImageWorkbench.TrimWhitespace", TrimWhitespaceButton_Click);
+        var trimWhitespaceButton = CreateButton("loc:ImageWorkbench.TrimWhitespace", TrimWhitespaceButton_Click);
         CropSplitWidthTextBox = new TextBox { Text = "180", Width = 72 };
         CropSplitWidthTextBox.TextChanged += CropSplitSizeTextBox_TextChanged;
         CropSplitHeightTextBox = new TextBox { Text = "180", Width = 72 };
         CropSplitHeightTextBox.TextChanged += CropSplitSizeTextBox_TextChanged;
         PreviewCropSplitButton = CreateButton(null, SizeSplitButton_Click);
         PreviewCropSplitButton.Content = L("ImageWorkbench.StartSizeSplit");
-        ApplyCropSplitButton = CreateButton("ImageWorkbench.ApplySplit", ApplyCropSplitButton_Click);
+        ApplyCropSplitButton = CreateButton("loc:ImageWorkbench.ApplySplit", ApplyCropSplitButton_Click);
         // The handler reads each entry's DataContext: "custom", "original" or a "W:H" ratio, with
         // "custom" first because typing a size selects index 0.
         CropAspectRatioComboBox = new ComboBox { Width = 160, HorizontalAlignment = HorizontalAlignment.Left };
-        CropAspectRatioComboBox.Items.Add(new ComboBoxItem { DataContext = "custom", Tag = "ImageWorkbench.AspectCustom" });
-        CropAspectRatioComboBox.Items.Add(new ComboBoxItem { DataContext = "original", Tag = "ImageWorkbench.AspectOriginal" });
+        CropAspectRatioComboBox.Items.Add(new ComboBoxItem { DataContext = "custom", Tag = "loc:ImageWorkbench.AspectCustom" });
+        CropAspectRatioComboBox.Items.Add(new ComboBoxItem { DataContext = "original", Tag = "loc:ImageWorkbench.AspectOriginal" });
         foreach (var ratio in new[] { "1:1", "4:3", "3:4", "16:9", "9:16" })
         {
             CropAspectRatioComboBox.Items.Add(new ComboBoxItem { DataContext = ratio, Content = ratio, Tag = LocalizationService.NoLocalizeTag });
@@ -263,26 +263,26 @@ public partial class ImageWorkbenchDialog : Window
         CropWidthTextBox.TextChanged += CropSizeTextBox_TextChanged;
         CropHeightTextBox = new TextBox { Width = 72 };
         CropHeightTextBox.TextChanged += CropSizeTextBox_TextChanged;
-        SaveCropButton = CreateButton("ImageWorkbench.ApplyCrop", SaveCropButton_Click);
-        CancelCropButton = CreateButton("Buttons.Cancel", CancelCropButton_Click);
-        var restoreCropButton = CreateButton("ImageWorkbench.RestoreButton", ResetAllButton_Click);
+        SaveCropButton = CreateButton("loc:ImageWorkbench.ApplyCrop", SaveCropButton_Click);
+        CancelCropButton = CreateButton("loc:Buttons.Cancel", CancelCropButton_Click);
+        var restoreCropButton = CreateButton("loc:ImageWorkbench.RestoreButton", ResetAllButton_Click);
 
         var cropControls = CreateStack(
-            CreateLabel("ImageWorkbench.CropTab", header: true),
+            CreateLabel("loc:ImageWorkbench.CropTab", header: true),
             CropOriginalSizeText,
             CropCurrentSizeText,
-            CreateLabel("ImageWorkbench.AspectRatio"),
+            CreateLabel("loc:ImageWorkbench.AspectRatio"),
             CropAspectRatioComboBox,
-            CreateRow(CreateLabel("ImageWorkbench.CropWidth"), CropWidthTextBox, CreateLabel("ImageWorkbench.CropHeight"), CropHeightTextBox),
+            CreateRow(CreateLabel("loc:ImageWorkbench.CropWidth"), CropWidthTextBox, CreateLabel("loc:ImageWorkbench.CropHeight"), CropHeightTextBox),
             CreateRow(trimWhitespaceButton),
             CreateRow(SaveCropButton, CancelCropButton, restoreCropButton),
-            CreateLabel("ImageWorkbench.SizeSplitTitle", header: true),
+            CreateLabel("loc:ImageWorkbench.SizeSplitTitle", header: true),
             CreateRow(CreatePhrase("Tile width"), CropSplitWidthTextBox, CreatePhrase("Tile height"), CropSplitHeightTextBox),
             CreateRow(PreviewCropSplitButton, ApplyCropSplitButton),
-            CreateLabel("ImageWorkbench.ResultPreview"),
+            CreateLabel("loc:ImageWorkbench.ResultPreview"),
             CropResultPreviewHost);
         CropResultPreviewHost.Height = 200;
-        CropTab = CreateTab("ImageWorkbench.CropTab", CreateToolLayout(CropPreviewHost, cropControls));
+        CropTab = CreateTab("loc:ImageWorkbench.CropTab", CreateToolLayout(CropPreviewHost, cropControls));
 
         // Edit: slider ranges are 0..100 around the neutral 50 that GetCurrentEditSettings maps to
         // signed settings; sharpen starts at 0.
@@ -293,36 +293,36 @@ public partial class ImageWorkbenchDialog : Window
         SharpenSlider = CreateSlider(nameof(SharpenSlider), 0, 100, 0);
 
         EditControlsPanel = CreateStack(
-            CreateAdjustmentRow("ImageWorkbench.Hue", HueSlider),
-            CreateAdjustmentRow("ImageWorkbench.Saturation", SaturationSlider),
-            CreateAdjustmentRow("ImageWorkbench.Brightness", BrightnessSlider),
-            CreateAdjustmentRow("ImageWorkbench.Contrast", ContrastSlider),
-            CreateAdjustmentRow("ImageWorkbench.Sharpen", SharpenSlider));
+            CreateAdjustmentRow("loc:ImageWorkbench.Hue", HueSlider),
+            CreateAdjustmentRow("loc:ImageWorkbench.Saturation", SaturationSlider),
+            CreateAdjustmentRow("loc:ImageWorkbench.Brightness", BrightnessSlider),
+            CreateAdjustmentRow("loc:ImageWorkbench.Contrast", ContrastSlider),
+            CreateAdjustmentRow("loc:ImageWorkbench.Sharpen", SharpenSlider));
 
-        CropToolButton = CreateButton("ImageWorkbench.CropTab", CropToolButton_Click);
-        ApplyEditButton = CreateButton("ImageWorkbench.ApplyButton", ApplySettingsButton_Click);
-        RestoreEditButton = CreateButton("ImageWorkbench.RestoreButton", ResetCurrentSettingsButton_Click);
-        BatchApplyEditButton = CreateButton("ImageWorkbench.BatchApply", BatchApplySettingsButton_Click);
-        RestoreAllEditButton = CreateButton("ImageWorkbench.RestoreAll", BatchResetSettingsButton_Click);
+        CropToolButton = CreateButton("loc:ImageWorkbench.CropTab", CropToolButton_Click);
+        ApplyEditButton = CreateButton("loc:ImageWorkbench.ApplyButton", ApplySettingsButton_Click);
+        RestoreEditButton = CreateButton("loc:ImageWorkbench.RestoreButton", ResetCurrentSettingsButton_Click);
+        BatchApplyEditButton = CreateButton("loc:ImageWorkbench.BatchApply", BatchApplySettingsButton_Click);
+        RestoreAllEditButton = CreateButton("loc:ImageWorkbench.RestoreAll", BatchResetSettingsButton_Click);
         EditOriginalPreviewImage = CreatePreviewImage();
         EditPreviewImage = CreatePreviewImage();
         EditPreviewHost = CreatePreviewHost(EditPreviewImage);
 
         var editControls = CreateStack(
-            CreateLabel("ImageWorkbench.EditTab", header: true),
+            CreateLabel("loc:ImageWorkbench.EditTab", header: true),
             EditControlsPanel,
             CreateRow(ApplyEditButton, RestoreEditButton),
             CreateRow(BatchApplyEditButton, RestoreAllEditButton),
             CreateRow(CropToolButton));
-        EditTab = CreateTab("ImageWorkbench.EditTab", CreateToolLayout(CreateComparison(EditOriginalPreviewImage, EditPreviewHost), editControls));
+        EditTab = CreateTab("loc:ImageWorkbench.EditTab", CreateToolLayout(CreateComparison(EditOriginalPreviewImage, EditPreviewHost), editControls));
 
         // Background removal: index 0 of the colour mode is automatic, 1 the custom colour.
         BackgroundColorModeComboBox = new ComboBox { Width = 200, HorizontalAlignment = HorizontalAlignment.Left };
-        BackgroundColorModeComboBox.Items.Add(new ComboBoxItem { Tag = "ImageWorkbench.BackgroundAuto" });
-        BackgroundColorModeComboBox.Items.Add(new ComboBoxItem { Tag = "ImageWorkbench.BackgroundCustom" });
+        BackgroundColorModeComboBox.Items.Add(new ComboBoxItem { Tag = "loc:ImageWorkbench.BackgroundAuto" });
+        BackgroundColorModeComboBox.Items.Add(new ComboBoxItem { Tag = "loc:ImageWorkbench.BackgroundCustom" });
         BackgroundColorModeComboBox.SelectedIndex = 0;
         BackgroundColorModeComboBox.SelectionChanged += BackgroundColorModeComboBox_SelectionChanged;
-        ChooseBackgroundColorButton = CreateButton("ImageWorkbench.ChooseColor", ChooseBackgroundColorButton_Click);
+        ChooseBackgroundColorButton = CreateButton("loc:ImageWorkbench.ChooseColor", ChooseBackgroundColorButton_Click);
         BackgroundColorSwatch = new Border
         {
             Width = 24,
@@ -333,7 +333,7 @@ public partial class ImageWorkbenchDialog : Window
             VerticalAlignment = VerticalAlignment.Center
         };
         BackgroundColorSwatch.SetResourceReference(Border.BorderBrushProperty, "BorderSoft");
-        PickBackgroundColorButton = CreateButton("ImageWorkbench.PickColor", PickBackgroundColorButton_Click);
+        PickBackgroundColorButton = CreateButton("loc:ImageWorkbench.PickColor", PickBackgroundColorButton_Click);
         CustomBackgroundColorPanel = new Grid { Margin = new Thickness(0, 6, 0, 0), Visibility = Visibility.Collapsed };
         CustomBackgroundColorPanel.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
         CustomBackgroundColorPanel.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
@@ -345,17 +345,17 @@ public partial class ImageWorkbenchDialog : Window
         // Tolerance runs 0..100 as BackgroundRemovalProcessor expects, feather 0..24 pixels.
         BackgroundToleranceSlider = CreateSlider(nameof(BackgroundToleranceSlider), 0, 100, DefaultBackgroundTolerance);
         BackgroundToleranceSlider.ValueChanged += BackgroundRemovalSlider_ValueChanged;
-        RemoveEnclosedBackgroundCheckBox = new CheckBox { Tag = "ImageWorkbench.RemoveEnclosed", IsChecked = true, Margin = new Thickness(0, 8, 0, 0) };
+        RemoveEnclosedBackgroundCheckBox = new CheckBox { Tag = "loc:ImageWorkbench.RemoveEnclosed", IsChecked = true, Margin = new Thickness(0, 8, 0, 0) };
         RemoveEnclosedBackgroundCheckBox.Checked += BackgroundRemovalOption_Changed;
         RemoveEnclosedBackgroundCheckBox.Unchecked += BackgroundRemovalOption_Changed;
         BackgroundFeatherSlider = CreateSlider(nameof(BackgroundFeatherSlider), 0, 24, DefaultBackgroundFeather);
         BackgroundFeatherSlider.ValueChanged += BackgroundRemovalSlider_ValueChanged;
-        var previewRemovalButton = CreateButton("ImageWorkbench.PreviewRemoval", BackgroundRemovalToolButton_Click);
-        var resetRemovalButton = CreateButton("ImageWorkbench.ResetParameters", ResetBackgroundRemovalButton_Click);
-        ApplyBackgroundRemovalButton = CreateButton("ImageWorkbench.ApplyButton", ApplySettingsButton_Click);
-        RestoreBackgroundButton = CreateButton("ImageWorkbench.RestoreButton", ResetCurrentSettingsButton_Click);
-        BatchApplyBackgroundButton = CreateButton("ImageWorkbench.BatchApply", BatchApplySettingsButton_Click);
-        RestoreAllBackgroundButton = CreateButton("ImageWorkbench.RestoreAll", BatchResetSettingsButton_Click);
+        var previewRemovalButton = CreateButton("loc:ImageWorkbench.PreviewRemoval", BackgroundRemovalToolButton_Click);
+        var resetRemovalButton = CreateButton("loc:ImageWorkbench.ResetParameters", ResetBackgroundRemovalButton_Click);
+        ApplyBackgroundRemovalButton = CreateButton("loc:ImageWorkbench.ApplyButton", ApplySettingsButton_Click);
+        RestoreBackgroundButton = CreateButton("loc:ImageWorkbench.RestoreButton", ResetCurrentSettingsButton_Click);
+        BatchApplyBackgroundButton = CreateButton("loc:ImageWorkbench.BatchApply", BatchApplySettingsButton_Click);
+        RestoreAllBackgroundButton = CreateButton("loc:ImageWorkbench.RestoreAll", BatchResetSettingsButton_Click);
         BackgroundOriginalPreviewImage = CreatePreviewImage();
         BackgroundRemovalPreviewImage = CreatePreviewImage();
         BackgroundRemovalOverlayCanvas = new Canvas { Background = Brushes.Transparent, Cursor = Cursors.Hand, ClipToBounds = true };
@@ -364,17 +364,17 @@ public partial class ImageWorkbenchDialog : Window
         // A checkerboard behind the result shows which parts became transparent.
         BackgroundRemovalPreviewHost.Background = CreateCheckerBrush();
 
-        var seedHint = CreateLabel("ImageWorkbench.SeedHint");
+        var seedHint = CreateLabel("loc:ImageWorkbench.SeedHint");
         seedHint.TextWrapping = TextWrapping.Wrap;
         seedHint.SetResourceReference(TextBlock.ForegroundProperty, "TextSub");
         var backgroundControls = CreateStack(
-            CreateLabel("ImageWorkbench.BackgroundRemovalTab", header: true),
+            CreateLabel("loc:ImageWorkbench.BackgroundRemovalTab", header: true),
             CreatePhrase("Background color"),
             BackgroundColorModeComboBox,
             CustomBackgroundColorPanel,
-            CreateLabel("ImageWorkbench.Tolerance"),
+            CreateLabel("loc:ImageWorkbench.Tolerance"),
             BackgroundToleranceSlider,
-            CreateLabel("ImageWorkbench.Feather"),
+            CreateLabel("loc:ImageWorkbench.Feather"),
             BackgroundFeatherSlider,
             RemoveEnclosedBackgroundCheckBox,
             seedHint,
@@ -382,13 +382,13 @@ public partial class ImageWorkbenchDialog : Window
             CreateRow(ApplyBackgroundRemovalButton, RestoreBackgroundButton),
             CreateRow(BatchApplyBackgroundButton, RestoreAllBackgroundButton));
         BackgroundRemovalTab = CreateTab(
-            "ImageWorkbench.BackgroundRemovalTab",
+            "loc:ImageWorkbench.BackgroundRemovalTab",
             CreateToolLayout(CreateComparison(BackgroundOriginalPreviewImage, BackgroundRemovalPreviewHost), backgroundControls));
 
         // Text recognition: the mode order matches GetSelectedOcrMode.
         TextRecognitionPreviewImage = CreatePreviewImage();
         OcrModeComboBox = new ComboBox { Width = 200, HorizontalAlignment = HorizontalAlignment.Left };
-        foreach (var key in new[] { "ImageWorkbench.OcrModeAuto", "ImageWorkbench.OcrModeChinese", "ImageWorkbench.OcrModeEnglish", "ImageWorkbench.OcrModeNumbers" })
+        foreach (var key in new[] { "loc:ImageWorkbench.OcrModeAuto", "loc:ImageWorkbench.OcrModeChinese", "loc:ImageWorkbench.OcrModeEnglish", "loc:ImageWorkbench.OcrModeNumbers" })
         {
             OcrModeComboBox.Items.Add(new ComboBoxItem { Tag = key });
         }
@@ -396,19 +396,19 @@ public partial class ImageWorkbenchDialog : Window
         OcrModeComboBox.SelectedIndex = 0;
         OcrResultTextBox = CreateOutputTextBox(readOnly: false);
         OcrResultTextBox.TextChanged += OcrResultTextBox_TextChanged;
-        CopyRecognizedTextButton = CreateButton("ImageWorkbench.CopyText", CopyRecognizedTextButton_Click);
-        RecognizeAllTextButton = CreateButton("ImageWorkbench.RecognizeSelected", RecognizeAllTextButton_Click);
-        RecognizeTextButton = CreateButton("ImageWorkbench.Recognize", RecognizeTextButton_Click);
+        CopyRecognizedTextButton = CreateButton("loc:ImageWorkbench.CopyText", CopyRecognizedTextButton_Click);
+        RecognizeAllTextButton = CreateButton("loc:ImageWorkbench.RecognizeSelected", RecognizeAllTextButton_Click);
+        RecognizeTextButton = CreateButton("loc:ImageWorkbench.Recognize", RecognizeTextButton_Click);
 
         var ocrControls = new DockPanel();
         AddDocked(ocrControls, CreateStack(
-            CreateLabel("ImageWorkbench.TextRecognitionTab", header: true),
-            CreateLabel("ImageWorkbench.OcrMode"),
+            CreateLabel("loc:ImageWorkbench.TextRecognitionTab", header: true),
+            CreateLabel("loc:ImageWorkbench.OcrMode"),
             OcrModeComboBox,
             CreateRow(RecognizeTextButton, RecognizeAllTextButton),
             CreateRow(CopyRecognizedTextButton)), Dock.Top);
         ocrControls.Children.Add(OcrResultTextBox);
-        TextRecognitionTab = CreateTab("ImageWorkbench.TextRecognitionTab", CreateToolLayout(CreatePreviewHost(TextRecognitionPreviewImage), ocrControls));
+        TextRecognitionTab = CreateTab("loc:ImageWorkbench.TextRecognitionTab", CreateToolLayout(CreatePreviewHost(TextRecognitionPreviewImage), ocrControls));
 
         // Line art and colour palette are produced from the reference menu; their tabs stay
         // hidden here, as do their footer buttons.
@@ -417,12 +417,12 @@ public partial class ImageWorkbenchDialog : Window
         LineArtStrengthSlider = CreateSlider(nameof(LineArtStrengthSlider), 0, 100, 64);
         LineArtStrengthSlider.ValueChanged += LineArtSlider_ValueChanged;
         LineArtPreviewImage = CreatePreviewImage();
-        LineArtTab = CreateTab("ImageWorkbench.LineArtTab", CreateToolLayout(
+        LineArtTab = CreateTab("loc:ImageWorkbench.LineArtTab", CreateToolLayout(
             CreatePreviewHost(LineArtPreviewImage),
             CreateStack(
-                CreateLabel("ImageWorkbench.LineArtSensitivity"),
+                CreateLabel("loc:ImageWorkbench.LineArtSensitivity"),
                 LineArtSensitivitySlider,
-                CreateLabel("ImageWorkbench.LineArtStrength"),
+                CreateLabel("loc:ImageWorkbench.LineArtStrength"),
                 LineArtStrengthSlider)));
         LineArtTab.Visibility = Visibility.Collapsed;
 
@@ -431,33 +431,33 @@ public partial class ImageWorkbenchDialog : Window
         ColorCountSlider.TickFrequency = 1;
         ColorCountSlider.ValueChanged += ColorCountSlider_ValueChanged;
         ColorPalettePreviewImage = CreatePreviewImage();
-        ColorPaletteTab = CreateTab("ImageWorkbench.ColorPaletteTab", CreateToolLayout(
+        ColorPaletteTab = CreateTab("loc:ImageWorkbench.ColorPaletteTab", CreateToolLayout(
             CreatePreviewHost(ColorPalettePreviewImage),
-            CreateStack(CreateLabel("ImageWorkbench.ColorCount"), ColorCountSlider)));
+            CreateStack(CreateLabel("loc:ImageWorkbench.ColorCount"), ColorCountSlider)));
         ColorPaletteTab.Visibility = Visibility.Collapsed;
 
         // SVG trace
         SvgSourcePreviewImage = CreatePreviewImage();
         SvgCodeTextBox = CreateOutputTextBox(readOnly: true);
         SvgCodeTextBox.FontFamily = new FontFamily("Consolas");
-        CopySvgButton = CreateButton("ImageWorkbench.CopySvg", CopySvgButton_Click);
-        GenerateAllSvgButton = CreateButton("ImageWorkbench.GenerateSelectedSvg", GenerateAllSvgButton_Click);
-        GenerateSvgButton = CreateButton("ImageWorkbench.GenerateSvg", GenerateSvgButton_Click);
+        CopySvgButton = CreateButton("loc:ImageWorkbench.CopySvg", CopySvgButton_Click);
+        GenerateAllSvgButton = CreateButton("loc:ImageWorkbench.GenerateSelectedSvg", GenerateAllSvgButton_Click);
+        GenerateSvgButton = CreateButton("loc:ImageWorkbench.GenerateSvg", GenerateSvgButton_Click);
 
         var svgControls = new DockPanel();
         AddDocked(svgControls, CreateStack(
-            CreateLabel("ImageWorkbench.SvgTraceTab", header: true),
+            CreateLabel("loc:ImageWorkbench.SvgTraceTab", header: true),
             CreateRow(GenerateSvgButton, GenerateAllSvgButton),
             CreateRow(CopySvgButton)), Dock.Top);
         svgControls.Children.Add(SvgCodeTextBox);
-        SvgTraceTab = CreateTab("ImageWorkbench.SvgTraceTab", CreateToolLayout(CreatePreviewHost(SvgSourcePreviewImage), svgControls));
+        SvgTraceTab = CreateTab("loc:ImageWorkbench.SvgTraceTab", CreateToolLayout(CreatePreviewHost(SvgSourcePreviewImage), svgControls));
 
         // GIF split: maximum-frame mode is the default; the handlers enable the matching box.
         GifSplitFramesItemsControl = new ItemsControl { ItemTemplate = CreateGifFrameTemplate() };
         GifSplitFramesItemsControl.ItemsPanel = new ItemsPanelTemplate(new FrameworkElementFactory(typeof(WrapPanel)));
-        WorkbenchGifMaximumModeRadioButton = new RadioButton { GroupName = "WorkbenchGifSplitMode", Tag = "ImageWorkbench.GifMaximumMode", IsChecked = true };
+        WorkbenchGifMaximumModeRadioButton = new RadioButton { GroupName = "WorkbenchGifSplitMode", Tag = "loc:ImageWorkbench.GifMaximumMode", IsChecked = true };
         WorkbenchGifMaximumOutputTextBox = new TextBox { Text = "20", Width = 72, HorizontalAlignment = HorizontalAlignment.Left, Margin = new Thickness(22, 4, 0, 8) };
-        WorkbenchGifIntervalModeRadioButton = new RadioButton { GroupName = "WorkbenchGifSplitMode", Tag = "ImageWorkbench.GifIntervalMode" };
+        WorkbenchGifIntervalModeRadioButton = new RadioButton { GroupName = "WorkbenchGifSplitMode", Tag = "loc:ImageWorkbench.GifIntervalMode" };
         WorkbenchGifFrameIntervalTextBox = new TextBox { Text = "2", Width = 72, IsEnabled = false, HorizontalAlignment = HorizontalAlignment.Left, Margin = new Thickness(22, 4, 0, 8) };
         WorkbenchGifEstimateText = CreateInfoText();
         WorkbenchGifEstimateText.TextWrapping = TextWrapping.Wrap;
@@ -465,11 +465,11 @@ public partial class ImageWorkbenchDialog : Window
         WorkbenchGifMaximumOutputTextBox.TextChanged += WorkbenchGifSplitSettings_Changed;
         WorkbenchGifIntervalModeRadioButton.Checked += WorkbenchGifSplitSettings_Changed;
         WorkbenchGifFrameIntervalTextBox.TextChanged += WorkbenchGifSplitSettings_Changed;
-        var splitAllGifButton = CreateButton("ImageWorkbench.SplitSelectedGifs", SplitAllGifButton_Click);
-        var splitCurrentGifButton = CreateButton("ImageWorkbench.SplitGif", SplitCurrentGifButton_Click);
+        var splitAllGifButton = CreateButton("loc:ImageWorkbench.SplitSelectedGifs", SplitAllGifButton_Click);
+        var splitCurrentGifButton = CreateButton("loc:ImageWorkbench.SplitGif", SplitCurrentGifButton_Click);
 
         var gifControls = CreateStack(
-            CreateLabel("ImageWorkbench.GifSplitTab", header: true),
+            CreateLabel("loc:ImageWorkbench.GifSplitTab", header: true),
             WorkbenchGifMaximumModeRadioButton,
             WorkbenchGifMaximumOutputTextBox,
             WorkbenchGifIntervalModeRadioButton,
@@ -482,7 +482,7 @@ public partial class ImageWorkbenchDialog : Window
             VerticalScrollBarVisibility = ScrollBarVisibility.Auto,
             HorizontalScrollBarVisibility = ScrollBarVisibility.Disabled
         });
-        GifSplitTab = CreateTab("ImageWorkbench.GifSplitTab", CreateToolLayout(framesView, gifControls));
+        GifSplitTab = CreateTab("loc:ImageWorkbench.GifSplitTab", CreateToolLayout(framesView, gifControls));
 
         WorkbenchTabs.Items.Add(HomeTab);
         WorkbenchTabs.Items.Add(CropTab);
@@ -512,14 +512,14 @@ public partial class ImageWorkbenchDialog : Window
         };
         var closeButton = CreateButton(null, CancelButton_Click);
         closeButton.Content = "Close";
-        ExportWorkbenchButton = CreateButton("ImageWorkbench.Export", ExportWorkbenchButton_Click);
-        ImportRecognizedTextButton = CreateButton("ImageWorkbench.ImportToWorkspace", ImportRecognizedTextButton_Click);
-        SaveWorkbenchButton = CreateButton("ImageWorkbench.SaveButton", SaveWorkbenchButton_Click);
-        SaveAndCreateReferencesButton = CreateButton("ImageWorkbench.SaveAsNew", SaveAndCreateReferencesButton_Click);
-        SaveLineArtAsButton = CreateButton("ImageWorkbench.SaveAs", SaveLineArtAsButton_Click);
-        ImportLineArtButton = CreateButton("ImageWorkbench.ImportToWorkspace", ImportLineArtButton_Click);
-        SaveColorPaletteAsButton = CreateButton("ImageWorkbench.SaveAs", SaveColorPaletteAsButton_Click);
-        ImportColorPaletteButton = CreateButton("ImageWorkbench.ImportToWorkspace", ImportColorPaletteButton_Click);
+        ExportWorkbenchButton = CreateButton("loc:ImageWorkbench.Export", ExportWorkbenchButton_Click);
+        ImportRecognizedTextButton = CreateButton("loc:ImageWorkbench.ImportToWorkspace", ImportRecognizedTextButton_Click);
+        SaveWorkbenchButton = CreateButton("loc:ImageWorkbench.SaveButton", SaveWorkbenchButton_Click);
+        SaveAndCreateReferencesButton = CreateButton("loc:ImageWorkbench.SaveAsNew", SaveAndCreateReferencesButton_Click);
+        SaveLineArtAsButton = CreateButton("loc:ImageWorkbench.SaveAs", SaveLineArtAsButton_Click);
+        ImportLineArtButton = CreateButton("loc:ImageWorkbench.ImportToWorkspace", ImportLineArtButton_Click);
+        SaveColorPaletteAsButton = CreateButton("loc:ImageWorkbench.SaveAs", SaveColorPaletteAsButton_Click);
+        ImportColorPaletteButton = CreateButton("loc:ImageWorkbench.ImportToWorkspace", ImportColorPaletteButton_Click);
 
         var footer = new DockPanel { Margin = new Thickness(0, 12, 0, 0), LastChildFill = true };
         var actions = CreateRow(
@@ -645,8 +645,8 @@ public partial class ImageWorkbenchDialog : Window
         grid.ColumnDefinitions.Add(new ColumnDefinition());
         grid.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
         grid.RowDefinitions.Add(new RowDefinition());
-        AddToGrid(grid, CreateLabel("ImageWorkbench.OriginalImage"), 0, 0);
-        AddToGrid(grid, CreateLabel("ImageWorkbench.ResultPreview"), 0, 2);
+        AddToGrid(grid, CreateLabel("loc:ImageWorkbench.OriginalImage"), 0, 0);
+        AddToGrid(grid, CreateLabel("loc:ImageWorkbench.ResultPreview"), 0, 2);
         AddToGrid(grid, CreateCard(original), 1, 0);
         AddToGrid(grid, CreateCard(result), 1, 2);
         return grid;
