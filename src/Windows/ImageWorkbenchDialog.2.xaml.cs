@@ -160,12 +160,10 @@ public partial class ImageWorkbenchDialog : Window
         ImportRecognizedTextButton.Visibility = SelectedWorkbenchTab == ImageWorkbenchTab.TextRecognition
             ? Visibility.Visible
             : Visibility.Collapsed;
-        // Saving writes the edited images, so it is offered on the tabs that edit them; the output
-        // tabs export their text and frames instead.
         var editTab = SelectedWorkbenchTab is ImageWorkbenchTab.Edit or ImageWorkbenchTab.Crop
             or ImageWorkbenchTab.BackgroundRemoval;
-        SaveWorkbenchButton.Visibility = editTab ? Visibility.Visible : Visibility.Collapsed;
-        SaveAndCreateReferencesButton.Visibility = editTab ? Visibility.Visible : Visibility.Collapsed;
+        SaveWorkbenchButton.Visibility = editTab || home ? Visibility.Collapsed : Visibility.Visible;
+        SaveAndCreateReferencesButton.Visibility = editTab || home ? Visibility.Collapsed : Visibility.Visible;
         SaveLineArtAsButton.Visibility = Visibility.Collapsed;
         ImportLineArtButton.Visibility = Visibility.Collapsed;
         SaveColorPaletteAsButton.Visibility = Visibility.Collapsed;
