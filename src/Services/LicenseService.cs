@@ -1,0 +1,544 @@
+namespace PhotoAny.Services;
+
+using System;
+using System.Globalization;
+using System.IO;
+using System.Net.Http;
+using System.Runtime.CompilerServices;
+using System.Runtime.Versioning;
+using System.Security.Cryptography;
+using System.Text;
+using System.Text.Json;
+using System.Threading;
+using System.Threading.Tasks;
+using Microsoft.Win32;
+using PhotoAny.Models;
+
+/// <summary>
+/// Activates a licence against the licence server and judges the licence stored on this device.
+/// Only a server's answer creates a stored licence; no setting turns a missing or refused licence
+/// into a usable one.
+/// </summary>
+public sealed class LicenseService
+{
+    private const string RecordFileName = "license.dat";
+
+    private static readonly JsonSerializerOptions JsonOptions = new()
+    {
+        PropertyNameCaseInsensitive = true,
+        PropertyNamingPolicy = JsonNamingPolicy.CamelCase
+    };
+
+    private static readonly Lazy<string> DeviceIdValue = new(ResolveDeviceId);
+
+    private readonly object _syncRoot = new();
+    private string? _sessionConfirmedKey;
+
+    private LicenseService()
+    {
+    }
+
+    public static LicenseService Instance { get; } = new();
+
+    /// <summary>
+    /// A hash of the machine's identity, so the raw identifier never leaves the device.
+    /// </summary>
+    internal static string CurrentDeviceId => DeviceIdValue.Value;
+
+    private static string RecordPath => Path.Combine(ApplicationDataPaths.Root, RecordFileName);
+
+    private static string L(string key)
+    {
+        return LocalizationService.Get(key, LocalizationService.CurrentLanguage);
+    }
+
+    /// <summary>
+    /// Checks the stored licence once at startup and logs the outcome. Nothing is sent to the
+    /// server, so it can run on the UI thread.
+    /// </summary>
+    public LicenseState VerifyCachedLicense(LicenseSettings settings)
+    {
+        if (settings.AllowLocalDeveloperBypass || settings.AllowUnsignedLicenseResponses)
+        {
+            AppLogService.Info("Developer licence switches are set; they grant no access, a server-issued licence or a trial is still required.");
+        }
+
+        LicenseState state = GetEffectiveLicenseState(settings);
+        AppLogService.Info($"Cached licence verified. Status={state.Status}, Source={state.Source}, ExpiresAt={state.ExpiresAt:O}.");
+        return state;
+    }
+
+    /// <summary>
+    /// The state the program acts on: a stored licence that the server confirmed in this session is
+    /// Active; one carried over from an earlier session runs on its offline grace.
+    /// </summary>
+    public LicenseState GetEffectiveLicenseState(LicenseSettings settings)
+    {
+        try
+        {
+            LicenseRecord? record = ReadRecord();
+            bool confirmed;
+            lock (_syncRoot)
+            {
+                confirmed = record is not null && string.Equals(_sessionConfirmedKey, ConfirmationKey(record), StringComparison.Ordinal);
+            }
+
+            LicenseState state = Evaluate(record, settings, DateTimeOffset.UtcNow);
+            return state.Status == LicenseStatus.Active && !confirmed
+                ? LicenseState.Grace(state.Message, state.ExpiresAt)
+                : state;
+        }
+        catch (Exception ex)
+        {
+            AppLogService.Error("Effective licence check failed.", ex);
+            return LicenseState.Fail(LicenseStatus.Failed, L("License.ActivateRejected"));
+        }
+    }
+
+    /// <summary>
+    /// The state of the stored record alone: Active while it is within its offline grace.
+    /// </summary>
+    public LicenseState GetLocalLicenseState(LicenseSettings settings)
+    {
+        try
+        {
+            return Evaluate(ReadRecord(), settings, DateTimeOffset.UtcNow);
+        }
+        catch (Exception ex)
+        {
+            AppLogService.Error("Local licence check failed.", ex);
+            return LicenseState.Fail(LicenseStatus.Failed, L("License.ActivateRejected"));
+        }
+    }
+
+    /// <summary>
+    /// Each call reads the store anew, so the caller owns the returned copy.
+    /// </summary>
+    public LicenseRecord? GetLocalLicenseRecordSnapshot()
+    {
+        return ReadRecord();
+    }
+
+    /// <summary>
+    /// Posts the code to the activation endpoint. The record is stored only when the server accepts
+    /// the code and the answer passes the signature, device and expiry checks; every other outcome
+    /// leaves the stored licence as it was.
+    /// </summary>
+    public async Task<LicenseState> ActivateAsync(LicenseSettings settings, string activationCode, CancellationToken token)
+    {
+        string code = (activationCode ?? string.Empty).Trim().ToUpperInvariant();
+        if (code.Length == 0)
+        {
+            return LicenseState.Fail(LicenseStatus.Missing, FailureMessage(LicenseStatus.Missing));
+        }
+
+        if (!TryResolveEndpoint(settings.ActivationEndpoint, LicenseProtocol.ActivatePath, settings, out Uri? endpoint, out LicenseState? rejected))
+        {
+            return rejected!;
+        }
+
+        LicenseEntitlementResponse? response;
+        try
+        {
+            using HttpClient client = new()
+            {
+                Timeout = TimeSpan.FromSeconds(Math.Clamp(settings.RequestTimeoutSeconds, 3, 10))
+            };
+
+            ActivationRequest request = new()
+            {
+                ProductId = settings.ProductId,
+                ActivationCode = code,
+                DeviceId = CurrentDeviceId,
+                DeviceName = Environment.MachineName,
+                AppVersion = AppVersionInfo.InformationalVersion,
+                ProtocolVersion = LicenseProtocol.Version,
+                SignatureAlgorithm = LicenseProtocol.SignatureAlgorithm,
+                SignaturePayloadVersion = LicenseProtocol.SignaturePayloadVersion
+            };
+
+            using HttpRequestMessage message = new(HttpMethod.Post, endpoint)
+            {
+                Content = new StringContent(JsonSerializer.Serialize(request, JsonOptions), Encoding.UTF8, "application/json")
+            };
+            message.Headers.Add("X-License-Protocol", LicenseProtocol.Version);
+
+            using HttpResponseMessage httpResponse = await client.SendAsync(message, token).ConfigureAwait(false);
+            string body = await httpResponse.Content.ReadAsStringAsync(token).ConfigureAwait(false);
+            response = TryParseResponse(body);
+            if (response is null)
+            {
+                // A refusal may come with a 4xx status and a JSON body; only a reply without a
+                // readable body is judged by its status code.
+                int statusCode = (int)httpResponse.StatusCode;
+                AppLogService.Error($"Licence activation returned no readable answer. HttpStatus={statusCode}.");
+                LicenseStatus status = statusCode >= 500 ? LicenseStatus.ServerUnavailable : LicenseStatus.Failed;
+                return LicenseState.Fail(status, FailureMessage(status));
+            }
+        }
+        catch (OperationCanceledException) when (token.IsCancellationRequested)
+        {
+            throw;
+        }
+        catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException or IOException)
+        {
+            AppLogService.Error("Licence activation could not reach the server.", ex);
+            return LicenseState.Fail(LicenseStatus.ServerUnavailable, FailureMessage(LicenseStatus.ServerUnavailable));
+        }
+        catch (Exception ex)
+        {
+            // The dialog handles only cancellation, so any other fault becomes a failed state.
+            AppLogService.Error("Unexpected licence activation failure.", ex);
+            return LicenseState.Fail(LicenseStatus.Failed, FailureMessage(LicenseStatus.Failed));
+        }
+
+        if (!response.IsOk)
+        {
+            LicenseStatus status = MapRefusal(response.Code);
+            AppLogService.Info($"Licence activation refused. Code={response.Code}, Status={status}, RequestId={response.RequestId}, Message={response.Message}.");
+            return LicenseState.Fail(status, FailureMessage(status));
+        }
+
+        DateTimeOffset now = DateTimeOffset.UtcNow;
+        LicenseRecord record = CreateRecord(settings, code, response, now);
+        LicenseState state = Evaluate(record, settings, now);
+        if (state.Status != LicenseStatus.Active)
+        {
+            AppLogService.Info($"Licence activation answer rejected locally. Status={state.Status}, RequestId={response.RequestId}.");
+            return state;
+        }
+
+        try
+        {
+            WriteRecord(record);
+        }
+        catch (Exception ex)
+        {
+            AppLogService.Error("Failed to store the activated licence.", ex);
+            return LicenseState.Fail(LicenseStatus.Failed, FailureMessage(LicenseStatus.Failed));
+        }
+
+        lock (_syncRoot)
+        {
+            _sessionConfirmedKey = ConfirmationKey(record);
+        }
+
+        AppLogService.Info($"Licence activated. LicenseId={record.LicenseId}, Entitlement={record.Entitlement}, ExpiresAt={record.ExpiresAt:O}.");
+        return state;
+    }
+
+    /// <summary>
+    /// The canonical text the server signs with RSA-SHA256 and PKCS#1 v1.5 padding (the signature is
+    /// sent base64-encoded): the payload version, product id, licence id, key hash, device id, plan,
+    /// entitlement and device limit, then the issue, validation and expiry times as Unix seconds
+    /// (empty when absent), joined by "\n". The values are those of the stored record, so a blank
+    /// plan reads "Professional", the entitlement is normalised, a missing device limit is the
+    /// default, a missing key hash is the lowercase SHA-256 of the code and a missing device id is
+    /// the one this device sent. A signing server sends the validation time it signed.
+    /// </summary>
+    internal static string BuildSignaturePayload(LicenseRecord record)
+    {
+        return string.Join("\n",
+            LicenseProtocol.SignaturePayloadVersion,
+            record.ProductId,
+            record.LicenseId,
+            record.LicenseKeyHash,
+            record.DeviceId,
+            record.PlanName,
+            record.Entitlement,
+            record.DeviceLimit.ToString(CultureInfo.InvariantCulture),
+            FormatTime(record.IssuedAt),
+            FormatTime(record.LastValidatedAt),
+            FormatTime(record.ExpiresAt));
+    }
+
+    /// <summary>
+    /// Judges a record in a fixed order: presence, product, device, signature, expiry, then the
+    /// offline grace counted from the last time the server confirmed it.
+    /// </summary>
+    private static LicenseState Evaluate(LicenseRecord? record, LicenseSettings settings, DateTimeOffset now)
+    {
+        if (record is null || !string.Equals(record.ProductId, settings.ProductId, StringComparison.OrdinalIgnoreCase))
+        {
+            return LicenseState.Fail(LicenseStatus.Missing, string.Empty);
+        }
+
+        if (!string.Equals(record.DeviceId, CurrentDeviceId, StringComparison.OrdinalIgnoreCase))
+        {
+            return LicenseState.Fail(LicenseStatus.InvalidDevice, FailureMessage(LicenseStatus.InvalidDevice));
+        }
+
+        if (settings.EnforceLicenseSignature && !VerifySignature(record, settings.LicenseSignaturePublicKey))
+        {
+            return LicenseState.Fail(LicenseStatus.InvalidSignature, FailureMessage(LicenseStatus.InvalidSignature));
+        }
+
+        if (record.ExpiresAt is { } expiresAt && expiresAt <= now)
+        {
+            return LicenseState.Fail(LicenseStatus.Expired, FailureMessage(LicenseStatus.Expired));
+        }
+
+        // Past its offline grace the licence needs the server's confirmation again.
+        if (now - record.LastValidatedAt > TimeSpan.FromDays(Math.Max(0, settings.AllowOfflineGraceDays)))
+        {
+            return LicenseState.Fail(LicenseStatus.ServerUnavailable, FailureMessage(LicenseStatus.ServerUnavailable));
+        }
+
+        return LicenseState.Active(record.PlanName, record.ExpiresAt, record.Entitlement, record.DeviceLimit, record.DeviceUsed);
+    }
+
+    private static bool VerifySignature(LicenseRecord record, string publicKey)
+    {
+        if (string.IsNullOrWhiteSpace(record.Signature) || string.IsNullOrWhiteSpace(publicKey))
+        {
+            return false;
+        }
+
+        try
+        {
+            using RSA rsa = RSA.Create();
+            if (publicKey.Contains("-----BEGIN", StringComparison.Ordinal))
+            {
+                rsa.ImportFromPem(publicKey);
+            }
+            else
+            {
+                rsa.ImportSubjectPublicKeyInfo(Convert.FromBase64String(publicKey.Trim()), out _);
+            }
+
+            return rsa.VerifyData(
+                Encoding.UTF8.GetBytes(BuildSignaturePayload(record)),
+                Convert.FromBase64String(record.Signature.Trim()),
+                HashAlgorithmName.SHA256,
+                RSASignaturePadding.Pkcs1);
+        }
+        catch (Exception ex) when (ex is FormatException or CryptographicException or ArgumentException)
+        {
+            AppLogService.Error($"Licence signature ({LicenseProtocol.SignatureAlgorithm}) could not be checked.", ex);
+            return false;
+        }
+    }
+
+    /// <summary>
+    /// An empty endpoint fails as unavailable, since this build has no server to ask. Only HTTPS is
+    /// accepted, and plain HTTP only to a loopback host when AllowInsecureLocalLicenseEndpoints is
+    /// set. An endpoint given without a path gets the protocol path for the call.
+    /// </summary>
+    private static bool TryResolveEndpoint(string? configured, string protocolPath, LicenseSettings settings, out Uri? endpoint, out LicenseState? failure)
+    {
+        endpoint = null;
+        failure = null;
+        if (string.IsNullOrWhiteSpace(configured))
+        {
+            AppLogService.Error("Licence endpoint is not configured.");
+            failure = LicenseState.Fail(LicenseStatus.ServerUnavailable, FailureMessage(LicenseStatus.ServerUnavailable));
+            return false;
+        }
+
+        if (!Uri.TryCreate(configured.Trim(), UriKind.Absolute, out Uri? uri)
+            || !(uri.Scheme == Uri.UriSchemeHttps
+                || (settings.AllowInsecureLocalLicenseEndpoints && uri.Scheme == Uri.UriSchemeHttp && uri.IsLoopback)))
+        {
+            AppLogService.Error("Licence security validation rejected the endpoint.");
+            failure = LicenseState.Fail(LicenseStatus.Failed, FailureMessage(LicenseStatus.Failed));
+            return false;
+        }
+
+        endpoint = uri.AbsolutePath is "" or "/" ? new Uri(uri, protocolPath) : uri;
+        return true;
+    }
+
+    private static LicenseEntitlementResponse? TryParseResponse(string body)
+    {
+        if (string.IsNullOrWhiteSpace(body))
+        {
+            return null;
+        }
+
+        try
+        {
+            return JsonSerializer.Deserialize<LicenseEntitlementResponse>(body, JsonOptions);
+        }
+        catch (JsonException ex)
+        {
+            AppLogService.Error("Licence server answer is not valid JSON.", ex);
+            return null;
+        }
+    }
+
+    /// <summary>
+    /// Refusal codes name a status in snake or Pascal case ("device_limit_exceeded",
+    /// "InvalidDevice"), plus a few server aliases. A usable status or an unknown code counts as a
+    /// plain failure, since a refusal can never grant use.
+    /// </summary>
+    private static LicenseStatus MapRefusal(string? code)
+    {
+        string normalized = (code ?? string.Empty).Trim().Replace("_", string.Empty).Replace("-", string.Empty).ToLowerInvariant();
+        switch (normalized)
+        {
+            case "notfound" or "invalidcode" or "invalid":
+                return LicenseStatus.Missing;
+            case "devicelimit":
+                return LicenseStatus.DeviceLimitExceeded;
+            case "unavailable" or "maintenance":
+                return LicenseStatus.ServerUnavailable;
+        }
+
+        return normalized.Length > 0
+            && char.IsLetter(normalized[0])
+            && Enum.TryParse(normalized, ignoreCase: true, out LicenseStatus status)
+            && status is not (LicenseStatus.NotRequired or LicenseStatus.Active or LicenseStatus.Grace)
+                ? status
+                : LicenseStatus.Failed;
+    }
+
+    /// <summary>
+    /// The same texts the activation dialog shows for each status.
+    /// </summary>
+    private static string FailureMessage(LicenseStatus status)
+    {
+        return L(status switch
+        {
+            LicenseStatus.Missing => "License.ActivateInvalidCode",
+            LicenseStatus.Expired => "License.ActivateExpired",
+            LicenseStatus.Revoked => "License.ActivateRevoked",
+            LicenseStatus.InvalidDevice => "License.ActivateInvalidDevice",
+            LicenseStatus.InvalidSignature => "License.ActivateInvalidSignature",
+            LicenseStatus.DeviceLimitExceeded => "License.ActivateDeviceLimit",
+            LicenseStatus.ServerUnavailable => "License.ActivateServerUnavailable",
+            _ => "License.ActivateRejected"
+        });
+    }
+
+    private static LicenseRecord CreateRecord(LicenseSettings settings, string code, LicenseEntitlementResponse response, DateTimeOffset now)
+    {
+        return new LicenseRecord
+        {
+            ProductId = settings.ProductId,
+            LicenseKey = code,
+            LicenseKeyHash = string.IsNullOrWhiteSpace(response.LicenseKeyHash)
+                ? Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(code))).ToLowerInvariant()
+                : response.LicenseKeyHash.Trim(),
+            LicenseId = response.LicenseId?.Trim() ?? string.Empty,
+            Token = response.Token ?? string.Empty,
+            PlanName = string.IsNullOrWhiteSpace(response.PlanName) ? LicenseProtocol.PlanProfessional : response.PlanName.Trim(),
+            Entitlement = LicenseProtocol.NormalizeEntitlement(response.Entitlement, response.ExpiresAt),
+            DeviceLimit = response.DeviceLimit > 0 ? response.DeviceLimit : LicenseProtocol.DefaultDeviceLimit,
+            DeviceUsed = response.DeviceUsed,
+            DeviceId = string.IsNullOrWhiteSpace(response.DeviceId) ? CurrentDeviceId : response.DeviceId.Trim(),
+            Signature = response.Signature?.Trim() ?? string.Empty,
+            ExpiresAt = response.ExpiresAt,
+            IssuedAt = response.IssuedAt,
+            ActivatedAt = now,
+            LastValidatedAt = response.ValidatedAt ?? now
+        };
+    }
+
+    private static string ConfirmationKey(LicenseRecord record)
+    {
+        return string.Join("|", record.LicenseId, record.DeviceId, record.LastValidatedAt.UtcTicks.ToString(CultureInfo.InvariantCulture), record.Signature);
+    }
+
+    private static string FormatTime(DateTimeOffset? value)
+    {
+        return value?.ToUnixTimeSeconds().ToString(CultureInfo.InvariantCulture) ?? string.Empty;
+    }
+
+    /// <summary>
+    /// An absent, undecryptable or unreadable record gives null, which reads as no licence.
+    /// </summary>
+    private static LicenseRecord? ReadRecord()
+    {
+        try
+        {
+            string path = RecordPath;
+            if (!File.Exists(path))
+            {
+                return null;
+            }
+
+            byte[] data = File.ReadAllBytes(path);
+            byte[] json = OperatingSystem.IsWindows() ? Unprotect(data) : data;
+            return JsonSerializer.Deserialize<LicenseRecord>(json, JsonOptions);
+        }
+        catch (Exception ex)
+        {
+            AppLogService.Error("Stored licence could not be read and has been ignored.", ex);
+            return null;
+        }
+    }
+
+    /// <summary>
+    /// Written to a temp file and then moved, as the update policy cache is, so a crash never
+    /// leaves a half-written licence. DPAPI protects it where Windows provides it.
+    /// </summary>
+    private static void WriteRecord(LicenseRecord record)
+    {
+        byte[] json = JsonSerializer.SerializeToUtf8Bytes(record, JsonOptions);
+        byte[] data = OperatingSystem.IsWindows() ? Protect(json) : json;
+        Directory.CreateDirectory(ApplicationDataPaths.Root);
+        string path = RecordPath;
+        string temp = path + ".tmp";
+        File.WriteAllBytes(temp, data);
+        File.Move(temp, path, overwrite: true);
+    }
+
+    // DPAPI lives in a Windows-only assembly, so it is touched only from these methods.
+    [SupportedOSPlatform("windows")]
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private static byte[] Protect(byte[] data)
+    {
+        return ProtectedData.Protect(data, Encoding.UTF8.GetBytes("PhotoAny.License.v1"), DataProtectionScope.CurrentUser);
+    }
+
+    [SupportedOSPlatform("windows")]
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private static byte[] Unprotect(byte[] data)
+    {
+        return ProtectedData.Unprotect(data, Encoding.UTF8.GetBytes("PhotoAny.License.v1"), DataProtectionScope.CurrentUser);
+    }
+
+    private static string ResolveDeviceId()
+    {
+        string source = string.Empty;
+        try
+        {
+            if (OperatingSystem.IsWindows())
+            {
+                source = ReadMachineGuid();
+            }
+        }
+        catch (Exception ex)
+        {
+            AppLogService.Error("Machine id could not be read; the machine name is used instead.", ex);
+        }
+
+        if (string.IsNullOrWhiteSpace(source))
+        {
+            source = Environment.MachineName;
+        }
+
+        return Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes("photoany-device|" + source.Trim()))).ToLowerInvariant();
+    }
+
+    [SupportedOSPlatform("windows")]
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private static string ReadMachineGuid()
+    {
+        using RegistryKey baseKey = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64);
+        using RegistryKey? key = baseKey.OpenSubKey(@"SOFTWARE\Microsoft\Cryptography");
+        return key?.GetValue("MachineGuid") as string ?? string.Empty;
+    }
+
+    private sealed class ActivationRequest
+    {
+        public string ProductId { get; set; } = string.Empty;
+        public string ActivationCode { get; set; } = string.Empty;
+        public string DeviceId { get; set; } = string.Empty;
+        public string DeviceName { get; set; } = string.Empty;
+        public string AppVersion { get; set; } = string.Empty;
+        public string ProtocolVersion { get; set; } = string.Empty;
+        public string SignatureAlgorithm { get; set; } = string.Empty;
+        public string SignaturePayloadVersion { get; set; } = string.Empty;
+    }
+}
