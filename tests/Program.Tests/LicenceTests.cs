@@ -1,0 +1,146 @@
+using PhotoAny.Models;
+using PhotoAny.Services;
+using PhotoAny.Stubs;
+using Xunit;
+
+namespace PhotoAny.Tests;
+
+/// <summary>
+/// Gives one test its own data root (LocalApplicationData follows XDG_DATA_HOME), so trials,
+/// licences and settings never carry over between tests.
+/// </summary>
+internal sealed class IsolatedDataRoot : IDisposable
+{
+    private readonly string? _previous = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
+
+    public IsolatedDataRoot()
+    {
+        Path = System.IO.Path.Combine(TestDataRoot.Path, "root-" + Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(Path);
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path);
+    }
+
+    public string Path { get; }
+
+    public void Dispose() => Environment.SetEnvironmentVariable("XDG_DATA_HOME", _previous);
+}
+
+public class LicenceTests
+{
+    private const string Code = "AB-1234-5678-9ABC-DEF0";
+
+    [Fact]
+    public void StartingTheTrialOpensTheProgramForSevenDays()
+    {
+        using var root = new IsolatedDataRoot();
+        Assert.Equal(AppAccessKind.TrialNotStarted, AppAccessService.Refresh().Kind);
+        Assert.False(AppAccessService.Current.CanUseApplication);
+
+        AppAccessState started = AppAccessService.StartTrial();
+
+        Assert.Equal(AppAccessKind.TrialActive, started.Kind);
+        Assert.Equal(7, started.TrialRemainingDays);
+        Assert.Equal(TimeSpan.FromDays(7), started.TrialExpiresAtUtc - started.TrialStartedAtUtc);
+        Assert.True(AppAccessService.Refresh().CanUseApplication);
+    }
+
+    [Fact]
+    public void AnExpiredTrialCannotBeRestartedEvenWhenItsRecordIsLost()
+    {
+        using var root = new IsolatedDataRoot();
+        Assert.NotNull(TrialLicenseStore.StartOnce(DateTimeOffset.UtcNow.AddDays(-8), AppAccessService.TrialDuration));
+
+        Assert.Equal(AppAccessKind.TrialExpired, AppAccessService.Refresh().Kind);
+        Assert.Equal(AppAccessKind.TrialExpired, AppAccessService.StartTrial().Kind);
+        Assert.Null(TrialLicenseStore.StartOnce(DateTimeOffset.UtcNow, AppAccessService.TrialDuration));
+
+        File.Delete(Path.Combine(ApplicationDataPaths.Root, "trial.json"));
+        AppAccessState afterLoss = AppAccessService.StartTrial();
+        Assert.Equal(AppAccessKind.TrialExpired, afterLoss.Kind);
+        Assert.False(afterLoss.CanUseApplication);
+    }
+
+    [Fact]
+    public void SettingTheClockBackDoesNotGiveTheTrialMoreTime()
+    {
+        using var root = new IsolatedDataRoot();
+        DateTimeOffset now = DateTimeOffset.UtcNow;
+        TrialLicenseStore.StartOnce(now.AddDays(-3), AppAccessService.TrialDuration);
+
+        // The clock once read 3.5 days later; back at the real time, the trial counts from then.
+        TrialLicenseStore.ReadAndAdvance(now.AddDays(3.5));
+        Assert.Equal(now.AddDays(3.5), TrialLicenseStore.ReadAndAdvance(now.AddDays(-1))!.LastObservedUtc);
+        AppAccessState state = AppAccessService.Refresh();
+        Assert.Equal(AppAccessKind.TrialActive, state.Kind);
+        Assert.Equal(1, state.TrialRemainingDays);
+
+        // Once a time past the end was seen, going back does not reopen the trial.
+        TrialLicenseStore.ReadAndAdvance(now.AddDays(5));
+        Assert.Equal(AppAccessKind.TrialExpired, AppAccessService.Refresh().Kind);
+    }
+
+    [Fact]
+    public async Task ActivationRefusedByTheServerStoresNothingAndLeavesTheGateClosed()
+    {
+        using var root = new IsolatedDataRoot();
+        using var server = new LicenseServerStandIn();
+        File.WriteAllText(Path.Combine(ApplicationDataPaths.Config, "license_settings.json"),
+            File.ReadAllText(StubFiles.Path("license_settings.refusing.json"))
+                .Replace(LicenseServerStandIn.DefaultAuthority, server.Authority));
+
+        LicenseState result = await LicenseService.Instance.ActivateAsync(LicenseSettingsService.Load(), Code, CancellationToken.None);
+
+        Assert.Equal(1, server.RequestCount);
+        Assert.Equal(LicenseStatus.Missing, result.Status);
+        Assert.False(result.IsUsable);
+        Assert.Null(LicenseService.Instance.GetLocalLicenseRecordSnapshot());
+        AppAccessState access = AppAccessService.Refresh();
+        Assert.Equal(AppAccessKind.TrialNotStarted, access.Kind);
+        Assert.Equal(LicenseStatus.Missing, access.LicenseState.Status);
+    }
+
+    [Fact]
+    public async Task ActivationWithoutAConfiguredEndpointFailsWithItsMessage()
+    {
+        using var root = new IsolatedDataRoot();
+        // A broken settings file falls back to the defaults, whose endpoints are empty.
+        File.WriteAllText(Path.Combine(ApplicationDataPaths.Config, "license_settings.json"), "{ \"activationEndpoint\": ");
+
+        LicenseState result = await LicenseService.Instance.ActivateAsync(LicenseSettingsService.Load(), Code, CancellationToken.None);
+
+        Assert.Equal(LicenseStatus.ServerUnavailable, result.Status);
+        Assert.Equal(LocalizationService.Get("License.ActivateServerUnavailable", LocalizationService.CurrentLanguage), result.Message);
+        Assert.Null(LicenseService.Instance.GetLocalLicenseRecordSnapshot());
+    }
+
+    [Fact]
+    public async Task OnlyHttpsOrLoopbackHttpWhenAllowedReachesALicenceServer()
+    {
+        using var root = new IsolatedDataRoot();
+        using var server = new LicenseServerStandIn();
+
+        LicenseState plainHttp = await LicenseService.Instance.ActivateAsync(
+            new LicenseSettings { ActivationEndpoint = server.BaseUrl }, Code, CancellationToken.None);
+        LicenseState remoteHttp = await LicenseService.Instance.ActivateAsync(
+            new LicenseSettings { ActivationEndpoint = "http://licence.invalid", AllowInsecureLocalLicenseEndpoints = true }, Code, CancellationToken.None);
+
+        Assert.Equal(LicenseStatus.Failed, plainHttp.Status);
+        Assert.Equal(LicenseStatus.Failed, remoteHttp.Status);
+        Assert.Equal(0, server.RequestCount);
+    }
+
+    [Fact]
+    public void DeveloperSwitchesAndRequireLicenseOffDoNotOpenTheProgram()
+    {
+        using var root = new IsolatedDataRoot();
+        File.WriteAllText(Path.Combine(ApplicationDataPaths.Config, "license_settings.json"),
+            "{ \"requireSubscription\": false, \"allowLocalDeveloperBypass\": true, \"allowUnsignedLicenseResponses\": true }");
+        LicenseSettings settings = LicenseSettingsService.Load();
+        Assert.True(settings.AllowLocalDeveloperBypass);
+
+        Assert.Equal(LicenseStatus.Missing, LicenseService.Instance.VerifyCachedLicense(settings).Status);
+        AppAccessState access = AppAccessService.Refresh();
+        Assert.Equal(AppAccessKind.TrialNotStarted, access.Kind);
+        Assert.False(access.CanUseApplication);
+    }
+}
