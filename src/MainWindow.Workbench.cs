@@ -1,0 +1,154 @@
+using System.Windows;
+using PhotoAny.Models;
+using PhotoAny.Services;
+using PhotoAny.Windows;
+
+namespace PhotoAny;
+
+/// <summary>
+/// The image workbench: one dialog per workspace, opened by the reference manager's workbench
+/// requests (a reference's edit, crop, OCR... and its GIF split and merge) and saving back through
+/// the manager.
+/// </summary>
+public partial class MainWindow
+{
+    private readonly Dictionary<string, ImageWorkbenchDialog> _imageWorkbenchDialogs = new(StringComparer.OrdinalIgnoreCase);
+
+    partial void InitializeWorkbenchHost()
+    {
+        _referenceImageManager.ImageWorkbenchRequested += request => RunOnUiThread(() => OpenImageWorkbench(request));
+        _referenceImageManager.GifWorkbenchRequested += request => RunOnUiThread(() => OpenGifWorkbench(request));
+    }
+
+    partial void ApplyThemeToWorkbenches(AppThemeMode themeMode)
+    {
+        foreach (var dialog in _imageWorkbenchDialogs.Values)
+        {
+            dialog.RefreshTheme(themeMode);
+        }
+    }
+
+    /// <summary>
+    /// An open dialog for the request's workspace takes the image in and switches to the asked
+    /// tab; otherwise a new dialog opens on it.
+    /// </summary>
+    private void OpenImageWorkbench(ImageWorkbenchRequest request)
+    {
+        if (_imageWorkbenchDialogs.TryGetValue(request.WorkspaceId, out var existing))
+        {
+            existing.ImportRequest(request);
+            BringToFront(existing);
+            return;
+        }
+
+        ShowNewImageWorkbench(new ImageWorkbenchDialog(request));
+    }
+
+    /// <summary>
+    /// GIF split opens the GIF tab; GIF merge opens the home tab, where the sprite-sheet-to-GIF
+    /// workflow runs. The image goes in as a request of the current workspace, tied to the
+    /// reference it came from when one shows that file.
+    /// </summary>
+    private void OpenGifWorkbench(GifWorkbenchRequest request)
+    {
+        var workspaceId = _referenceImageManager.CurrentWorkspace.Id;
+        var tab = request.InitialTab == GifWorkbenchTab.Merge ? ImageWorkbenchTab.Home : ImageWorkbenchTab.GifSplit;
+        if (request.Source is null)
+        {
+            if (_imageWorkbenchDialogs.TryGetValue(workspaceId, out var open))
+            {
+                open.SelectTab(tab);
+                BringToFront(open);
+                return;
+            }
+
+            var empty = new ImageWorkbenchDialog(workspaceId);
+            empty.SelectTab(tab);
+            ShowNewImageWorkbench(empty);
+            return;
+        }
+
+        var referenceId = string.IsNullOrWhiteSpace(request.SourcePath)
+            ? string.Empty
+            : _referenceImageManager.GetCurrentReferenceStates()
+                  .FirstOrDefault(state => string.Equals(state.SourcePath, request.SourcePath, StringComparison.OrdinalIgnoreCase))?.Id
+              ?? string.Empty;
+        OpenImageWorkbench(new ImageWorkbenchRequest(workspaceId, referenceId, request.Source, tab, request.SourcePath));
+    }
+
+    private void ShowNewImageWorkbench(ImageWorkbenchDialog dialog)
+    {
+        var workspaceId = dialog.WorkspaceId;
+        dialog.TextRecognitionService = new WindowsImageTextRecognitionService();
+        dialog.WorkspaceReferenceProvider = () =>
+            string.Equals(_referenceImageManager.CurrentWorkspace.Id, workspaceId, StringComparison.OrdinalIgnoreCase)
+                ? _referenceImageManager.GetCurrentReferenceStates()
+                : _referenceImageManager.GetWorkspaceReferenceStatesSnapshot(workspaceId);
+        dialog.ApplyCurrentRequested += async (_, args) =>
+        {
+            if (string.IsNullOrWhiteSpace(args.ReferenceId))
+            {
+                args.Succeeded = false;
+                args.Message = L("ImageWorkbench.ReferenceMissing");
+                return;
+            }
+
+            var (success, message) = await _referenceImageManager.ApplyWorkbenchImageAsync(workspaceId, args.ReferenceId, args.Image);
+            args.Succeeded = success;
+            args.Message = message;
+            if (success)
+            {
+                _uiRefreshCoordinator.RefreshAllUi();
+            }
+        };
+        dialog.SaveAsNewRequested += async (_, args) =>
+        {
+            var (success, message, referenceId) = await _referenceImageManager.SaveWorkbenchImageAsNewAsync(workspaceId, args.Image);
+            args.Succeeded = success;
+            args.Message = message;
+            args.CreatedReferenceId = referenceId;
+            if (success)
+            {
+                _uiRefreshCoordinator.RefreshAllUi();
+            }
+        };
+        dialog.ImportTextRequested += (_, args) =>
+        {
+            // Text references are added to the current workspace, so a dialog of another
+            // workspace cannot add one.
+            if (!string.Equals(_referenceImageManager.CurrentWorkspace.Id, workspaceId, StringComparison.OrdinalIgnoreCase))
+            {
+                args.Succeeded = false;
+                NotifyUser(L("ImageWorkbench.WorkspaceChanged"), UserNotificationType.Warning, "image-workbench.text-import");
+                return;
+            }
+
+            _referenceImageManager.CreateTextReference(args.Text);
+            args.Succeeded = true;
+            _uiRefreshCoordinator.RefreshAllUi();
+        };
+        dialog.GifSplitRequested += request => OpenGifWorkbench(request);
+        dialog.Closed += (_, _) =>
+        {
+            if (_imageWorkbenchDialogs.TryGetValue(workspaceId, out var current) && ReferenceEquals(current, dialog))
+            {
+                _imageWorkbenchDialogs.Remove(workspaceId);
+            }
+        };
+        _imageWorkbenchDialogs[workspaceId] = dialog;
+        WindowBoundsService.PrepareModelessWindow(dialog, this);
+        dialog.Show();
+        dialog.Activate();
+    }
+
+    private static void BringToFront(Window window)
+    {
+        if (window.WindowState == WindowState.Minimized)
+        {
+            window.WindowState = WindowState.Normal;
+        }
+
+        window.Show();
+        window.Activate();
+    }
+}
