@@ -28,6 +28,8 @@ public partial class MainWindow
 
     partial void ApplyThemeToWorkbenches(AppThemeMode themeMode);
 
+    partial void CloseWorkbenchesForExit();
+
     // ----- Floating dock -----
 
     /// <summary>

@@ -29,6 +29,18 @@ public partial class MainWindow
     }
 
     /// <summary>
+    /// On a real exit the dialogs close without their unsaved-changes question, which could not be
+    /// answered while the application shuts down.
+    /// </summary>
+    partial void CloseWorkbenchesForExit()
+    {
+        foreach (var dialog in _imageWorkbenchDialogs.Values.ToList())
+        {
+            dialog.CloseDiscardingChanges();
+        }
+    }
+
+    /// <summary>
     /// An open dialog for the request's workspace takes the image in and switches to the asked
     /// tab; otherwise a new dialog opens on it.
     /// </summary>

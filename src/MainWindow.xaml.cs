@@ -441,6 +441,7 @@ public partial class MainWindow : Window
         _canAcceptAuthorizedCommands = false;
         AppLogService.Info("Real exit requested.");
         SaveWindowBounds();
+        RunShutdownStep("image workbench", () => CloseWorkbenchesForExit());
         RunShutdownStep("reference windows", _referenceImageManager.ShutdownRuntimeWindows);
         RunShutdownStep("input hook", () => _globalInputHookService?.Dispose());
         RunShutdownStep("floating dock", () => _floatingDock?.Close());
