@@ -35,7 +35,9 @@ public class LocalizationTests
     public void EveryKeyLiteralInTheSources_HasAnEntry()
     {
         var src = FindSourceRoot();
-        var keyCall = new Regex(@"\b(?:L|T|Get|localize)\(\s*""([A-Z][A-Za-z0-9]*(?:\.[A-Za-z0-9]+)+)""");
+        // Keys are dotted names such as "Buttons.Cancel"; style keys ("PhotoAny.Button.Primary") and
+        // the shell's COM name are the only other literals of that shape.
+        var keyLiteral = new Regex(@"""([A-Z][A-Za-z0-9]*(?:\.[A-Z][A-Za-z0-9]*)+)""");
         var locTag = new Regex(@"""loc:([^""]+)""");
         var missing = new SortedSet<string>();
         foreach (var file in Directory.EnumerateFiles(src, "*.*", SearchOption.AllDirectories)
@@ -44,10 +46,13 @@ public class LocalizationTests
                                     && !path.Contains($"{Path.DirectorySeparatorChar}bin{Path.DirectorySeparatorChar}")))
         {
             var text = File.ReadAllText(file);
-            foreach (Match match in keyCall.Matches(text).Concat(locTag.Matches(text)))
+            var keys = file.EndsWith(".cs") && !file.EndsWith("LocalizationService.Tables.cs")
+                ? keyLiteral.Matches(Regex.Replace(text, @"//[^\n]*", string.Empty))
+                : Enumerable.Empty<Match>();
+            foreach (Match match in keys.Concat(locTag.Matches(text)))
             {
                 var key = match.Groups[1].Value;
-                if (!LocalizationService.HasKey(key))
+                if (!key.StartsWith("PhotoAny.") && key != "Shell.Application" && !LocalizationService.HasKey(key))
                 {
                     missing.Add($"{Path.GetFileName(file)}: {key}");
                 }
