@@ -21,8 +21,7 @@ public partial class MainWindow
     private WindowEnvironmentEventSource? _windowEnvironmentEventSource;
 
     /// <summary>
-    /// Wires the image workbench to the reference manager; lives in MainWindow.Workbench.cs, which
-    /// is built once the workbench dialog is.
+    /// Wires the image workbench to the reference manager; lives in MainWindow.Workbench.cs.
     /// </summary>
     partial void InitializeWorkbenchHost();
 
@@ -45,22 +44,13 @@ public partial class MainWindow
 
         if (!MainWindowRules.IsFloatingDockVisible(_generalSettings))
         {
-            if (_floatingDock is { IsVisible: true } visibleDock)
-            {
-                visibleDock.Hide();
-                TelemetryService.Track(TelemetryEventNames.FloatingDockHidden);
-            }
-
+            _floatingDock?.Hide();
             return;
         }
 
         var dock = EnsureFloatingDock();
         dock.SetExpanded(_generalSettings.ShowShortcutDock);
-        if (!dock.IsVisible)
-        {
-            dock.Show();
-            TelemetryService.Track(TelemetryEventNames.FloatingDockShown, "expanded", _generalSettings.ShowShortcutDock);
-        }
+        dock.Show();
     }
 
     private FloatingDockWindow EnsureFloatingDock()
@@ -71,16 +61,16 @@ public partial class MainWindow
         }
 
         var dock = new FloatingDockWindow(() => _inputSettings);
-        dock.ScreenshotRequested += (_, _) => RunDockAction("screenshot", () => _ = CaptureScreenshotAsync());
-        dock.PasteRequested += (_, _) => RunDockAction("paste", () => _ = _referenceCreationController.CreateFromClipboardAsync(showWorkspaceAfterCreate: false));
-        dock.WebImageImportRequested += (_, _) => RunDockAction("web_image_import", OpenWorkspaceWebImageImport);
-        dock.LockToggleRequested += (_, _) => RunDockAction("lock", ToggleTraceAssistFromShortcut);
-        dock.HideWorkspaceRequested += (_, _) => RunDockAction("hide_workspace", ToggleWorkspaceHiddenFromShortcut);
-        dock.PreviousWorkspaceRequested += (_, _) => RunDockAction("previous_workspace", () => SwitchWorkspaceFromDock(moveNext: false));
-        dock.NextWorkspaceRequested += (_, _) => RunDockAction("next_workspace", () => SwitchWorkspaceFromDock(moveNext: true));
-        dock.PdfWorkbenchRequested += (_, _) => RunDockAction("pdf_workbench", OpenPdfWorkbench);
-        dock.ColorPickerRequested += (_, _) => RunDockAction("color_picker", OpenScreenColorPicker);
-        dock.OpenControlPanelRequested += (_, _) => RunDockAction("open_control_panel", ShowControlPanel);
+        dock.ScreenshotRequested += (_, _) => _ = CaptureScreenshotAsync();
+        dock.PasteRequested += (_, _) => _ = _referenceCreationController.CreateFromClipboardAsync(showWorkspaceAfterCreate: false);
+        dock.WebImageImportRequested += (_, _) => OpenWorkspaceWebImageImport();
+        dock.LockToggleRequested += (_, _) => ToggleTraceAssistFromShortcut();
+        dock.HideWorkspaceRequested += (_, _) => ToggleWorkspaceHiddenFromShortcut();
+        dock.PreviousWorkspaceRequested += (_, _) => SwitchWorkspaceFromDock(moveNext: false);
+        dock.NextWorkspaceRequested += (_, _) => SwitchWorkspaceFromDock(moveNext: true);
+        dock.PdfWorkbenchRequested += (_, _) => OpenPdfWorkbench();
+        dock.ColorPickerRequested += (_, _) => OpenScreenColorPicker();
+        dock.OpenControlPanelRequested += (_, _) => ShowControlPanel();
         dock.Closed += (_, _) =>
         {
             if (ReferenceEquals(_floatingDock, dock))
@@ -113,12 +103,6 @@ public partial class MainWindow
                 _floatingDock?.Show();
             }
         }
-    }
-
-    private static void RunDockAction(string action, Action run)
-    {
-        TelemetryService.Track(TelemetryEventNames.FloatingDockActionUsed, "action", action);
-        run();
     }
 
     private void SwitchWorkspaceFromDock(bool moveNext)
