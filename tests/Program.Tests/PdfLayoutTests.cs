@@ -8,16 +8,9 @@ namespace PhotoAny.Tests;
 public class PdfLayoutTests
 {
     [Fact]
-    public void Pages_fit_the_image_centred_inside_the_margin_of_an_a4_page()
+    public void Square_and_tall_images_get_a_portrait_page_and_fit_inside_the_margin()
     {
-        var wide = PdfDocumentService.ComputePageLayout(1000, 500);
-        Assert.Equal((841.89, 595.28), (wide.PageWidth, wide.PageHeight));
-        Assert.Equal(24, wide.ImageX, 6);
-        Assert.Equal(793.89, wide.ImageWidth, 6);
-        Assert.Equal(396.945, wide.ImageHeight, 6);
-        Assert.Equal(99.1675, wide.ImageY, 6);
-
-        // Square and tall images get a portrait page and are limited by the longer side.
+        // The wide case is checked in the written PDF below.
         var square = PdfDocumentService.ComputePageLayout(300, 300);
         Assert.Equal((595.28, 841.89), (square.PageWidth, square.PageHeight));
         Assert.Equal(547.28, square.ImageWidth, 6);
