@@ -59,7 +59,7 @@ public partial class MainWindow
             return;
         }
 
-        ToggleWorkspaceHiddenFromShortcut();
+        _referenceRuntimeController.ToggleWorkspaceHidden();
     }
 
     private void TraceAssistEnabledSwitch_Click(object sender, RoutedEventArgs e)
@@ -71,7 +71,7 @@ public partial class MainWindow
             return;
         }
 
-        ToggleTraceAssistFromShortcut();
+        _referenceRuntimeController.ToggleTraceAssistMode();
     }
 
     private void TraceAutoOpacitySwitch_Click(object sender, RoutedEventArgs e)
@@ -94,34 +94,6 @@ public partial class MainWindow
         }
 
         _referenceRuntimeController.ToggleTraceAutoOpacitySetting();
-    }
-
-    /// <summary>
-    /// Shared by the dashboard switch, the dock and the shortcut; the first use also completes the
-    /// matching onboarding step.
-    /// </summary>
-    private void ToggleWorkspaceHiddenFromShortcut()
-    {
-        _referenceRuntimeController.ToggleWorkspaceHidden();
-        CompleteOnboardingStep(settings => settings.OnboardingHideWorkspaceCompleted, settings => settings.OnboardingHideWorkspaceCompleted = true);
-    }
-
-    private void ToggleTraceAssistFromShortcut()
-    {
-        _referenceRuntimeController.ToggleTraceAssistMode();
-        CompleteOnboardingStep(settings => settings.OnboardingTraceAssistCompleted, settings => settings.OnboardingTraceAssistCompleted = true);
-    }
-
-    private void CompleteOnboardingStep(Func<GeneralSettings, bool> isDone, Action<GeneralSettings> markDone)
-    {
-        if (isDone(_generalSettings))
-        {
-            return;
-        }
-
-        markDone(_generalSettings);
-        GeneralSettingsService.Save(_generalSettings);
-        _uiRefreshCoordinator.Refresh(UiRefreshScope.Onboarding);
     }
 
     // ----- Workspace page header -----

@@ -8,8 +8,8 @@ namespace PhotoAny;
 
 /// <summary>
 /// The main window's rules that touch no WPF type: the start-with-Windows command, the saved
-/// window bounds, the diagnostics archive, the settings reset and the onboarding step. MainWindow
-/// applies them to its controls; keeping them here lets them run where no window can.
+/// window bounds, the diagnostics archive and the settings reset. MainWindow applies them to its
+/// controls; keeping them here lets them run where no window can.
 /// </summary>
 internal static class MainWindowRules
 {
@@ -29,7 +29,6 @@ internal static class MainWindowRules
         "input_settings.json",
         "language_settings.json",
         "app_state.json",
-        "workspace_index.json",
         "main_window_bounds.json"
     ];
 
@@ -166,37 +165,5 @@ internal static class MainWindowRules
         settings.EnableAnonymousUsageStatistics = defaults.EnableAnonymousUsageStatistics;
         settings.AllowClipboardNetworkImages = defaults.AllowClipboardNetworkImages;
         settings.MainPanelCloseBehavior = defaults.MainPanelCloseBehavior;
-    }
-
-    /// <summary>
-    /// The dock window is on screen when the setting asks for it, or when the shortcut dock was
-    /// opened, which needs the window to expand.
-    /// </summary>
-    internal static bool IsFloatingDockVisible(GeneralSettings settings)
-        => settings.ShowFloatingDock || settings.ShowShortcutDock;
-
-    /// <summary>
-    /// The steps run add a reference, adjust it, trace, hide the workspace; CurrentStep is the
-    /// first one not done, and 4 once all are.
-    /// </summary>
-    internal static OnboardingUiState BuildOnboardingState(GeneralSettings settings, int referenceCount)
-    {
-        var steps = new[]
-        {
-            referenceCount > 0,
-            settings.OnboardingAdjustReferenceCompleted,
-            settings.OnboardingTraceAssistCompleted,
-            settings.OnboardingHideWorkspaceCompleted
-        };
-        var currentStep = Array.IndexOf(steps, false);
-        return new OnboardingUiState
-        {
-            WorkspaceTutorialDismissed = settings.WorkspaceTutorialDismissed,
-            HasReference = steps[0],
-            AdjustReferenceCompleted = steps[1],
-            TraceAssistCompleted = steps[2],
-            HideWorkspaceCompleted = steps[3],
-            CurrentStep = currentStep < 0 ? steps.Length : currentStep
-        };
     }
 }

@@ -431,10 +431,9 @@ public partial class MainWindow
 
         var zipPath = dialog.FileName;
         var summary = BuildDiagnosticsSummary();
-        var logDirectory = Path.Combine(AppLogService.DataDirectory, "Logs");
         try
         {
-            var copied = await Task.Run(() => MainWindowRules.CreateDiagnosticsArchive(zipPath, logDirectory, AppLogService.DataDirectory, summary));
+            var copied = await Task.Run(() => MainWindowRules.CreateDiagnosticsArchive(zipPath, AppLogService.LogDirectory, AppLogService.DataDirectory, summary));
             AppLogService.Info($"Diagnostics exported. Files={copied}.");
             NotifyUser(string.Format(L("Settings.DiagnosticsExportedFormat"), Path.GetFileName(zipPath)), UserNotificationType.Success, "settings.diagnostics");
         }
@@ -579,8 +578,6 @@ public partial class MainWindow
             }
         }
     }
-
-    private Task CheckForUpdatesAtStartupAsync() => CheckForUpdatesAsync(force: false);
 
     /// <summary>
     /// A required update opens the update gate, and closing it, by exit or by a started installer,

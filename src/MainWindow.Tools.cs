@@ -20,15 +20,6 @@ public partial class MainWindow
     private bool _isColorPickerOpening;
     private WindowEnvironmentEventSource? _windowEnvironmentEventSource;
 
-    /// <summary>
-    /// Wires the image workbench to the reference manager; lives in MainWindow.Workbench.cs.
-    /// </summary>
-    partial void InitializeWorkbenchHost();
-
-    partial void ApplyThemeToWorkbenches(AppThemeMode themeMode);
-
-    partial void CloseWorkbenchesForExit();
-
     // ----- Floating dock -----
 
     /// <summary>
@@ -42,7 +33,8 @@ public partial class MainWindow
             return;
         }
 
-        if (!MainWindowRules.IsFloatingDockVisible(_generalSettings))
+        // The shortcut dock needs the window too, expanded, even with the floating dock turned off.
+        if (!_generalSettings.ShowFloatingDock && !_generalSettings.ShowShortcutDock)
         {
             _floatingDock?.Hide();
             return;
@@ -64,13 +56,14 @@ public partial class MainWindow
         dock.ScreenshotRequested += (_, _) => _ = CaptureScreenshotAsync();
         dock.PasteRequested += (_, _) => _ = _referenceCreationController.CreateFromClipboardAsync(showWorkspaceAfterCreate: false);
         dock.WebImageImportRequested += (_, _) => OpenWorkspaceWebImageImport();
-        dock.LockToggleRequested += (_, _) => ToggleTraceAssistFromShortcut();
-        dock.HideWorkspaceRequested += (_, _) => ToggleWorkspaceHiddenFromShortcut();
-        dock.PreviousWorkspaceRequested += (_, _) => SwitchWorkspaceFromDock(moveNext: false);
-        dock.NextWorkspaceRequested += (_, _) => SwitchWorkspaceFromDock(moveNext: true);
+        dock.LockToggleRequested += (_, _) => _referenceRuntimeController.ToggleTraceAssistMode();
+        dock.HideWorkspaceRequested += (_, _) => _referenceRuntimeController.ToggleWorkspaceHidden();
+        dock.PreviousWorkspaceRequested += (_, _) => _workspacePageController.SwitchToPreviousWorkspaceByShortcut();
+        dock.NextWorkspaceRequested += (_, _) => _workspacePageController.SwitchToNextWorkspaceByShortcut();
         dock.PdfWorkbenchRequested += (_, _) => OpenPdfWorkbench();
         dock.ColorPickerRequested += (_, _) => OpenScreenColorPicker();
         dock.OpenControlPanelRequested += (_, _) => ShowControlPanel();
+        dock.ShortcutDockToggleRequested += SetShortcutDockExpanded;
         dock.Closed += (_, _) =>
         {
             if (ReferenceEquals(_floatingDock, dock))
@@ -78,8 +71,6 @@ public partial class MainWindow
                 _floatingDock = null;
             }
         };
-        dock.ApplyTheme(_generalSettings.ThemeMode);
-        dock.RefreshTexts();
         _floatingDock = dock;
         return dock;
     }
@@ -102,24 +93,6 @@ public partial class MainWindow
             {
                 _floatingDock?.Show();
             }
-        }
-    }
-
-    private void SwitchWorkspaceFromDock(bool moveNext)
-    {
-        if (_referenceImageManager.GetWorkspaceSummariesSnapshot().Count <= 1)
-        {
-            NotifyUser(L("FloatingDock.OnlyOneWorkspace"), UserNotificationType.Info, "floating-dock.only-one-workspace");
-            return;
-        }
-
-        if (moveNext)
-        {
-            _workspacePageController.SwitchToNextWorkspaceByShortcut();
-        }
-        else
-        {
-            _workspacePageController.SwitchToPreviousWorkspaceByShortcut();
         }
     }
 

@@ -14,13 +14,13 @@ public partial class MainWindow
 {
     private readonly Dictionary<string, ImageWorkbenchDialog> _imageWorkbenchDialogs = new(StringComparer.OrdinalIgnoreCase);
 
-    partial void InitializeWorkbenchHost()
+    private void InitializeWorkbenchHost()
     {
         _referenceImageManager.ImageWorkbenchRequested += request => RunOnUiThread(() => OpenImageWorkbench(request));
         _referenceImageManager.GifWorkbenchRequested += request => RunOnUiThread(() => OpenGifWorkbench(request));
     }
 
-    partial void ApplyThemeToWorkbenches(AppThemeMode themeMode)
+    private void ApplyThemeToWorkbenches(AppThemeMode themeMode)
     {
         foreach (var dialog in _imageWorkbenchDialogs.Values)
         {
@@ -32,7 +32,7 @@ public partial class MainWindow
     /// On a real exit the dialogs close without their unsaved-changes question, which could not be
     /// answered while the application shuts down.
     /// </summary>
-    partial void CloseWorkbenchesForExit()
+    private void CloseWorkbenchesForExit()
     {
         foreach (var dialog in _imageWorkbenchDialogs.Values.ToList())
         {
@@ -57,35 +57,20 @@ public partial class MainWindow
     }
 
     /// <summary>
-    /// GIF split opens the GIF tab; GIF merge opens the home tab, where the sprite-sheet-to-GIF
-    /// workflow runs. The image goes in as a request of the current workspace, tied to the
-    /// reference it came from when one shows that file.
+    /// A reference's GIF split or merge goes to the current workspace's dialog, which opens the
+    /// GIF tab or the sprite-sheet-to-GIF workflow as the request asks.
     /// </summary>
     private void OpenGifWorkbench(GifWorkbenchRequest request)
     {
         var workspaceId = _referenceImageManager.CurrentWorkspace.Id;
-        var tab = request.InitialTab == GifWorkbenchTab.Merge ? ImageWorkbenchTab.Home : ImageWorkbenchTab.GifSplit;
-        if (request.Source is null)
+        if (_imageWorkbenchDialogs.TryGetValue(workspaceId, out var existing))
         {
-            if (_imageWorkbenchDialogs.TryGetValue(workspaceId, out var open))
-            {
-                open.SelectTab(tab);
-                BringToFront(open);
-                return;
-            }
-
-            var empty = new ImageWorkbenchDialog(workspaceId);
-            empty.SelectTab(tab);
-            ShowNewImageWorkbench(empty);
+            existing.ImportGifRequest(request);
+            BringToFront(existing);
             return;
         }
 
-        var referenceId = string.IsNullOrWhiteSpace(request.SourcePath)
-            ? string.Empty
-            : _referenceImageManager.GetCurrentReferenceStates()
-                  .FirstOrDefault(state => string.Equals(state.SourcePath, request.SourcePath, StringComparison.OrdinalIgnoreCase))?.Id
-              ?? string.Empty;
-        OpenImageWorkbench(new ImageWorkbenchRequest(workspaceId, referenceId, request.Source, tab, request.SourcePath));
+        ShowNewImageWorkbench(new ImageWorkbenchDialog(workspaceId, request));
     }
 
     private void ShowNewImageWorkbench(ImageWorkbenchDialog dialog)
@@ -139,7 +124,8 @@ public partial class MainWindow
             args.Succeeded = true;
             _uiRefreshCoordinator.RefreshAllUi();
         };
-        dialog.GifSplitRequested += request => OpenGifWorkbench(request);
+        // The dialog's own GIF split button opens the GIF tab of the same dialog.
+        dialog.GifSplitRequested += dialog.ImportGifRequest;
         dialog.Closed += (_, _) =>
         {
             if (_imageWorkbenchDialogs.TryGetValue(workspaceId, out var current) && ReferenceEquals(current, dialog))

@@ -340,7 +340,7 @@ public partial class MainWindow : Window
         }
 
         ApplyFloatingDockState();
-        _ = CheckForUpdatesAtStartupAsync();
+        _ = CheckForUpdatesAsync(force: false);
         TelemetryService.Track(TelemetryEventNames.AppReady, "safe_mode", _safeMode);
     }
 
@@ -370,8 +370,8 @@ public partial class MainWindow : Window
             () => _ = _referenceCreationController.CreateFromClipboardAsync(showWorkspaceAfterCreate: false),
             () => _ = CaptureScreenshotAsync(),
             OpenWorkspaceWebImageImport,
-            ToggleTraceAssistFromShortcut,
-            ToggleWorkspaceHiddenFromShortcut,
+            _referenceRuntimeController.ToggleTraceAssistMode,
+            _referenceRuntimeController.ToggleWorkspaceHidden,
             _workspacePageController.SwitchToPreviousWorkspaceByShortcut,
             _workspacePageController.SwitchToNextWorkspaceByShortcut,
             ToggleShortcutDock);
@@ -441,7 +441,7 @@ public partial class MainWindow : Window
         _canAcceptAuthorizedCommands = false;
         AppLogService.Info("Real exit requested.");
         SaveWindowBounds();
-        RunShutdownStep("image workbench", () => CloseWorkbenchesForExit());
+        RunShutdownStep("image workbench", CloseWorkbenchesForExit);
         RunShutdownStep("reference windows", _referenceImageManager.ShutdownRuntimeWindows);
         RunShutdownStep("input hook", () => _globalInputHookService?.Dispose());
         RunShutdownStep("floating dock", () => _floatingDock?.Close());
@@ -518,18 +518,9 @@ public partial class MainWindow : Window
     /// </summary>
     public bool PrepareMaterialLibraryPageForDisplay()
     {
-        try
-        {
-            MaterialLibraryPage.Reload();
-            TelemetryService.Track(TelemetryEventNames.MaterialLibraryOpened);
-            return true;
-        }
-        catch (Exception ex)
-        {
-            AppLogService.Error("Preparing the material library page failed.", ex);
-            NotifyUser(L("MaterialLibrary.LoadFailed"), UserNotificationType.Error, "material-library.load-failed");
-            return false;
-        }
+        MaterialLibraryPage.Reload();
+        TelemetryService.Track(TelemetryEventNames.MaterialLibraryOpened);
+        return true;
     }
 
     private void PersistImagesVisible(bool visible, int migrationVersion)
@@ -550,7 +541,7 @@ public partial class MainWindow : Window
             Language = LocalizationService.CurrentLanguage,
             ThemeMode = _generalSettings.ThemeMode,
             Update = UpdateCheckService.Current,
-            Onboarding = MainWindowRules.BuildOnboardingState(_generalSettings, _referenceImageManager.ReferenceCount),
+            Onboarding = new OnboardingUiState { WorkspaceTutorialDismissed = _generalSettings.WorkspaceTutorialDismissed },
             Workspace = new WorkspaceUiState
             {
                 CurrentWorkspaceId = workspace.Id,

@@ -58,6 +58,12 @@ public sealed partial class FloatingDockWindow : Window
 
     public event EventHandler? ScreenshotRequested, PasteRequested, WebImageImportRequested, LockToggleRequested, HideWorkspaceRequested, PreviousWorkspaceRequested, NextWorkspaceRequested, PdfWorkbenchRequested, ColorPickerRequested, OpenControlPanelRequested;
 
+    /// <summary>
+    /// The round button asks for the shortcut dock (true) and the collapse button folds it back
+    /// (false); the owner keeps that in the settings and calls SetExpanded.
+    /// </summary>
+    public event Action<bool>? ShortcutDockToggleRequested;
+
     public bool IsExpanded => _isExpanded;
 
     public void SetExpanded(bool expanded)
@@ -321,7 +327,7 @@ public sealed partial class FloatingDockWindow : Window
     {
         if (TakeClick())
         {
-            SetExpanded(true);
+            ShortcutDockToggleRequested?.Invoke(true);
         }
     }
 
@@ -329,7 +335,7 @@ public sealed partial class FloatingDockWindow : Window
     {
         if (TakeClick())
         {
-            SetExpanded(false);
+            ShortcutDockToggleRequested?.Invoke(false);
         }
     }
 

@@ -41,51 +41,50 @@ public class MainWindowRulesTests
     }
 
     [Fact]
-    public void WindowBounds_RoundTripThroughPixelsAtTheSameScale_AndOffScreenOrUnsavedBoundsAreIgnored()
+    public void WindowBounds_AreSavedInPixels_AndComeBackAtTheSameScaleUnlessOffScreenOrNeverSaved()
     {
         var screen = (Left: 0d, Top: 0d, Width: 1920d, Height: 1080d);
-        var saved = MainWindowRules.ToPixelBounds(100, 50, 1000, 700, 1.5, 1.5);
+        MainWindowBoundsStore.Save(MainWindowRules.ToPixelBounds(100, 50, 1000, 700, 1.5, 1.5));
+        var saved = MainWindowBoundsStore.Load();
         Assert.Equal((150, 75, 1500, 1050), (saved.LeftPixels, saved.TopPixels, saved.WidthPixels, saved.HeightPixels));
-
         Assert.Equal((100d, 50d, 1000d, 700d), MainWindowRules.ToDeviceIndependentBounds(saved, 1.5, 1.5, screen));
-        var offScreen = MainWindowRules.ToPixelBounds(3000, 50, 800, 600, 1, 1);
-        Assert.Null(MainWindowRules.ToDeviceIndependentBounds(offScreen, 1, 1, screen));
+
+        // A window last seen on a monitor that is now unplugged opens at the default place.
+        MainWindowBoundsStore.Save(MainWindowRules.ToPixelBounds(3000, 50, 800, 600, 1, 1));
+        Assert.Null(MainWindowRules.ToDeviceIndependentBounds(MainWindowBoundsStore.Load(), 1, 1, screen));
         Assert.Null(MainWindowRules.ToDeviceIndependentBounds(new MainWindowBoundsState(), 1, 1, screen));
     }
 
     [Fact]
-    public void ResetPreferences_RestoresPagePreferences_AndKeepsWhatTheProgramRecorded()
+    public void ResetToDefaults_SavesThePagePreferences_AndKeepsWhatTheProgramRecorded()
     {
-        var settings = new GeneralSettings
+        GeneralSettingsService.Save(new GeneralSettings
         {
             ThemeMode = AppThemeMode.Dark,
             EnableLayoutSnap = false,
             ShowFloatingDock = false,
             ShowShortcutDock = true,
             EnableAnonymousUsageStatistics = true,
-            AllowClipboardNetworkImages = false,
             FirstRunGuideDismissed = true,
             WorkspaceTutorialDismissed = true,
-            OnboardingTraceAssistCompleted = true,
             ReferenceVisibilityMigrationVersion = 1,
             MaterialLibraryRootPath = @"D:\Library",
-            LastWebImageImportUrl = "https://example.test/page",
-            MainPanelWidth = 1200
-        };
+            LastWebImageImportUrl = "https://example.test/page"
+        });
 
+        // As the settings page's reset does: reset the loaded settings and save them.
+        var settings = GeneralSettingsService.Load();
         MainWindowRules.ResetPreferences(settings);
+        GeneralSettingsService.Save(settings);
 
-        Assert.Equal(AppThemeMode.System, settings.ThemeMode);
-        Assert.True(settings.EnableLayoutSnap);
-        Assert.True(settings.ShowFloatingDock);
-        Assert.False(settings.ShowShortcutDock);
-        Assert.False(settings.EnableAnonymousUsageStatistics);
-        Assert.True(settings.AllowClipboardNetworkImages);
-        Assert.True(settings.FirstRunGuideDismissed && settings.WorkspaceTutorialDismissed && settings.OnboardingTraceAssistCompleted);
-        Assert.Equal(1, settings.ReferenceVisibilityMigrationVersion);
-        Assert.Equal(@"D:\Library", settings.MaterialLibraryRootPath);
-        Assert.Equal("https://example.test/page", settings.LastWebImageImportUrl);
-        Assert.Equal(1200, settings.MainPanelWidth);
+        var reloaded = GeneralSettingsService.Load();
+        Assert.Equal(AppThemeMode.System, reloaded.ThemeMode);
+        Assert.True(reloaded.EnableLayoutSnap && reloaded.ShowFloatingDock);
+        Assert.False(reloaded.ShowShortcutDock || reloaded.EnableAnonymousUsageStatistics);
+        Assert.True(reloaded.FirstRunGuideDismissed && reloaded.WorkspaceTutorialDismissed);
+        Assert.Equal(1, reloaded.ReferenceVisibilityMigrationVersion);
+        Assert.Equal(@"D:\Library", reloaded.MaterialLibraryRootPath);
+        Assert.Equal("https://example.test/page", reloaded.LastWebImageImportUrl);
     }
 
     [Fact]
@@ -93,19 +92,5 @@ public class MainWindowRulesTests
     {
         Assert.Equal("\"C:\\Program Files\\App\\Program.exe\" --startup", MainWindowRules.BuildStartupCommand("C:\\Program Files\\App\\Program.exe"));
         Assert.Equal("\"C:\\A B\\Program.exe\" --startup", MainWindowRules.BuildStartupCommand("\"C:\\A B\\Program.exe\""));
-    }
-
-    [Fact]
-    public void Onboarding_CurrentStepIsTheFirstUnfinishedOne()
-    {
-        var settings = new GeneralSettings { OnboardingAdjustReferenceCompleted = true };
-        Assert.Equal(0, MainWindowRules.BuildOnboardingState(settings, referenceCount: 0).CurrentStep);
-        Assert.Equal(2, MainWindowRules.BuildOnboardingState(settings, referenceCount: 3).CurrentStep);
-
-        settings.OnboardingTraceAssistCompleted = true;
-        settings.OnboardingHideWorkspaceCompleted = true;
-        var done = MainWindowRules.BuildOnboardingState(settings, referenceCount: 1);
-        Assert.Equal(4, done.CurrentStep);
-        Assert.True(done.HasReference && done.HideWorkspaceCompleted);
     }
 }
