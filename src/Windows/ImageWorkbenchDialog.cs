@@ -238,6 +238,46 @@ public partial class ImageWorkbenchDialog : Window
         SelectTab(request.InitialTab);
     }
 
+    /// <summary>
+    /// Opens an empty workbench for the workspace and then takes the GIF workbench request, as
+    /// ImportGifRequest does.
+    /// </summary>
+    public ImageWorkbenchDialog(string workspaceId, GifWorkbenchRequest request)
+        : this(workspaceId)
+    {
+        ImportGifRequest(request);
+    }
+
+    /// <summary>
+    /// Takes a GIF workbench request into this dialog's workspace (the request carries no
+    /// workspace of its own): Split shows the GIF on the GIF split tab; Merge shows the image
+    /// beside the workflows, where the sprite sheet to GIF workflow builds an animation from it.
+    /// An image already listed with the same file is selected rather than added again, whatever
+    /// its reference id.
+    /// </summary>
+    public void ImportGifRequest(GifWorkbenchRequest request)
+    {
+        ArgumentNullException.ThrowIfNull(request);
+        var tab = request.InitialTab == GifWorkbenchTab.Merge ? ImageWorkbenchTab.Home : ImageWorkbenchTab.GifSplit;
+        var existing = string.IsNullOrWhiteSpace(request.SourcePath)
+            ? null
+            : _images.FirstOrDefault(item => string.Equals(item.SourcePath, request.SourcePath, StringComparison.OrdinalIgnoreCase));
+        if (existing is not null)
+        {
+            SelectWorkbenchItem(existing);
+            SelectTab(tab);
+            return;
+        }
+
+        var source = request.Source ?? ImageFileService.TryLoadBitmapSourceFromFile(request.SourcePath);
+        if (source is not null)
+        {
+            AddRequest(new ImageWorkbenchRequest(WorkspaceId, string.Empty, source, tab, request.SourcePath), select: true);
+        }
+
+        SelectTab(tab);
+    }
+
     public void SelectTab(ImageWorkbenchTab tab)
     {
         WorkbenchTabs.SelectedItem = tab switch
