@@ -484,8 +484,9 @@ internal sealed class WorkspacePageController
             _batchSelectedReferenceIds.Clear();
         }
 
-        _workspaceHeaderBatchButton.Visibility = Visibility.Collapsed;
-        _workspaceHeaderBatchActionsPanel.Visibility = Visibility.Collapsed;
+        // Batch mode swaps the batch button for its action panel.
+        _workspaceHeaderBatchButton.Visibility = _isReferenceBatchMode ? Visibility.Collapsed : Visibility.Visible;
+        _workspaceHeaderBatchActionsPanel.Visibility = _isReferenceBatchMode ? Visibility.Visible : Visibility.Collapsed;
         _workspaceHeaderBatchButton.IsEnabled = available;
         _workspaceHeaderBatchHideButton.IsEnabled = _batchSelectedReferenceIds.Count > 0;
         _workspaceHeaderBatchDeleteButton.IsEnabled = _batchSelectedReferenceIds.Count > 0;
