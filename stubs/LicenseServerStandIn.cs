@@ -3,9 +3,9 @@
 // deactivate paths (LicenseProtocol.*Path) with a refusal: ok=false, active=false, code
 // "invalid_code" and a message, with HTTP 403. Any other path gets 404. It never grants a licence,
 // so the activation dialog's failure path runs for real and the access gate stays closed.
-// license_settings.refusing.json beside this file points the licence endpoints at it
-// (http://127.0.0.1:48080, with AllowInsecureLocalLicenseEndpoints); tests start it in-process on a
-// free port and put that port into the settings instead.
+// license_settings.refusing.json beside this file points the licence endpoints at
+// http://127.0.0.1:48080 (with AllowInsecureLocalLicenseEndpoints); tests start the stand-in
+// in-process on a free loopback port and put that port into the settings instead.
 using System;
 using System.Net;
 using System.Net.Sockets;
@@ -19,19 +19,17 @@ namespace PhotoAny.Stubs;
 
 public sealed class LicenseServerStandIn : IDisposable
 {
-    public const int DefaultPort = 48080;
     public const string DefaultAuthority = "127.0.0.1:48080";
-    public const string RefusalCode = "invalid_code";
+    private const string RefusalCode = "invalid_code";
 
     private readonly HttpListener _listener = new();
     private readonly CancellationTokenSource _stop = new();
     private readonly Task _loop;
     private int _requestCount;
 
-    /// <summary>Port 0 picks a free loopback port.</summary>
-    public LicenseServerStandIn(int port = 0)
+    public LicenseServerStandIn()
     {
-        Port = port == 0 ? FindFreePort() : port;
+        Port = FindFreePort();
         _listener.Prefixes.Add($"http://127.0.0.1:{Port}/");
         _listener.Start();
         _loop = Task.Run(ServeAsync);

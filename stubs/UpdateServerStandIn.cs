@@ -8,7 +8,8 @@
 // .NET's chain building honours on Linux; Dispose removes it again. Tests point HOME at a temporary
 // folder first, so the store they change is not the real profile's. On Windows adding to that store
 // asks the user for confirmation. update_settings.json beside this file points the update settings
-// at https://127.0.0.1:48443; tests start the stand-in on a free port and put that port in instead.
+// at https://127.0.0.1:48443; tests start the stand-in on a free loopback port and put that port in
+// instead.
 using System;
 using System.IO;
 using System.Net;
@@ -25,7 +26,6 @@ namespace PhotoAny.Stubs;
 
 public sealed class UpdateServerStandIn : IDisposable
 {
-    public const int DefaultPort = 48443;
     public const string DefaultAuthority = "127.0.0.1:48443";
     public const string ManifestPath = "/updates/photoany_windows_buyout.json";
     public const string InstallerPath = "/download/windows/PhotoAnySetup.exe";
@@ -38,11 +38,10 @@ public sealed class UpdateServerStandIn : IDisposable
     private readonly CancellationTokenSource _stop = new();
     private readonly Task _loop;
 
-    /// <summary>Port 0 picks a free loopback port.</summary>
-    public UpdateServerStandIn(string installerFile, string version, string? minSupportedVersion = null, int port = 0)
+    public UpdateServerStandIn(string installerFile, string version, string? minSupportedVersion = null)
     {
         _installerFile = installerFile;
-        _listener = new TcpListener(IPAddress.Loopback, port);
+        _listener = new TcpListener(IPAddress.Loopback, 0);
         _listener.Start();
         Port = ((IPEndPoint)_listener.LocalEndpoint).Port;
 
@@ -72,8 +71,6 @@ public sealed class UpdateServerStandIn : IDisposable
     public int Port { get; }
 
     public string Authority => $"127.0.0.1:{Port}";
-
-    public string ManifestUrl => $"https://{Authority}{ManifestPath}";
 
     public string InstallerUrl => $"https://{Authority}{InstallerPath}";
 

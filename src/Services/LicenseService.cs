@@ -17,7 +17,8 @@ using PhotoAny.Models;
 /// <summary>
 /// Activates a licence against the licence server and judges the licence stored on this device.
 /// Only a server's answer creates a stored licence; no setting turns a missing or refused licence
-/// into a usable one.
+/// into a usable one. A failed state carries no text of its own (a refusal carries the server's):
+/// the activation dialog words each status.
 /// </summary>
 public sealed class LicenseService
 {
@@ -46,11 +47,6 @@ public sealed class LicenseService
     internal static string CurrentDeviceId => DeviceIdValue.Value;
 
     private static string RecordPath => Path.Combine(ApplicationDataPaths.Root, RecordFileName);
-
-    private static string L(string key)
-    {
-        return LocalizationService.Get(key, LocalizationService.CurrentLanguage);
-    }
 
     /// <summary>
     /// Checks the stored licence once at startup and logs the outcome. Nothing is sent to the
@@ -91,7 +87,7 @@ public sealed class LicenseService
         catch (Exception ex)
         {
             AppLogService.Error("Effective licence check failed.", ex);
-            return LicenseState.Fail(LicenseStatus.Failed, L("License.ActivateRejected"));
+            return LicenseState.Fail(LicenseStatus.Failed, string.Empty);
         }
     }
 
@@ -107,7 +103,7 @@ public sealed class LicenseService
         catch (Exception ex)
         {
             AppLogService.Error("Local licence check failed.", ex);
-            return LicenseState.Fail(LicenseStatus.Failed, L("License.ActivateRejected"));
+            return LicenseState.Fail(LicenseStatus.Failed, string.Empty);
         }
     }
 
@@ -129,7 +125,7 @@ public sealed class LicenseService
         string code = (activationCode ?? string.Empty).Trim().ToUpperInvariant();
         if (code.Length == 0)
         {
-            return LicenseState.Fail(LicenseStatus.Missing, FailureMessage(LicenseStatus.Missing));
+            return LicenseState.Fail(LicenseStatus.Missing, string.Empty);
         }
 
         if (!TryResolveEndpoint(settings.ActivationEndpoint, LicenseProtocol.ActivatePath, settings, out Uri? endpoint, out LicenseState? rejected))
@@ -173,7 +169,7 @@ public sealed class LicenseService
                 int statusCode = (int)httpResponse.StatusCode;
                 AppLogService.Error($"Licence activation returned no readable answer. HttpStatus={statusCode}.");
                 LicenseStatus status = statusCode >= 500 ? LicenseStatus.ServerUnavailable : LicenseStatus.Failed;
-                return LicenseState.Fail(status, FailureMessage(status));
+                return LicenseState.Fail(status, string.Empty);
             }
         }
         catch (OperationCanceledException) when (token.IsCancellationRequested)
@@ -183,20 +179,20 @@ public sealed class LicenseService
         catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException or IOException)
         {
             AppLogService.Error("Licence activation could not reach the server.", ex);
-            return LicenseState.Fail(LicenseStatus.ServerUnavailable, FailureMessage(LicenseStatus.ServerUnavailable));
+            return LicenseState.Fail(LicenseStatus.ServerUnavailable, string.Empty);
         }
         catch (Exception ex)
         {
             // The dialog handles only cancellation, so any other fault becomes a failed state.
             AppLogService.Error("Unexpected licence activation failure.", ex);
-            return LicenseState.Fail(LicenseStatus.Failed, FailureMessage(LicenseStatus.Failed));
+            return LicenseState.Fail(LicenseStatus.Failed, string.Empty);
         }
 
         if (!response.IsOk)
         {
             LicenseStatus status = MapRefusal(response.Code);
             AppLogService.Info($"Licence activation refused. Code={response.Code}, Status={status}, RequestId={response.RequestId}, Message={response.Message}.");
-            return LicenseState.Fail(status, FailureMessage(status));
+            return LicenseState.Fail(status, response.Message ?? string.Empty);
         }
 
         DateTimeOffset now = DateTimeOffset.UtcNow;
@@ -215,7 +211,7 @@ public sealed class LicenseService
         catch (Exception ex)
         {
             AppLogService.Error("Failed to store the activated licence.", ex);
-            return LicenseState.Fail(LicenseStatus.Failed, FailureMessage(LicenseStatus.Failed));
+            return LicenseState.Fail(LicenseStatus.Failed, string.Empty);
         }
 
         lock (_syncRoot)
@@ -236,7 +232,7 @@ public sealed class LicenseService
     /// default, a missing key hash is the lowercase SHA-256 of the code and a missing device id is
     /// the one this device sent. A signing server sends the validation time it signed.
     /// </summary>
-    internal static string BuildSignaturePayload(LicenseRecord record)
+    private static string BuildSignaturePayload(LicenseRecord record)
     {
         return string.Join("\n",
             LicenseProtocol.SignaturePayloadVersion,
@@ -265,23 +261,23 @@ public sealed class LicenseService
 
         if (!string.Equals(record.DeviceId, CurrentDeviceId, StringComparison.OrdinalIgnoreCase))
         {
-            return LicenseState.Fail(LicenseStatus.InvalidDevice, FailureMessage(LicenseStatus.InvalidDevice));
+            return LicenseState.Fail(LicenseStatus.InvalidDevice, string.Empty);
         }
 
         if (settings.EnforceLicenseSignature && !VerifySignature(record, settings.LicenseSignaturePublicKey))
         {
-            return LicenseState.Fail(LicenseStatus.InvalidSignature, FailureMessage(LicenseStatus.InvalidSignature));
+            return LicenseState.Fail(LicenseStatus.InvalidSignature, string.Empty);
         }
 
         if (record.ExpiresAt is { } expiresAt && expiresAt <= now)
         {
-            return LicenseState.Fail(LicenseStatus.Expired, FailureMessage(LicenseStatus.Expired));
+            return LicenseState.Fail(LicenseStatus.Expired, string.Empty);
         }
 
         // Past its offline grace the licence needs the server's confirmation again.
         if (now - record.LastValidatedAt > TimeSpan.FromDays(Math.Max(0, settings.AllowOfflineGraceDays)))
         {
-            return LicenseState.Fail(LicenseStatus.ServerUnavailable, FailureMessage(LicenseStatus.ServerUnavailable));
+            return LicenseState.Fail(LicenseStatus.ServerUnavailable, string.Empty);
         }
 
         return LicenseState.Active(record.PlanName, record.ExpiresAt, record.Entitlement, record.DeviceLimit, record.DeviceUsed);
@@ -331,7 +327,7 @@ public sealed class LicenseService
         if (string.IsNullOrWhiteSpace(configured))
         {
             AppLogService.Error("Licence endpoint is not configured.");
-            failure = LicenseState.Fail(LicenseStatus.ServerUnavailable, FailureMessage(LicenseStatus.ServerUnavailable));
+            failure = LicenseState.Fail(LicenseStatus.ServerUnavailable, string.Empty);
             return false;
         }
 
@@ -340,7 +336,7 @@ public sealed class LicenseService
                 || (settings.AllowInsecureLocalLicenseEndpoints && uri.Scheme == Uri.UriSchemeHttp && uri.IsLoopback)))
         {
             AppLogService.Error("Licence security validation rejected the endpoint.");
-            failure = LicenseState.Fail(LicenseStatus.Failed, FailureMessage(LicenseStatus.Failed));
+            failure = LicenseState.Fail(LicenseStatus.Failed, string.Empty);
             return false;
         }
 
@@ -390,24 +386,6 @@ public sealed class LicenseService
             && status is not (LicenseStatus.NotRequired or LicenseStatus.Active or LicenseStatus.Grace)
                 ? status
                 : LicenseStatus.Failed;
-    }
-
-    /// <summary>
-    /// The same texts the activation dialog shows for each status.
-    /// </summary>
-    private static string FailureMessage(LicenseStatus status)
-    {
-        return L(status switch
-        {
-            LicenseStatus.Missing => "License.ActivateInvalidCode",
-            LicenseStatus.Expired => "License.ActivateExpired",
-            LicenseStatus.Revoked => "License.ActivateRevoked",
-            LicenseStatus.InvalidDevice => "License.ActivateInvalidDevice",
-            LicenseStatus.InvalidSignature => "License.ActivateInvalidSignature",
-            LicenseStatus.DeviceLimitExceeded => "License.ActivateDeviceLimit",
-            LicenseStatus.ServerUnavailable => "License.ActivateServerUnavailable",
-            _ => "License.ActivateRejected"
-        });
     }
 
     private static LicenseRecord CreateRecord(LicenseSettings settings, string code, LicenseEntitlementResponse response, DateTimeOffset now)

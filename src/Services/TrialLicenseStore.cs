@@ -137,11 +137,7 @@ internal static class TrialLicenseStore
 
     private static void WriteRecord(TrialRecord record)
     {
-        string path = RecordPath;
-        Directory.CreateDirectory(Path.GetDirectoryName(path)!);
-        string temp = path + ".tmp";
-        File.WriteAllText(temp, JsonSerializer.Serialize(record, JsonOptions));
-        File.Move(temp, path, overwrite: true);
+        AtomicFileService.WriteAllText(RecordPath, JsonSerializer.Serialize(record, JsonOptions));
     }
 
     private static void TryWriteMarker(DateTimeOffset startedAtUtc)

@@ -100,7 +100,7 @@ public class LicenceTests
     }
 
     [Fact]
-    public async Task ActivationWithoutAConfiguredEndpointFailsWithItsMessage()
+    public async Task ActivationWithoutAConfiguredEndpointFailsAsServerUnavailable()
     {
         using var root = new IsolatedDataRoot();
         // A broken settings file falls back to the defaults, whose endpoints are empty.
@@ -108,8 +108,8 @@ public class LicenceTests
 
         LicenseState result = await LicenseService.Instance.ActivateAsync(LicenseSettingsService.Load(), Code, CancellationToken.None);
 
+        // The activation dialog shows this status as "the activation server is unavailable".
         Assert.Equal(LicenseStatus.ServerUnavailable, result.Status);
-        Assert.Equal(LocalizationService.Get("License.ActivateServerUnavailable", LocalizationService.CurrentLanguage), result.Message);
         Assert.Null(LicenseService.Instance.GetLocalLicenseRecordSnapshot());
     }
 
