@@ -24,9 +24,9 @@ internal readonly record struct CompositionPlan(double OriginLeft, double Origin
 /// </summary>
 internal static class ReferenceLayoutMath
 {
-    public const double MinimumOpacity = 0.15;
-    public const double MaximumOpacity = 1.0;
-    public const double WheelNotch = 120.0;
+    private const double MinimumOpacity = 0.15;
+    private const double MaximumOpacity = 1.0;
+    private const double WheelNotch = 120.0;
 
     /// <summary>
     /// Moves the box so that its nearest edge lies on an edge of a target when the gap is within

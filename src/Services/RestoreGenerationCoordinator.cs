@@ -11,21 +11,17 @@ public sealed class RestoreGenerationCoordinator
 {
     private readonly object _sync = new();
     private Run? _latest;
-    private long _generation;
 
     public sealed class Run
     {
         private readonly CancellationTokenSource _cancellation;
 
-        internal Run(long generation, string workspaceId, CancellationTokenSource cancellation)
+        internal Run(string workspaceId, CancellationTokenSource cancellation)
         {
-            Generation = generation;
             WorkspaceId = workspaceId;
             _cancellation = cancellation;
             Token = cancellation.Token;
         }
-
-        internal long Generation { get; }
 
         internal string WorkspaceId { get; }
 
@@ -62,7 +58,6 @@ public sealed class RestoreGenerationCoordinator
         {
             previous = _latest;
             run = new Run(
-                ++_generation,
                 workspaceId ?? string.Empty,
                 CancellationTokenSource.CreateLinkedTokenSource(cancellationToken));
             _latest = run;

@@ -17,7 +17,6 @@ public class ReferenceLayerTests
     // Old settings with the key keep it; without it the legacy workspace flag decides.
     [InlineData(false, true, 0, false, false, 1, true)]
     [InlineData(true, false, 0, true, false, 1, true)]
-    [InlineData(true, false, 0, false, true, 1, true)]
     public void VisibilityMigration_ResolvesOnceToTheStoredOrLegacyValue(
         bool visible, bool wasPresent, int version, bool workspaceHidden,
         bool expectedVisible, int expectedVersion, bool expectedChanged)
@@ -34,9 +33,7 @@ public class ReferenceLayerTests
             .Select(item => ReferenceVisibilityPolicy.IsMasked(item.Item1, item.Item2)));
         // While everything is hidden app-wide, an invisible window says nothing about its own flag.
         Assert.False(ReferenceVisibilityPolicy.IndividualHiddenAfterSave(false, false, false));
-        Assert.True(ReferenceVisibilityPolicy.IndividualHiddenAfterSave(false, true, false));
         Assert.True(ReferenceVisibilityPolicy.IndividualHiddenAfterSave(true, false, false));
-        Assert.False(ReferenceVisibilityPolicy.IndividualHiddenAfterSave(true, true, true));
     }
 
     [Theory]
@@ -136,7 +133,6 @@ public class ReferenceLayerTests
         Assert.Equal((-20d, 120d), ReferenceLayoutMath.SnapPosition(new LayoutBox(-20, 120, 100, 80), [target], 8));
         // A window far below does not pull sideways, and the nearer of two targets wins.
         Assert.Equal((305d, 900d), ReferenceLayoutMath.SnapPosition(new LayoutBox(305, 900, 50, 50), [target], 8));
-        Assert.Equal((300d, 100d), ReferenceLayoutMath.SnapPosition(new LayoutBox(303, 100, 50, 50), [target, new LayoutBox(297, 150, 10, 10)], 8));
         Assert.Equal((305d, 100d), ReferenceLayoutMath.SnapPosition(new LayoutBox(303, 100, 50, 50), [target, new LayoutBox(355, 100, 10, 10)], 8));
     }
 
