@@ -15,14 +15,9 @@ public static class AppLogService
     private const string LogFolderName = "Logs";
     private const string LogFilePrefix = "app-";
     private const string LogFileExtension = ".log";
-    /// <summary>
-    /// Day files beyond this count are deleted, oldest first, when a new day file is started.
-    /// </summary>
-    private const int RetainedLogFileCount = 14;
 
     private static readonly object Sync = new();
     private static readonly Encoding LogEncoding = new UTF8Encoding(encoderShouldEmitUTF8Identifier: false);
-    private static string? _lastLogFilePath;
 
     /// <summary>
     /// The program's data folder, the same as ApplicationDataPaths.Root. Update downloads and the
@@ -168,11 +163,6 @@ public static class AppLogService
             {
                 var path = CurrentLogFilePath;
                 Directory.CreateDirectory(Path.GetDirectoryName(path)!);
-                if (!string.Equals(path, _lastLogFilePath, StringComparison.OrdinalIgnoreCase))
-                {
-                    _lastLogFilePath = path;
-                    DeleteOldLogFiles(path);
-                }
 
                 // ReadWrite sharing lets a second instance of the program append to the same day
                 // file while this one has it open.
@@ -184,27 +174,6 @@ public static class AppLogService
             {
                 Debug.WriteLine("Writing the runtime log failed: " + ex.Message);
             }
-        }
-    }
-
-    private static void DeleteOldLogFiles(string currentPath)
-    {
-        try
-        {
-            var directory = Path.GetDirectoryName(currentPath)!;
-            // The names carry the date as yyyyMMdd, so ordinal order is date order.
-            var oldFiles = Directory.EnumerateFiles(directory, LogFilePrefix + "*" + LogFileExtension)
-                .Where(path => !string.Equals(path, currentPath, StringComparison.OrdinalIgnoreCase))
-                .OrderByDescending(path => Path.GetFileName(path), StringComparer.Ordinal)
-                .Skip(RetainedLogFileCount - 1);
-            foreach (var oldFile in oldFiles)
-            {
-                File.Delete(oldFile);
-            }
-        }
-        catch (Exception ex)
-        {
-            Debug.WriteLine("Removing old runtime logs failed: " + ex.Message);
         }
     }
 

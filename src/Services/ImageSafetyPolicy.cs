@@ -14,13 +14,13 @@ namespace PhotoAny.Services;
 /// </summary>
 public static class ImageSafetyPolicy
 {
-    internal const long MaxEncodedBytes = 100L * 1024 * 1024;
-    internal const int MaxPixelSide = 32_768;
-    internal const long MaxPixelCount = 100_000_000;
+    private const long MaxEncodedBytes = 100L * 1024 * 1024;
+    private const int MaxPixelSide = 32_768;
+    private const long MaxPixelCount = 100_000_000;
     /// <summary>
     /// Enough for every signature below and for the dimensions of PNG, GIF, BMP and WebP.
     /// </summary>
-    internal const int HeaderLength = 32;
+    private const int HeaderLength = 32;
 
     private static readonly byte[] PngSignature = [0x89, 0x50, 0x4E, 0x47, 0x0D, 0x0A, 0x1A, 0x0A];
     private static readonly byte[] JpegSignature = [0xFF, 0xD8, 0xFF];
@@ -183,7 +183,7 @@ public static class ImageSafetyPolicy
     /// <summary>
     /// Encoded data must be neither empty nor over MaxEncodedBytes.
     /// </summary>
-    internal static bool CheckByteLength(long byteLength, out string reason)
+    private static bool CheckByteLength(long byteLength, out string reason)
     {
         if (byteLength <= 0)
         {
@@ -205,7 +205,7 @@ public static class ImageSafetyPolicy
     /// Both sides must be positive, neither over MaxPixelSide, and their product not over
     /// MaxPixelCount.
     /// </summary>
-    internal static bool CheckPixelSize(long width, long height, out string reason)
+    private static bool CheckPixelSize(long width, long height, out string reason)
     {
         if (width <= 0 || height <= 0)
         {
@@ -233,7 +233,7 @@ public static class ImageSafetyPolicy
     /// The data must start with a PNG, JPEG, GIF, BMP, TIFF or WebP signature. Where the header
     /// states the pixel size (PNG, GIF, BMP, WebP), that size must pass CheckPixelSize.
     /// </summary>
-    internal static bool CheckHeader(ReadOnlySpan<byte> header, out string reason)
+    private static bool CheckHeader(ReadOnlySpan<byte> header, out string reason)
     {
         if (!TryReadHeader(header, out var format, out var width, out var height))
         {
@@ -260,7 +260,7 @@ public static class ImageSafetyPolicy
     /// Recognises the format by its signature. Width and height are null when the format keeps
     /// them outside the first bytes (JPEG, TIFF) or when the header is cut short.
     /// </summary>
-    internal static bool TryReadHeader(ReadOnlySpan<byte> header, out string format, out long? width, out long? height)
+    private static bool TryReadHeader(ReadOnlySpan<byte> header, out string format, out long? width, out long? height)
     {
         width = null;
         height = null;

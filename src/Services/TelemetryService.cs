@@ -16,11 +16,6 @@ namespace PhotoAny.Services;
 public static class TelemetryService
 {
     private const string QueueFileName = "telemetry_queue.jsonl";
-    /// <summary>
-    /// With nothing ever sent, the queue would grow for ever; past this many events the oldest
-    /// tenth is dropped before the next one is added.
-    /// </summary>
-    internal const int MaxQueuedEvents = 1000;
 
     private static readonly JsonSerializerOptions JsonOptions = new()
     {
@@ -31,8 +26,6 @@ public static class TelemetryService
     private static readonly object Sync = new();
     private static volatile bool _enabled;
     private static AppLanguage _language = AppLanguage.English;
-    private static string? _countedQueuePath;
-    private static int _queuedEventCount;
 
     internal static string QueueFilePath => Path.Combine(ApplicationDataPaths.Root, QueueFileName);
 
@@ -133,41 +126,8 @@ public static class TelemetryService
     {
         var path = QueueFilePath;
         Directory.CreateDirectory(Path.GetDirectoryName(path)!);
-        if (!string.Equals(_countedQueuePath, path, StringComparison.OrdinalIgnoreCase))
-        {
-            _queuedEventCount = File.Exists(path) ? File.ReadLines(path).Count(line => !string.IsNullOrWhiteSpace(line)) : 0;
-            _countedQueuePath = path;
-        }
-
-        if (_queuedEventCount >= MaxQueuedEvents)
-        {
-            TrimQueue(path);
-        }
-
         var line = JsonSerializer.Serialize(new QueuedTelemetryEvent(telemetryEvent), JsonOptions) + "\n";
         File.AppendAllText(path, line, QueueEncoding);
-        _queuedEventCount++;
-    }
-
-    private static void TrimQueue(string path)
-    {
-        var lines = File.ReadLines(path).Where(line => !string.IsNullOrWhiteSpace(line)).ToList();
-        var kept = lines.Skip(Math.Max(0, lines.Count - (MaxQueuedEvents - MaxQueuedEvents / 10))).ToList();
-        var temporaryPath = path + "." + Guid.NewGuid().ToString("N") + ".tmp";
-        try
-        {
-            File.WriteAllText(temporaryPath, kept.Count == 0 ? string.Empty : string.Join("\n", kept) + "\n", QueueEncoding);
-            File.Move(temporaryPath, path, overwrite: true);
-        }
-        finally
-        {
-            if (File.Exists(temporaryPath))
-            {
-                File.Delete(temporaryPath);
-            }
-        }
-
-        _queuedEventCount = kept.Count;
     }
 
     /// <summary>

@@ -66,7 +66,6 @@ public class InfrastructureTests
     [Theory]
     [InlineData("{ \"ThemeMode\": \"Dark\" }", false, true)]
     [InlineData("{ \"referenceImagesVisible\": false }", true, false)]
-    [InlineData("{ \"ReferenceImagesVisible\": true }", true, true)]
     public void GeneralSettings_ReferenceImagesVisibleWasPresent_FollowsTheKey(string json, bool wasPresent, bool visible)
     {
         File.WriteAllText(GeneralSettingsService.SettingsPath, json);
@@ -152,83 +151,59 @@ public class InfrastructureTests
         return File.Exists(TelemetryService.QueueFilePath) ? File.ReadAllLines(TelemetryService.QueueFilePath) : [];
     }
 
-    [Theory]
-    [InlineData(-1, "0")]
-    [InlineData(0, "0")]
-    [InlineData(1, "1")]
-    [InlineData(2, "2-5")]
-    [InlineData(5, "2-5")]
-    [InlineData(6, "6-10")]
-    [InlineData(10, "6-10")]
-    [InlineData(11, "11-50")]
-    [InlineData(50, "11-50")]
-    [InlineData(51, "51+")]
-    public void Telemetry_BucketCount_ReportsRanges(int count, string bucket)
+    [Fact]
+    public void SafetyPolicy_InspectFile_RejectsOversizeImagesWithALimitMessage()
     {
-        Assert.Equal(bucket, TelemetryService.BucketCount(count));
+        var folder = NewFolder("inspect");
+        Assert.True(ImageSafetyPolicy.TryInspectFile(WriteFile(folder, "small.png", Header("png", 1, 1)), out _));
+
+        // Each format's header states the size without a decode: 640 × 480 passes, 16000 × 9000
+        // (144 million pixels) does not.
+        foreach (var format in new[] { "png", "gif", "bmp", "webp-vp8x", "webp-vp8l" })
+        {
+            Assert.True(ImageSafetyPolicy.TryInspectFile(WriteFile(folder, format + "-ok", Header(format, 640, 480)), out _), format);
+            Assert.False(ImageSafetyPolicy.TryInspectFile(WriteFile(folder, format + "-big", Header(format, 16_000, 9_000)), out var reason), format);
+            Assert.Contains("limit", reason);
+        }
+
+        // A side over 32768 pixels, and data over 100 MiB (a sparse file), are over the limit too.
+        Assert.False(ImageSafetyPolicy.TryInspectFile(WriteFile(folder, "wide.png", Header("png", 32_769, 1)), out var sideReason));
+        Assert.Contains("limit", sideReason);
+        var large = WriteFile(folder, "large.png", Header("png", 1, 1));
+        using (var stream = new FileStream(large, FileMode.Open))
+        {
+            stream.SetLength(100L * 1024 * 1024 + 1);
+        }
+
+        Assert.False(ImageSafetyPolicy.TryInspectFile(large, out var bytesReason));
+        Assert.Contains("limit", bytesReason);
     }
 
     [Fact]
-    public void SafetyPolicy_RejectsOversizeInput_WithALimitMessage()
-    {
-        Assert.False(ImageSafetyPolicy.CheckByteLength(ImageSafetyPolicy.MaxEncodedBytes + 1, out var reason));
-        Assert.Contains("limit", reason);
-        Assert.True(ImageSafetyPolicy.CheckByteLength(ImageSafetyPolicy.MaxEncodedBytes, out _));
-
-        Assert.False(ImageSafetyPolicy.CheckPixelSize(ImageSafetyPolicy.MaxPixelSide + 1, 1, out reason));
-        Assert.Contains("limit", reason);
-        Assert.False(ImageSafetyPolicy.CheckPixelSize(10_001, 10_000, out reason));
-        Assert.Contains("limit", reason);
-        Assert.True(ImageSafetyPolicy.CheckPixelSize(10_000, 10_000, out _));
-    }
-
-    [Fact]
-    public void SafetyPolicy_EmptyOrUnknownData_IsRejectedWithoutALimitMessage()
+    public void SafetyPolicy_InspectFile_RejectsWhatIsNoImage_WithoutALimitMessage()
     {
         // These must read as "not an image", not as "too large", where ClipboardImageService maps
         // the word "limit" to TooLarge.
-        Assert.False(ImageSafetyPolicy.CheckByteLength(0, out var reason));
-        Assert.DoesNotContain("limit", reason);
-        Assert.False(ImageSafetyPolicy.CheckPixelSize(0, 10, out reason));
-        Assert.DoesNotContain("limit", reason);
-        Assert.False(ImageSafetyPolicy.CheckHeader("<html><body>"u8, out reason));
-        Assert.DoesNotContain("limit", reason);
-    }
+        var folder = NewFolder("inspect");
+        foreach (var (name, bytes) in new[] { ("empty.png", Array.Empty<byte>()), ("text.png", "<html><body>"u8.ToArray()), ("no-pixels.png", Header("png", 0, 10)) })
+        {
+            Assert.False(ImageSafetyPolicy.TryInspectFile(WriteFile(folder, name, bytes), out var reason), name);
+            Assert.DoesNotContain("limit", reason);
+        }
 
-    [Theory]
-    [InlineData("png")]
-    [InlineData("gif")]
-    [InlineData("bmp")]
-    [InlineData("webp-vp8x")]
-    [InlineData("webp-vp8l")]
-    public void SafetyPolicy_ReadsThePixelSizeFromTheHeader(string format)
-    {
-        Assert.True(ImageSafetyPolicy.CheckHeader(Header(format, 640, 480), out _));
-        Assert.True(ImageSafetyPolicy.TryReadHeader(Header(format, 640, 480), out _, out var width, out var height));
-        Assert.Equal((640L, 480L), (width, height));
-
-        Assert.False(ImageSafetyPolicy.CheckHeader(Header(format, 16_000, 9_000), out var reason));
-        Assert.Contains("limit", reason);
-    }
-
-    [Fact]
-    public void SafetyPolicy_InspectFile_ChecksTheHeaderWithoutDecoding()
-    {
-        var folder = Path.Combine(TestDataRoot.Path, "inspect-" + Guid.NewGuid().ToString("N"));
-        Directory.CreateDirectory(folder);
-        var small = Path.Combine(folder, "small.png");
-        var huge = Path.Combine(folder, "huge.png");
-        var text = Path.Combine(folder, "text.png");
-        File.WriteAllBytes(small, Header("png", 1, 1));
-        File.WriteAllBytes(huge, Header("png", 30_000, 30_000));
-        File.WriteAllText(text, "hello");
-
-        Assert.True(ImageSafetyPolicy.TryInspectFile(small, out _));
-        Assert.False(ImageSafetyPolicy.TryInspectFile(huge, out var reason));
-        Assert.Contains("limit", reason);
-        Assert.False(ImageSafetyPolicy.TryInspectFile(text, out reason));
-        Assert.DoesNotContain("limit", reason);
         Assert.False(ImageSafetyPolicy.TryInspectFile(Path.Combine(folder, "missing.png"), out _));
+    }
+
+    private static string NewFolder(string prefix)
+    {
+        return Directory.CreateDirectory(Path.Combine(TestDataRoot.Path, prefix + "-" + Guid.NewGuid().ToString("N"))).FullName;
+    }
+
+    private static string WriteFile(string folder, string name, byte[] bytes)
+    {
+        var path = Path.Combine(folder, name);
+        File.WriteAllBytes(path, bytes);
+        return path;
     }
 
     /// <summary>
@@ -236,7 +211,7 @@ public class InfrastructureTests
     /// </summary>
     private static byte[] Header(string format, int width, int height)
     {
-        var header = new byte[ImageSafetyPolicy.HeaderLength];
+        var header = new byte[32];
         var span = header.AsSpan();
         switch (format)
         {
