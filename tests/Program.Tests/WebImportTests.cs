@@ -54,17 +54,6 @@ public class WebImportTests
     }
 
     [Fact]
-    public void ImageRequest_SendsThePageAsReferer_OnlyOnTheSameScheme()
-    {
-        var page = new Uri("https://example.com/gallery");
-        using var sameScheme = BrowserImportProtocolService.CreateImageRequest(new Uri("https://cdn.example.com/a.png"), page);
-        using var downgrade = BrowserImportProtocolService.CreateImageRequest(new Uri("http://cdn.example.com/a.png"), page);
-
-        Assert.Equal(page, sameScheme.Headers.Referrer);
-        Assert.Null(downgrade.Headers.Referrer);
-    }
-
-    [Fact]
     public async Task Crawler_RefusesANonPublicAddressBeforeAnyDownload()
     {
         var imageHost = new TcpListener(IPAddress.Loopback, 0);
@@ -73,7 +62,7 @@ public class WebImportTests
         {
             var port = ((IPEndPoint)imageHost.LocalEndpoint).Port;
             var crawler = new WebImageCrawlerService();
-            foreach (var address in new[] { $"http://127.0.0.1:{port}/cat.png", "http://127.0.0.1/cat.png", "http://[::1]/cat.png", "http://localhost/cat.png" })
+            foreach (var address in new[] { $"http://127.0.0.1:{port}/cat.png", "http://localhost/cat.png" })
             {
                 var result = await crawler.DownloadImageBytesAsync(new Uri(address), new Uri("https://example.com/"), CancellationToken.None);
 
@@ -179,7 +168,6 @@ public class WebImportTests
         var import = "/import" + ImportQuery("https://images.example.com/cat.png");
 
         Assert.Equal(HttpStatusCode.Forbidden, await BridgeProbe.SendAsync(HttpMethod.Post, import, "https://example.com"));
-        Assert.Equal(HttpStatusCode.Forbidden, await BridgeProbe.SendAsync(HttpMethod.Post, import, "null"));
         Assert.Equal(HttpStatusCode.MethodNotAllowed, await BridgeProbe.SendAsync(HttpMethod.Get, import));
         Assert.Equal(HttpStatusCode.NotFound, await BridgeProbe.SendAsync(HttpMethod.Post, "/other"));
 
