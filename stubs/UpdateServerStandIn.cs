@@ -68,7 +68,7 @@ public sealed class UpdateServerStandIn : IDisposable
         _loop = Task.Run(ServeAsync);
     }
 
-    public int Port { get; }
+    private int Port { get; }
 
     public string Authority => $"127.0.0.1:{Port}";
 
