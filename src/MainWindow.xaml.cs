@@ -535,33 +535,13 @@ public partial class MainWindow : Window
     /// </summary>
     private AppUiState CaptureUiState()
     {
-        var workspace = _referenceImageManager.CurrentWorkspace;
         return new AppUiState
         {
             Language = LocalizationService.CurrentLanguage,
             ThemeMode = _generalSettings.ThemeMode,
             Update = UpdateCheckService.Current,
             Onboarding = new OnboardingUiState { WorkspaceTutorialDismissed = _generalSettings.WorkspaceTutorialDismissed },
-            Workspace = new WorkspaceUiState
-            {
-                CurrentWorkspaceId = workspace.Id,
-                CurrentWorkspaceName = workspace.Name,
-                CurrentWorkspaceDisplayName = GetWorkspaceDisplayName(workspace.Name),
-                LastSavedAt = _referenceImageManager.LastSavedAt,
-                AskBeforeExit = workspace.AskBeforeExit,
-                WorkspaceSummaries = _referenceImageManager.GetWorkspaceSummariesSnapshot(),
-                CurrentReferences = _referenceImageManager.GetCurrentReferenceStates(),
-                IsWorkspaceHidden = _referenceImageManager.IsWorkspaceHidden,
-                IsRightDockCollapsed = _referenceImageManager.IsRightDockCollapsed,
-                IsTraceAssistEnabled = _referenceImageManager.IsTraceAssistEnabled,
-                IsTraceAssistMousePassthroughEnabled = _referenceImageManager.IsTraceAssistMousePassthroughEnabled,
-                IsTraceAssistAutoOpacityEnabled = _referenceImageManager.IsTraceAssistAutoOpacityEnabled,
-                AreAllReferenceImagesLocked = _referenceImageManager.AreAllReferenceImagesLocked,
-                HasLockedReferences = _referenceImageManager.HasLockedReferences,
-                HasUnlockedReferences = _referenceImageManager.HasUnlockedReferences,
-                ReferenceCount = _referenceImageManager.ReferenceCount,
-                HiddenReferenceCount = _referenceImageManager.HiddenReferenceCount
-            }
+            Workspace = _workspacePageController.CaptureWorkspaceState()
         };
     }
 

@@ -141,7 +141,7 @@ internal sealed class WorkspacePageController
     /// One snapshot of manager state is taken, so the header, footer, list and cards all render
     /// from the same values.
     /// </summary>
-    private WorkspaceUiState CaptureWorkspaceState()
+    internal WorkspaceUiState CaptureWorkspaceState()
     {
         var workspace = _referenceImageManager.CurrentWorkspace;
         return new WorkspaceUiState
