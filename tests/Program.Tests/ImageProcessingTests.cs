@@ -52,7 +52,7 @@ public class ImageProcessingTests
     }
 
     [Fact]
-    public void Edit_adjustments_change_pixels_as_named_and_keep_alpha()
+    public void EditAdjustmentsChangePixelsAsNamedAndKeepAlpha()
     {
         Assert.True(Adjust(100, 100, 100, new(0, 0, 50, 0, 0)).R > 100);
         Assert.True(Adjust(100, 100, 100, new(0, 0, -50, 0, 0)).R < 100);
@@ -72,7 +72,7 @@ public class ImageProcessingTests
     }
 
     [Fact]
-    public void Identity_settings_return_the_input_and_cancellation_stops_the_work()
+    public void IdentitySettingsReturnTheInputAndCancellationStopsTheWork()
     {
         var pixels = Fill(2, 2, 10, 20, 30);
         var identity = new ImageEditProcessor.Settings(0, 0, 0, 0, 0);
@@ -91,7 +91,7 @@ public class ImageProcessingTests
     }
 
     [Fact]
-    public void Sharpen_steepens_edges_and_leaves_flat_areas()
+    public void SharpenSteepensEdgesAndLeavesFlatAreas()
     {
         var pixels = Fill(8, 3, 100, 100, 100);
         Paint(pixels, 8, 4, 0, 8, 3, 200, 200, 200);
@@ -103,7 +103,7 @@ public class ImageProcessingTests
     }
 
     [Fact]
-    public void Crop_and_crop_split_give_pixel_rectangles_of_the_chosen_size()
+    public void CropAndCropSplitGivePixelRectanglesOfTheChosenSize()
     {
         Assert.Equal((25, 0, 26, 10), WorkbenchPixelMath.ToPixelCrop(0.25, 0, 0.51, 1, 100, 10));
         // A crop thinner than a pixel still keeps one pixel inside the image.
@@ -123,7 +123,7 @@ public class ImageProcessingTests
     }
 
     [Fact]
-    public void Trim_finds_content_on_transparent_or_plain_borders()
+    public void TrimFindsContentOnTransparentOrPlainBorders()
     {
         var transparent = Fill(10, 8, 0, 0, 0, 0);
         Paint(transparent, 10, 3, 2, 6, 5, 0, 0, 255);
@@ -139,7 +139,7 @@ public class ImageProcessingTests
     }
 
     [Fact]
-    public void Line_art_draws_dark_lines_on_white_along_edges()
+    public void LineArtDrawsDarkLinesOnWhiteAlongEdges()
     {
         var pixels = Fill(24, 24, 255, 255, 255);
         Paint(pixels, 24, 8, 8, 16, 16, 0, 0, 0);
@@ -155,7 +155,7 @@ public class ImageProcessingTests
     }
 
     [Fact]
-    public void Svg_trace_is_valid_svg_whose_paths_cover_each_colour_region()
+    public void SvgTraceIsValidSvgWhosePathsCoverEachColourRegion()
     {
         // 6x3: red left, blue right, with one transparent pixel inside the blue region.
         var pixels = Fill(6, 3, 255, 0, 0);
@@ -205,7 +205,7 @@ public class ImageProcessingTests
     }
 
     [Fact]
-    public void Gif_split_selects_frames_by_count_or_interval()
+    public void GifSplitSelectsFramesByCountOrInterval()
     {
         Assert.Equal([0, 3, 6, 9], GifProcessingService.SelectFrameIndices(10, GifSplitMode.MaximumFrameCount, 4));
         Assert.Equal([0, 1, 2], GifProcessingService.SelectFrameIndices(3, GifSplitMode.MaximumFrameCount, 10));
@@ -216,7 +216,7 @@ public class ImageProcessingTests
     }
 
     [Fact]
-    public void Gif_frames_are_composed_onto_the_canvas_with_their_disposal()
+    public void GifFramesAreComposedOntoTheCanvasWithTheirDisposal()
     {
         var canvas = new GifCanvas(2, 2);
         canvas.DrawFrame(Fill(2, 2, 255, 0, 0), 2, 2, 0, 0, disposal: 1);
@@ -234,7 +234,7 @@ public class ImageProcessingTests
     }
 
     [Fact]
-    public void Gif_creation_builds_an_animated_gif_with_delays_and_loop()
+    public void GifCreationBuildsAnAnimatedGifWithDelaysAndLoop()
     {
         var indexed = GifProcessingService.QuantizeFrame(Fill(2, 1, 255, 0, 0).Concat(Fill(1, 1, 0, 0, 0, 0)).Concat(Fill(1, 1, 0, 255, 0)).ToArray(), 2, 2, 8);
         Assert.Equal(((byte)255, (byte)255, (byte)0, (byte)0), indexed.Palette[indexed.Indices[0]]);

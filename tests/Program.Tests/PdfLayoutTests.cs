@@ -8,7 +8,7 @@ namespace PhotoAny.Tests;
 public class PdfLayoutTests
 {
     [Fact]
-    public void Square_and_tall_images_get_a_portrait_page_and_fit_inside_the_margin()
+    public void SquareAndTallImagesGetAPortraitPageAndFitInsideTheMargin()
     {
         // The wide case is checked in the written PDF below.
         var square = PdfDocumentService.ComputePageLayout(300, 300);
@@ -21,7 +21,7 @@ public class PdfLayoutTests
     }
 
     [Fact]
-    public void Written_pdf_has_one_page_per_image_and_a_cross_reference_table_that_points_at_each_object()
+    public void WrittenPdfHasOnePagePerImageAndACrossReferenceTableThatPointsAtEachObject()
     {
         var path = Path.Combine(Path.GetTempPath(), "photoany-pdf-" + Guid.NewGuid().ToString("N") + ".pdf");
         try
