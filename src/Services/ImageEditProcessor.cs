@@ -44,12 +44,7 @@ public static class ImageEditProcessor
         BitmapSource converted = source.Format == PixelFormats.Bgra32
             ? source
             : new FormatConvertedBitmap(source, PixelFormats.Bgra32, null, 0);
-        int width = converted.PixelWidth;
-        int height = converted.PixelHeight;
-        int stride = checked(width * 4);
-        byte[] pixels = new byte[checked(stride * height)];
-        converted.CopyPixels(pixels, stride, 0);
-        return CreateFrozen(pixels, width, height, stride, source.DpiX, source.DpiY);
+        return CreateFrozen(CopyPixels(converted), converted.PixelWidth, converted.PixelHeight, checked(converted.PixelWidth * 4), source.DpiX, source.DpiY);
     }
 
     /// <summary>
@@ -70,8 +65,7 @@ public static class ImageEditProcessor
         int width = prepared.PixelWidth;
         int height = prepared.PixelHeight;
         int stride = checked(width * 4);
-        byte[] pixels = new byte[checked(stride * height)];
-        prepared.CopyPixels(pixels, stride, 0);
+        byte[] pixels = CopyPixels(prepared);
         byte[] adjusted = AdjustPixels(pixels, width, height, stride, settings, cancellationToken);
         return CreateFrozen(adjusted, width, height, stride, prepared.DpiX, prepared.DpiY);
     }
@@ -228,7 +222,18 @@ public static class ImageEditProcessor
 
     private static int ClampToByte(double value) => (int)Math.Clamp(Math.Round(value), 0d, 255d);
 
-    private static BitmapSource CreateFrozen(byte[] pixels, int width, int height, int stride, double dpiX, double dpiY)
+    /// <summary>
+    /// The pixels of a Bgra32 bitmap, with stride width * 4.
+    /// </summary>
+    internal static byte[] CopyPixels(BitmapSource bgra32)
+    {
+        int stride = checked(bgra32.PixelWidth * 4);
+        byte[] pixels = new byte[checked(stride * bgra32.PixelHeight)];
+        bgra32.CopyPixels(pixels, stride, 0);
+        return pixels;
+    }
+
+    internal static BitmapSource CreateFrozen(byte[] pixels, int width, int height, int stride, double dpiX, double dpiY)
     {
         BitmapSource bitmap = BitmapSource.Create(
             width,

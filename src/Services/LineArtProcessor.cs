@@ -1,4 +1,3 @@
-using System.Windows.Media;
 using System.Windows.Media.Imaging;
 
 namespace PhotoAny.Services;
@@ -22,20 +21,8 @@ public static class LineArtProcessor
         int width = prepared.PixelWidth;
         int height = prepared.PixelHeight;
         int stride = checked(width * 4);
-        byte[] pixels = new byte[checked(stride * height)];
-        prepared.CopyPixels(pixels, stride, 0);
-        byte[] lines = RenderLines(pixels, width, height, stride, contourThreshold, edgeExpansion, cancellationToken);
-        BitmapSource result = BitmapSource.Create(
-            width,
-            height,
-            prepared.DpiX > 0 ? prepared.DpiX : 96,
-            prepared.DpiY > 0 ? prepared.DpiY : 96,
-            PixelFormats.Bgra32,
-            null,
-            lines,
-            width * 4);
-        result.Freeze();
-        return result;
+        byte[] lines = RenderLines(ImageEditProcessor.CopyPixels(prepared), width, height, stride, contourThreshold, edgeExpansion, cancellationToken);
+        return ImageEditProcessor.CreateFrozen(lines, width, height, stride, prepared.DpiX, prepared.DpiY);
     }
 
     /// <summary>

@@ -20,12 +20,7 @@ internal static class SvgTraceProcessor
         ArgumentNullException.ThrowIfNull(source);
         cancellationToken.ThrowIfCancellationRequested();
         BitmapSource prepared = ImageEditProcessor.PrepareSource(source);
-        int width = prepared.PixelWidth;
-        int height = prepared.PixelHeight;
-        int stride = checked(width * 4);
-        byte[] pixels = new byte[checked(stride * height)];
-        prepared.CopyPixels(pixels, stride, 0);
-        return TracePixels(pixels, width, height, stride, detail, cancellationToken);
+        return TracePixels(ImageEditProcessor.CopyPixels(prepared), prepared.PixelWidth, prepared.PixelHeight, checked(prepared.PixelWidth * 4), detail, cancellationToken);
     }
 
     /// <summary>
