@@ -286,27 +286,40 @@ public partial class MainWindow
 
     // ----- Shortcut page -----
 
-    internal void CreateBindButton_Click(object sender, RoutedEventArgs e) => _shortcutSettingsController.StartCreateBinding();
+    internal void CreateBindButton_Click(object sender, RoutedEventArgs e) => StartShortcutCapture(_shortcutSettingsController.StartCreateBinding);
 
     internal void CopyBindButton_Click(object sender, RoutedEventArgs e) => _shortcutSettingsController.StartCopyBinding();
 
-    internal void LockBindButton_Click(object sender, RoutedEventArgs e) => _shortcutSettingsController.StartTraceModeBinding();
+    internal void LockBindButton_Click(object sender, RoutedEventArgs e) => StartShortcutCapture(_shortcutSettingsController.StartTraceModeBinding);
 
-    internal void HideWorkspaceBindButton_Click(object sender, RoutedEventArgs e) => _shortcutSettingsController.StartToggleWorkspaceBinding();
+    internal void HideWorkspaceBindButton_Click(object sender, RoutedEventArgs e) => StartShortcutCapture(_shortcutSettingsController.StartToggleWorkspaceBinding);
 
-    internal void ScreenshotBindButton_Click(object sender, RoutedEventArgs e) => _shortcutSettingsController.StartScreenshotBinding();
+    internal void ScreenshotBindButton_Click(object sender, RoutedEventArgs e) => StartShortcutCapture(_shortcutSettingsController.StartScreenshotBinding);
 
-    internal void WebImageImportBindButton_Click(object sender, RoutedEventArgs e) => _shortcutSettingsController.StartWebImageImportBinding();
+    internal void WebImageImportBindButton_Click(object sender, RoutedEventArgs e) => StartShortcutCapture(_shortcutSettingsController.StartWebImageImportBinding);
 
-    internal void PreviousWorkspaceBindButton_Click(object sender, RoutedEventArgs e) => _shortcutSettingsController.StartPreviousWorkspaceBinding();
+    internal void PreviousWorkspaceBindButton_Click(object sender, RoutedEventArgs e) => StartShortcutCapture(_shortcutSettingsController.StartPreviousWorkspaceBinding);
 
-    internal void NextWorkspaceBindButton_Click(object sender, RoutedEventArgs e) => _shortcutSettingsController.StartNextWorkspaceBinding();
+    internal void NextWorkspaceBindButton_Click(object sender, RoutedEventArgs e) => StartShortcutCapture(_shortcutSettingsController.StartNextWorkspaceBinding);
 
-    internal void ToggleShortcutDockBindButton_Click(object sender, RoutedEventArgs e) => _shortcutSettingsController.StartToggleShortcutDockBinding();
+    internal void ToggleShortcutDockBindButton_Click(object sender, RoutedEventArgs e) => StartShortcutCapture(_shortcutSettingsController.StartToggleShortcutDockBinding);
 
-    internal void OpacityIncreaseBindButton_Click(object sender, RoutedEventArgs e) => _shortcutSettingsController.StartOpacityIncreaseBinding();
+    internal void OpacityIncreaseBindButton_Click(object sender, RoutedEventArgs e) => StartShortcutCapture(_shortcutSettingsController.StartOpacityIncreaseBinding);
 
-    internal void OpacityDecreaseBindButton_Click(object sender, RoutedEventArgs e) => _shortcutSettingsController.StartOpacityDecreaseBinding();
+    internal void OpacityDecreaseBindButton_Click(object sender, RoutedEventArgs e) => StartShortcutCapture(_shortcutSettingsController.StartOpacityDecreaseBinding);
+
+    /// <summary>
+    /// The global hook swallows CapsLock and every bound key before this window sees them, so it
+    /// is stopped while a capture is open. A saved binding or a reset rebuilds it; a capture that
+    /// ends otherwise starts it again (ResumeGlobalInputHookAfterCapture). Without a hook (safe
+    /// mode, or before access is granted) nothing changes.
+    /// </summary>
+    private void StartShortcutCapture(Action startBinding)
+    {
+        _globalInputHookService?.Stop();
+        _inputHookStoppedForCapture = true;
+        startBinding();
+    }
 
     /// <summary>
     /// Both reset buttons of the shortcut page reset every binding, after the controller's own

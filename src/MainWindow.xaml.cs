@@ -33,6 +33,7 @@ public partial class MainWindow : Window
     private readonly ShortcutSettingsController _shortcutSettingsController;
     private TrayIconService? _trayIconService;
     private GlobalInputHookService? _globalInputHookService;
+    private bool _inputHookStoppedForCapture;
 
     /// <summary>
     /// Read by the browser bridge and the pipe server off the UI thread, so it is volatile.
@@ -686,16 +687,33 @@ public partial class MainWindow : Window
     private void MainWindow_PreviewKeyDown(object sender, KeyEventArgs e)
     {
         _shortcutSettingsController.HandlePreviewKeyDown(e);
+        ResumeGlobalInputHookAfterCapture();
     }
 
     private void MainWindow_PreviewMouseDown(object sender, MouseButtonEventArgs e)
     {
         _shortcutSettingsController.HandlePreviewMouseDown(e);
+        ResumeGlobalInputHookAfterCapture();
     }
 
     private void MainWindow_PreviewMouseWheel(object sender, MouseWheelEventArgs e)
     {
         _shortcutSettingsController.HandlePreviewMouseWheel(e);
+        ResumeGlobalInputHookAfterCapture();
+    }
+
+    /// <summary>
+    /// A capture that ended without a save (Escape, a click elsewhere, leaving the page) closes the
+    /// capture panel and leaves the hook stopped, so it is started again. After a save the hook was
+    /// already rebuilt, and Start is then a no-op.
+    /// </summary>
+    private void ResumeGlobalInputHookAfterCapture()
+    {
+        if (_inputHookStoppedForCapture && BindingCapturePanel.Visibility != Visibility.Visible)
+        {
+            _inputHookStoppedForCapture = false;
+            _globalInputHookService?.Start();
+        }
     }
 
     private void NavWorkspaceButton_Click(object sender, RoutedEventArgs e) => _navigationController.ShowWorkspacePage();
@@ -717,6 +735,7 @@ public partial class MainWindow : Window
     private void PrepareMainPanelForTrayStay()
     {
         _shortcutSettingsController.CancelPendingBinding();
+        ResumeGlobalInputHookAfterCapture();
         WorkspacePage.CloseTransientMenus();
         SaveWindowBounds();
     }
