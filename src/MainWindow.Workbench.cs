@@ -124,6 +124,21 @@ public partial class MainWindow
             args.Succeeded = true;
             _uiRefreshCoordinator.RefreshAllUi();
         };
+        dialog.GifFramesImportRequested += async (_, args) =>
+        {
+            // As with text, the frames are added to the current workspace only.
+            if (!string.Equals(_referenceImageManager.CurrentWorkspace.Id, workspaceId, StringComparison.OrdinalIgnoreCase))
+            {
+                NotifyUser(L("ImageWorkbench.WorkspaceChanged"), UserNotificationType.Warning, "image-workbench.gif-import");
+                return;
+            }
+
+            args.ImportedCount = await _referenceImageManager.CreateFromImagesAsync(args.Images);
+            if (args.ImportedCount > 0)
+            {
+                _uiRefreshCoordinator.RefreshAllUi();
+            }
+        };
         // The dialog's own GIF split button opens the GIF tab of the same dialog.
         dialog.GifSplitRequested += dialog.ImportGifRequest;
         dialog.Closed += (_, _) =>

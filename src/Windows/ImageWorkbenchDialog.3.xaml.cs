@@ -303,7 +303,15 @@ public partial class ImageWorkbenchDialog : Window
             foreach (var item in items)
             {
                 bool saved;
-                if (createNewReferences)
+                if (createNewReferences && SelectedWorkbenchTab == ImageWorkbenchTab.GifSplit && item.HasGifSplitOutput && item.GifFrames.Count > 0)
+                {
+                    // A split GIF comes in as its frames, each a reference of its own.
+                    if (GifFramesImportRequested is null) continue;
+                    var framesArgs = new GifFramesImportRequestedEventArgs([.. item.GifFrames.Select(frame => frame.Image)]);
+                    await GifFramesImportRequested(this, framesArgs);
+                    saved = framesArgs.ImportedCount > 0;
+                }
+                else if (createNewReferences)
                 {
                     // With no subscriber for creating new entries, the item is skipped rather than
                     // counted as failed. It then lowers succeeded, so the partial-save message

@@ -225,6 +225,7 @@ public partial class ImageWorkbenchDialog : Window
     public event Func<object?, ImageWorkbenchSaveRequestedEventArgs, Task>? ApplyCurrentRequested;
     public event Func<object?, ImageWorkbenchSaveRequestedEventArgs, Task>? SaveAsNewRequested;
     public event EventHandler<TextReferenceImportRequestedEventArgs>? ImportTextRequested;
+    public event Func<object?, GifFramesImportRequestedEventArgs, Task>? GifFramesImportRequested;
     public event Action<GifWorkbenchRequest>? GifSplitRequested;
 
     public void ImportRequest(ImageWorkbenchRequest request, bool select = true)
