@@ -8,7 +8,7 @@ namespace PhotoAny.Tests;
 public class LocalizationTests
 {
     [Fact]
-    public void Get_SwitchesWithTheLanguage_AndFallsBackToEnglish()
+    public void Get_SwitchesWithTheLanguage_AndReturnsAnUnknownKey()
     {
         var zh = LocalizationService.Get("Buttons.Cancel", AppLanguage.ChineseSimplified);
         var en = LocalizationService.Get("Buttons.Cancel", AppLanguage.English);
@@ -16,8 +16,8 @@ public class LocalizationTests
         Assert.Equal("Cancel", en);
         Assert.NotEqual(en, zh);
         Assert.Matches(@"\p{IsCJKUnifiedIdeographs}", zh);
-        Assert.Equal(en, LocalizationService.Get("Buttons.Cancel", AppLanguage.Japanese));
-        Assert.Equal(en, LocalizationService.Get("Buttons.Cancel", AppLanguage.Korean));
+        Assert.Matches(@"\p{IsKatakana}", LocalizationService.Get("Buttons.Cancel", AppLanguage.Japanese));
+        Assert.Matches(@"\p{IsHangulSyllables}", LocalizationService.Get("Buttons.Cancel", AppLanguage.Korean));
         Assert.Equal("No.Such.Key", LocalizationService.Get("No.Such.Key", AppLanguage.English));
     }
 
@@ -55,6 +55,27 @@ public class LocalizationTests
                 if (!key.StartsWith("PhotoAny.") && key != "Shell.Application" && !LocalizationService.HasKey(key))
                 {
                     missing.Add($"{Path.GetFileName(file)}: {key}");
+                }
+            }
+        }
+
+        // Every keyed pair and loose phrase carries Japanese and Korean text with the English
+        // text's placeholders, so a Format call never meets a missing argument.
+        var placeholder = new Regex(@"\{\d+\}");
+        foreach (var table in new[] { "TextPairs", "LooseTextPairs" })
+        {
+            var pairs = (System.Collections.IDictionary)typeof(LocalizationService)
+                .GetField(table, System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static)!.GetValue(null)!;
+            foreach (System.Collections.DictionaryEntry entry in pairs)
+            {
+                var english = string.Join(",", placeholder.Matches((string)entry.Value!.GetType().GetProperty("En")!.GetValue(entry.Value)!).Select(m => m.Value).Order());
+                foreach (var language in new[] { "Ja", "Ko" })
+                {
+                    var text = entry.Value.GetType().GetProperty(language)!.GetValue(entry.Value) as string;
+                    if (string.IsNullOrWhiteSpace(text) || string.Join(",", placeholder.Matches(text).Select(m => m.Value).Order()) != english)
+                    {
+                        missing.Add($"{table} {language}: {entry.Key}");
+                    }
                 }
             }
         }
