@@ -153,7 +153,7 @@ internal static class MainWindowRules
     /// <summary>
     /// Puts the preferences the settings page shows back to their defaults. What the program
     /// records about the user's data and progress (guides seen, migration version, library
-    /// location, last web address, panel size) is kept, and so is the language.
+    /// location, last web address, panel size) is kept, and so is the language. The result is saved.
     /// </summary>
     internal static void ResetPreferences(GeneralSettings settings)
     {
@@ -165,5 +165,6 @@ internal static class MainWindowRules
         settings.EnableAnonymousUsageStatistics = defaults.EnableAnonymousUsageStatistics;
         settings.AllowClipboardNetworkImages = defaults.AllowClipboardNetworkImages;
         settings.MainPanelCloseBehavior = defaults.MainPanelCloseBehavior;
+        GeneralSettingsService.Save(settings);
     }
 }

@@ -353,7 +353,6 @@ public partial class MainWindow
         }
 
         MainWindowRules.ResetPreferences(_generalSettings);
-        GeneralSettingsService.Save(_generalSettings);
         TelemetryService.Initialize(_generalSettings.EnableAnonymousUsageStatistics, LocalizationService.CurrentLanguage);
         _referenceImageManager.SetLayoutSnapEnabled(_generalSettings.EnableLayoutSnap);
         // Also resets and saves the app-wide visibility through PersistImagesVisible.

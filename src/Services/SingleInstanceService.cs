@@ -98,7 +98,9 @@ public class SingleInstanceService : IDisposable
         {
             using var client = new NamedPipeClientStream(".", PipeNameFor(instanceName), PipeDirection.InOut, PipeOptions.CurrentUserOnly);
             client.Connect((int)connectTimeout.TotalMilliseconds);
-            var message = EncodeMessage(args ?? Array.Empty<string>());
+            // The running copy resolves paths in its own working folder, so an argument naming a file
+            // here is sent as its full path.
+            var message = EncodeMessage((args ?? Array.Empty<string>()).Select(arg => File.Exists(arg) ? Path.GetFullPath(arg) : arg).ToArray());
             client.Write(message, 0, message.Length);
             client.Flush();
             return client.ReadByte() == Acknowledgement;

@@ -72,10 +72,8 @@ public class MainWindowRulesTests
             LastWebImageImportUrl = "https://example.test/page"
         });
 
-        // As the settings page's reset does: reset the loaded settings and save them.
-        var settings = GeneralSettingsService.Load();
-        MainWindowRules.ResetPreferences(settings);
-        GeneralSettingsService.Save(settings);
+        // The settings page's reset hands its loaded settings to this one call.
+        MainWindowRules.ResetPreferences(GeneralSettingsService.Load());
 
         var reloaded = GeneralSettingsService.Load();
         Assert.Equal(AppThemeMode.System, reloaded.ThemeMode);

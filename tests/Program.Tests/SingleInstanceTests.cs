@@ -24,10 +24,14 @@ public class SingleInstanceTests
         Assert.True(primary.IsPrimaryInstance);
         Assert.False(secondary.IsPrimaryInstance);
 
-        var args = new[] { "--startup", @"C:\图片\a b.png", "photoany://import?url=x" };
+        // A file named relative to this copy's working folder arrives as its full path.
+        var file = Path.Combine(Path.GetTempPath(), name + ".png");
+        File.WriteAllBytes(file, []);
+        var args = new[] { "--startup", @"C:\图片\a b.png", "photoany://import?url=x", Path.GetRelativePath(Environment.CurrentDirectory, file) };
         Assert.True(SingleInstanceService.SendArgsToPrimaryInstance(args, name, ConnectTimeout));
         Assert.True(received.TryTake(out var first, TimeSpan.FromSeconds(5)));
-        Assert.Equal(args, first);
+        Assert.Equal(args[..3].Append(file), first);
+        File.Delete(file);
 
         // A relaunch with no arguments still reaches the primary, so it can show its panel.
         Assert.True(SingleInstanceService.SendArgsToPrimaryInstance(Array.Empty<string>(), name, ConnectTimeout));

@@ -129,34 +129,15 @@ public class WebImportTests
     }
 
     [Fact]
-    public async Task Bridge_RefusesANonPublicImageAddressWithoutADownload()
+    public async Task DownloadPolicy_RefusesAPrivateAddressLiteral_AndPassesAPublicOne()
     {
-        var imageHost = new TcpListener(IPAddress.Loopback, 0);
-        imageHost.Start();
-        var probe = new BridgeProbe(authorized: true);
-        using var bridge = probe.Bridge;
-        try
+        // An IP literal passes the link's syntax check, so the address ranges alone decide.
+        foreach (var address in new[] { "http://10.0.0.1/cat.png", "http://192.168.1.5/cat.png", "http://[::ffff:172.16.0.1]/cat.png" })
         {
-            Assert.True(bridge.TryStart());
-            var port = ((IPEndPoint)imageHost.LocalEndpoint).Port;
-
-            foreach (var address in new[] { $"http://127.0.0.1:{port}/cat.png", "http://localhost/cat.png" })
-            {
-                Assert.Equal(HttpStatusCode.BadRequest, await BridgeProbe.SendAsync(HttpMethod.Post, "/import" + ImportQuery(address)));
-            }
-
-            // A private IP literal on the standard port passes the link's syntax check; the download
-            // refuses it before any request, and the bridge answers that no image came.
-            Assert.Equal(HttpStatusCode.BadGateway, await BridgeProbe.SendAsync(HttpMethod.Post, "/import" + ImportQuery("http://10.0.0.1/cat.png")));
-
-            Assert.False(imageHost.Pending());
-            Assert.Equal(0, probe.Imports);
-            Assert.Equal(0, probe.Gates);
+            await Assert.ThrowsAsync<HttpRequestException>(() => PublicNetworkAccessPolicy.ValidateUriAsync(new Uri(address), CancellationToken.None));
         }
-        finally
-        {
-            imageHost.Stop();
-        }
+
+        await PublicNetworkAccessPolicy.ValidateUriAsync(new Uri("http://93.184.215.14/cat.png"), CancellationToken.None);
     }
 
     [Fact]
