@@ -294,6 +294,7 @@ public static partial class LocalizationService
             ["MaterialLibrary.DeleteItemTitle"] = new("删除图片", "Delete image"),
             ["MaterialLibrary.DeleteOutsideRoot"] = new("该项目不在素材库目录中，无法删除。", "This item is outside the material library folder and cannot be deleted."),
             ["MaterialLibrary.DeleteUnsafeLink"] = new("该项目是指向其他位置的链接，无法安全删除。", "This item links to another location and cannot be deleted safely."),
+            ["MaterialLibrary.DragToReorder"] = new("拖动以调整顺序", "Drag to reorder"),
             ["MaterialLibrary.EmptyFolders"] = new("素材库还没有文件夹。", "The material library has no folders yet."),
             ["MaterialLibrary.FolderCountFormat"] = new("{0} 个文件夹", "{0} folder(s)"),
             ["MaterialLibrary.FolderNamePrompt"] = new("文件夹名称", "Folder name"),

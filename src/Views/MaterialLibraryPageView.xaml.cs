@@ -30,6 +30,16 @@ public partial class MaterialLibraryPageView : UserControl
     /// no folder is selected.
     /// </summary>
     private string _selectedFolderId = string.Empty;
+    /// <summary>
+    /// A folder reorder drag carries the folder id under this format, so it is never mistaken for
+    /// a file drop or for text dragged in from elsewhere.
+    /// </summary>
+    private const string FolderDragFormat = "PhotoAny.MaterialLibraryFolder";
+    private Point _folderDragStartPoint;
+    /// <summary>
+    /// The folder whose handle was pressed; a drag starts only while it is set.
+    /// </summary>
+    private string _folderDragSourceId = string.Empty;
 
     /// <summary>
     /// Raised with the source paths of the images to send to the editing workspace. The card's
@@ -123,7 +133,7 @@ public partial class MaterialLibraryPageView : UserControl
     /// <summary>
     /// Builds one sidebar row. Clicking the row body selects the folder, but clicks that land
     /// inside a button or text box are left to that control. Files dropped on a row are imported
-    /// straight into that folder.
+    /// straight into that folder; a row dragged by its handle onto another moves before or after it.
     /// </summary>
     private UIElement BuildMaterialFolderManageRow(MaterialFolderRow rowData)
     {
@@ -133,16 +143,33 @@ public partial class MaterialLibraryPageView : UserControl
             rowData.Name,
             rowData.CountText,
             string.Equals(rowData.Id, _selectedFolderId, StringComparison.OrdinalIgnoreCase),
-            rowData.IsPinned);
+            rowData.IsPinned,
+            showReorderHandle: true);
 
         var row = rowView.Root;
         row.AllowDrop = true;
         row.ContextMenu = CreateMaterialFolderRowContextMenu(rowData);
 
-        row.DragEnter += (_, e) => HandleFolderFileDrag(row, e);
-        row.DragOver += (_, e) => HandleFolderFileDrag(row, e);
-        row.DragLeave += (_, _) => row.Opacity = 1;
-        row.Drop += (_, e) => HandleFolderFileDrop(row, rowData.Id, e);
+        // Only a press on the handle arms a reorder drag, and any release disarms it. The press
+        // point is measured against the page and compared in HandleFolderRowMouseMove against the
+        // system drag thresholds.
+        row.PreviewMouseLeftButtonDown += (_, e) =>
+        {
+            _folderDragStartPoint = e.GetPosition(this);
+            _folderDragSourceId = rowView.ReorderHandle.IsMouseOver ? rowData.Id : string.Empty;
+        };
+        row.PreviewMouseLeftButtonUp += (_, _) => _folderDragSourceId = string.Empty;
+        row.PreviewMouseMove += (_, e) => HandleFolderRowMouseMove(row, rowData.Id, e);
+        row.DragEnter += (_, e) => HandleFolderRowDragOver(row, rowData, e);
+        row.DragOver += (_, e) => HandleFolderRowDragOver(row, rowData, e);
+        row.DragLeave += (_, e) =>
+        {
+            // A folder drag leaves the dragged row dimmed; only the file-drop highlight is undone.
+            ShowFolderDropIndicator(row, null);
+            if (!e.Data.GetDataPresent(FolderDragFormat))
+                row.Opacity = 1;
+        };
+        row.Drop += (_, e) => HandleFolderRowDrop(row, rowData, e);
         row.MouseLeftButtonUp += (_, e) =>
         {
             if (IsInsideMaterialFolderRowControl(e.OriginalSource))
@@ -166,6 +193,111 @@ public partial class MaterialLibraryPageView : UserControl
         rowView.RenameRequested += HandleFolderRenameRequested;
         rowView.PinRequested += HandleFolderPinRequested;
         return rowView;
+    }
+
+    private void HandleFolderRowMouseMove(Border row, string folderId, MouseEventArgs e)
+    {
+        if (e.LeftButton != MouseButtonState.Pressed
+            || !string.Equals(_folderDragSourceId, folderId, StringComparison.OrdinalIgnoreCase))
+        {
+            return;
+        }
+
+        var position = e.GetPosition(this);
+        if (Math.Abs(position.X - _folderDragStartPoint.X) < SystemParameters.MinimumHorizontalDragDistance
+            && Math.Abs(position.Y - _folderDragStartPoint.Y) < SystemParameters.MinimumVerticalDragDistance)
+        {
+            return;
+        }
+
+        row.Opacity = 0.72;
+        try
+        {
+            // Blocks until the drop ends; a successful drop has already reloaded the list.
+            DragDrop.DoDragDrop(row, new DataObject(FolderDragFormat, folderId), DragDropEffects.Move);
+        }
+        finally
+        {
+            row.Opacity = 1;
+            _folderDragSourceId = string.Empty;
+        }
+    }
+
+    /// <summary>
+    /// Anything but this page's folder drag goes to the file-drop handling. A folder may move only
+    /// among folders with its own pinned state, since pinned folders always sort first.
+    /// </summary>
+    private void HandleFolderRowDragOver(Border row, MaterialFolderRow target, DragEventArgs e)
+    {
+        if (!e.Data.GetDataPresent(FolderDragFormat))
+        {
+            HandleFolderFileDrag(row, e);
+            return;
+        }
+
+        var canMove = CanMoveFolderOnto(e, target, out _);
+        // The lower half of the row means insert after the target, the upper half before it.
+        ShowFolderDropIndicator(row, canMove ? e.GetPosition(row).Y > row.ActualHeight / 2 : null);
+        e.Effects = canMove ? DragDropEffects.Move : DragDropEffects.None;
+        e.Handled = true;
+    }
+
+    private void HandleFolderRowDrop(Border row, MaterialFolderRow target, DragEventArgs e)
+    {
+        if (!e.Data.GetDataPresent(FolderDragFormat))
+        {
+            HandleFolderFileDrop(row, target.Id, e);
+            return;
+        }
+
+        ShowFolderDropIndicator(row, null);
+        if (CanMoveFolderOnto(e, target, out var sourceId))
+        {
+            ReorderFolderRelative(sourceId, target.Id, e.GetPosition(row).Y > row.ActualHeight / 2);
+        }
+
+        e.Handled = true;
+    }
+
+    private bool CanMoveFolderOnto(DragEventArgs e, MaterialFolderRow target, out string sourceId)
+    {
+        var id = e.Data.GetData(FolderDragFormat) as string ?? string.Empty;
+        sourceId = id;
+        return !string.Equals(id, target.Id, StringComparison.OrdinalIgnoreCase)
+            && _state.Folders.Any(folder => string.Equals(folder.Id, id, StringComparison.OrdinalIgnoreCase)
+                && folder.IsPinned == target.IsPinned);
+    }
+
+    /// <summary>
+    /// A 2-pixel brand line on the row's bottom (insert after) or top (insert before) edge; null
+    /// clears it.
+    /// </summary>
+    private void ShowFolderDropIndicator(Border row, bool? insertAfter)
+    {
+        row.BorderBrush = insertAfter is null ? Brushes.Transparent : TryFindResource("Brand") as Brush ?? Brushes.Transparent;
+        row.BorderThickness = insertAfter switch
+        {
+            true => new Thickness(0, 0, 0, 2),
+            false => new Thickness(0, 2, 0, 0),
+            null => new Thickness(0)
+        };
+    }
+
+    /// <summary>
+    /// Reorders the displayed order, so the folders the user does not move keep their places, and
+    /// saves it as every folder's DisplayOrder. The source is removed before the target's index is
+    /// looked up: with A B C, dragging A after C gives B C A.
+    /// </summary>
+    private void ReorderFolderRelative(string sourceId, string targetId, bool insertAfter)
+    {
+        var ordered = GetOrderedFolders().Select(folder => folder.Id).ToList();
+        ordered.RemoveAll(id => string.Equals(id, sourceId, StringComparison.OrdinalIgnoreCase));
+        var targetIndex = ordered.FindIndex(id => string.Equals(id, targetId, StringComparison.OrdinalIgnoreCase));
+        ordered.Insert(targetIndex < 0 ? ordered.Count : insertAfter ? targetIndex + 1 : targetIndex, sourceId);
+        if (_store.SaveFolderSortOrder(ordered))
+        {
+            Reload();
+        }
     }
 
     private void MaterialItems_PreviewDragEnter(object sender, DragEventArgs e)

@@ -1,5 +1,6 @@
 using System.Windows;
 using System.Windows.Controls;
+using PhotoAny.Services;
 
 namespace PhotoAny.Views.Components;
 
@@ -22,11 +23,13 @@ public partial class MaterialLibraryManageRowView : System.Windows.Controls.User
 
     public System.Windows.Controls.Border Root => RootCard;
 
+    public System.Windows.FrameworkElement ReorderHandle => ReorderHandleHost;
+
     /// <summary>
     /// Callers may reconfigure a recycled row; every visual state is reset here and finishes with
     /// the non-hover look.
     /// </summary>
-    public void Configure(string folderId, string displayName, string countText, bool isSelected, bool isPinned, bool showPinAction = true)
+    public void Configure(string folderId, string displayName, string countText, bool isSelected, bool isPinned, bool showPinAction = true, bool showReorderHandle = false)
     {
         _folderId = folderId;
         _isSelected = isSelected;
@@ -37,6 +40,10 @@ public partial class MaterialLibraryManageRowView : System.Windows.Controls.User
         TitleText.ToolTip = displayName;
         CountText.Text = countText;
 
+        ReorderHandleHost.Visibility = showReorderHandle ? System.Windows.Visibility.Visible : System.Windows.Visibility.Collapsed;
+        ReorderHandleHost.ToolTip = showReorderHandle
+            ? LocalizationService.Get("MaterialLibrary.DragToReorder", LocalizationService.CurrentLanguage)
+            : null;
         ActionHost.Visibility = _showPinAction ? System.Windows.Visibility.Visible : System.Windows.Visibility.Collapsed;
         SelectedStripe.Visibility = isSelected ? System.Windows.Visibility.Visible : System.Windows.Visibility.Collapsed;
 
