@@ -292,6 +292,7 @@ public static partial class LocalizationService
             ["MaterialLibrary.DeleteFolderConfirm"] = new("确定删除此文件夹及其中的所有图片吗？", "Delete this folder and all images in it?", "このフォルダーと中のすべての画像を削除しますか？", "이 폴더와 폴더 안의 모든 이미지를 삭제하시겠습니까?"),
             ["MaterialLibrary.DeleteFolderTitle"] = new("删除文件夹", "Delete folder", "フォルダーを削除", "폴더 삭제"),
             ["MaterialLibrary.DeleteItemTitle"] = new("删除图片", "Delete image", "画像を削除", "이미지 삭제"),
+            ["MaterialLibrary.DragToReorder"] = new("拖动以调整顺序", "Drag to reorder", "ドラッグして並べ替え", "드래그하여 순서 변경"),
             ["MaterialLibrary.DeleteOutsideRoot"] = new("该项目不在素材库目录中，无法删除。", "This item is outside the material library folder and cannot be deleted.", "この項目は素材ライブラリのフォルダー外にあるため、削除できません。", "이 항목은 소재 라이브러리 폴더 밖에 있어 삭제할 수 없습니다."),
             ["MaterialLibrary.DeleteUnsafeLink"] = new("该项目是指向其他位置的链接，无法安全删除。", "This item links to another location and cannot be deleted safely.", "この項目は別の場所へのリンクのため、安全に削除できません。", "이 항목은 다른 위치에 대한 링크이므로 안전하게 삭제할 수 없습니다."),
             ["MaterialLibrary.EmptyFolders"] = new("素材库还没有文件夹。", "The material library has no folders yet.", "素材ライブラリにはまだフォルダーがありません。", "소재 라이브러리에 아직 폴더가 없습니다."),
