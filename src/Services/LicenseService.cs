@@ -15,10 +15,13 @@ using Microsoft.Win32;
 using PhotoAny.Models;
 
 /// <summary>
-/// Activates a licence against the licence server and judges the licence stored on this device.
-/// Only a server's answer creates a stored licence; no setting turns a missing or refused licence
-/// into a usable one. A failed state carries no text of its own (a refusal carries the server's):
-/// the activation dialog words each status.
+/// Activates a licence against the licence server, has the server confirm the stored licence once
+/// at startup, and judges the licence stored on this device. Only a server's answer creates or
+/// renews a stored licence, and unless EnforceLicenseSignature is off and
+/// AllowUnsignedLicenseResponses is on, only with a signature that verifies with
+/// LicenseSignaturePublicKey; no setting turns a missing or refused licence into a usable one. A
+/// failed state carries no text of its own (a refusal carries the server's): the activation dialog
+/// words each status.
 /// </summary>
 public sealed class LicenseService
 {
@@ -49,14 +52,26 @@ public sealed class LicenseService
     private static string RecordPath => Path.Combine(ApplicationDataPaths.Root, RecordFileName);
 
     /// <summary>
-    /// Checks the stored licence once at startup and logs the outcome. Nothing is sent to the
-    /// server, so it can run on the UI thread.
+    /// Checks the stored licence once at startup and logs the outcome. A stored licence is sent to
+    /// the validation endpoint: an accepted answer renews it and makes it Active for this session,
+    /// a refusal deletes it, and no answer leaves it on its offline grace. The request blocks the
+    /// calling (UI) thread for at most the request timeout.
     /// </summary>
     public LicenseState VerifyCachedLicense(LicenseSettings settings)
     {
-        if (settings.AllowLocalDeveloperBypass || settings.AllowUnsignedLicenseResponses)
+        if (settings.AllowLocalDeveloperBypass)
         {
-            AppLogService.Info("Developer licence switches are set; they grant no access, a server-issued licence or a trial is still required.");
+            AppLogService.Info("AllowLocalDeveloperBypass is set; it grants no access, a server-issued licence or a trial is still required.");
+        }
+
+        if (!RequiresSignature(settings))
+        {
+            AppLogService.Info("AllowUnsignedLicenseResponses is set and EnforceLicenseSignature is off: licence answers and the stored licence are accepted without a signature.");
+        }
+
+        if (ReadRecord() is { } stored)
+        {
+            Validate(settings, stored);
         }
 
         LicenseState state = GetEffectiveLicenseState(settings);
@@ -133,59 +148,22 @@ public sealed class LicenseService
             return rejected!;
         }
 
-        LicenseEntitlementResponse? response;
-        try
+        ActivationRequest request = new()
         {
-            using HttpClient client = new()
-            {
-                Timeout = TimeSpan.FromSeconds(Math.Clamp(settings.RequestTimeoutSeconds, 3, 10))
-            };
+            ProductId = settings.ProductId,
+            ActivationCode = code,
+            DeviceId = CurrentDeviceId,
+            DeviceName = Environment.MachineName,
+            AppVersion = AppVersionInfo.InformationalVersion,
+            ProtocolVersion = LicenseProtocol.Version,
+            SignatureAlgorithm = LicenseProtocol.SignatureAlgorithm,
+            SignaturePayloadVersion = LicenseProtocol.SignaturePayloadVersion
+        };
 
-            ActivationRequest request = new()
-            {
-                ProductId = settings.ProductId,
-                ActivationCode = code,
-                DeviceId = CurrentDeviceId,
-                DeviceName = Environment.MachineName,
-                AppVersion = AppVersionInfo.InformationalVersion,
-                ProtocolVersion = LicenseProtocol.Version,
-                SignatureAlgorithm = LicenseProtocol.SignatureAlgorithm,
-                SignaturePayloadVersion = LicenseProtocol.SignaturePayloadVersion
-            };
-
-            using HttpRequestMessage message = new(HttpMethod.Post, endpoint)
-            {
-                Content = new StringContent(JsonSerializer.Serialize(request, JsonOptions), Encoding.UTF8, "application/json")
-            };
-            message.Headers.Add("X-License-Protocol", LicenseProtocol.Version);
-
-            using HttpResponseMessage httpResponse = await client.SendAsync(message, token).ConfigureAwait(false);
-            string body = await httpResponse.Content.ReadAsStringAsync(token).ConfigureAwait(false);
-            response = TryParseResponse(body);
-            if (response is null)
-            {
-                // A refusal may come with a 4xx status and a JSON body; only a reply without a
-                // readable body is judged by its status code.
-                int statusCode = (int)httpResponse.StatusCode;
-                AppLogService.Error($"Licence activation returned no readable answer. HttpStatus={statusCode}.");
-                LicenseStatus status = statusCode >= 500 ? LicenseStatus.ServerUnavailable : LicenseStatus.Failed;
-                return LicenseState.Fail(status, string.Empty);
-            }
-        }
-        catch (OperationCanceledException) when (token.IsCancellationRequested)
+        (LicenseEntitlementResponse? response, LicenseStatus failure) = await PostAsync(settings, endpoint!, request, "activation", token).ConfigureAwait(false);
+        if (response is null)
         {
-            throw;
-        }
-        catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException or IOException)
-        {
-            AppLogService.Error("Licence activation could not reach the server.", ex);
-            return LicenseState.Fail(LicenseStatus.ServerUnavailable, string.Empty);
-        }
-        catch (Exception ex)
-        {
-            // The dialog handles only cancellation, so any other fault becomes a failed state.
-            AppLogService.Error("Unexpected licence activation failure.", ex);
-            return LicenseState.Fail(LicenseStatus.Failed, string.Empty);
+            return LicenseState.Fail(failure, string.Empty);
         }
 
         if (!response.IsOk)
@@ -221,6 +199,128 @@ public sealed class LicenseService
 
         AppLogService.Info($"Licence activated. LicenseId={record.LicenseId}, Entitlement={record.Entitlement}, ExpiresAt={record.ExpiresAt:O}.");
         return state;
+    }
+
+    /// <summary>
+    /// Asks the validation endpoint about the stored licence. Only a readable refusal (other than
+    /// "unavailable") deletes it; an accepted answer is stored only when the renewed record passes
+    /// the same checks as an activation answer. Anything else leaves the stored licence as it was.
+    /// </summary>
+    private void Validate(LicenseSettings settings, LicenseRecord stored)
+    {
+        if (!TryResolveEndpoint(settings.ValidationEndpoint, LicenseProtocol.ValidatePath, settings, out Uri? endpoint, out _))
+        {
+            return;
+        }
+
+        ValidationRequest request = new()
+        {
+            ProductId = settings.ProductId,
+            LicenseId = stored.LicenseId,
+            LicenseKeyHash = stored.LicenseKeyHash,
+            Token = stored.Token,
+            DeviceId = CurrentDeviceId,
+            AppVersion = AppVersionInfo.InformationalVersion,
+            ProtocolVersion = LicenseProtocol.Version,
+            SignatureAlgorithm = LicenseProtocol.SignatureAlgorithm,
+            SignaturePayloadVersion = LicenseProtocol.SignaturePayloadVersion
+        };
+
+        // Run off the calling thread so a UI synchronisation context cannot deadlock the wait.
+        LicenseEntitlementResponse? response = Task.Run(() => PostAsync(settings, endpoint!, request, "validation", CancellationToken.None))
+            .GetAwaiter().GetResult().Response;
+        if (response is null)
+        {
+            return;
+        }
+
+        try
+        {
+            if (!response.IsOk)
+            {
+                // A refusal that only says the server is unavailable counts as no answer.
+                if (MapRefusal(response.Code) != LicenseStatus.ServerUnavailable)
+                {
+                    AppLogService.Info($"Licence validation refused; the stored licence is removed. Code={response.Code}, RequestId={response.RequestId}, Message={response.Message}.");
+                    File.Delete(RecordPath);
+                }
+
+                return;
+            }
+
+            DateTimeOffset now = DateTimeOffset.UtcNow;
+            LicenseRecord renewed = CreateRecord(settings, stored.LicenseKey, response, now);
+            renewed.ActivatedAt = stored.ActivatedAt;
+            LicenseState state = Evaluate(renewed, settings, now);
+            if (state.Status != LicenseStatus.Active)
+            {
+                AppLogService.Info($"Licence validation answer rejected locally. Status={state.Status}, RequestId={response.RequestId}.");
+                return;
+            }
+
+            WriteRecord(renewed);
+            lock (_syncRoot)
+            {
+                _sessionConfirmedKey = ConfirmationKey(renewed);
+            }
+
+            AppLogService.Info($"Licence validated. LicenseId={renewed.LicenseId}, ExpiresAt={renewed.ExpiresAt:O}.");
+        }
+        catch (Exception ex)
+        {
+            AppLogService.Error("Failed to apply the licence validation answer.", ex);
+        }
+    }
+
+    /// <summary>
+    /// Posts a request to a licence endpoint and gives the server's answer, or null and the status
+    /// for no answer: ServerUnavailable when the server cannot be reached, times out or fails with a
+    /// 5xx status and no readable body, Failed otherwise. A refusal may come with a 4xx status and a
+    /// JSON body, so only a reply without a readable body is judged by its status code.
+    /// </summary>
+    private static async Task<(LicenseEntitlementResponse? Response, LicenseStatus Failure)> PostAsync<TRequest>(
+        LicenseSettings settings, Uri endpoint, TRequest request, string action, CancellationToken token)
+    {
+        try
+        {
+            using HttpClient client = new()
+            {
+                Timeout = TimeSpan.FromSeconds(Math.Clamp(settings.RequestTimeoutSeconds, 3, 10))
+            };
+
+            using HttpRequestMessage message = new(HttpMethod.Post, endpoint)
+            {
+                Content = new StringContent(JsonSerializer.Serialize(request, JsonOptions), Encoding.UTF8, "application/json")
+            };
+            message.Headers.Add("X-License-Protocol", LicenseProtocol.Version);
+
+            using HttpResponseMessage httpResponse = await client.SendAsync(message, token).ConfigureAwait(false);
+            string body = await httpResponse.Content.ReadAsStringAsync(token).ConfigureAwait(false);
+            LicenseEntitlementResponse? response = TryParseResponse(body);
+            if (response is null)
+            {
+                int statusCode = (int)httpResponse.StatusCode;
+                AppLogService.Error($"Licence {action} returned no readable answer. HttpStatus={statusCode}.");
+                return (null, statusCode >= 500 ? LicenseStatus.ServerUnavailable : LicenseStatus.Failed);
+            }
+
+            return (response, LicenseStatus.Failed);
+        }
+        catch (OperationCanceledException) when (token.IsCancellationRequested)
+        {
+            throw;
+        }
+        catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException or IOException)
+        {
+            AppLogService.Error($"Licence {action} could not reach the server.", ex);
+            return (null, LicenseStatus.ServerUnavailable);
+        }
+        catch (Exception ex)
+        {
+            // The callers handle only cancellation, so any other fault is a failure.
+            AppLogService.Error($"Unexpected licence {action} failure.", ex);
+            return (null, LicenseStatus.Failed);
+        }
     }
 
     /// <summary>
@@ -264,7 +364,7 @@ public sealed class LicenseService
             return LicenseState.Fail(LicenseStatus.InvalidDevice, string.Empty);
         }
 
-        if (settings.EnforceLicenseSignature && !VerifySignature(record, settings.LicenseSignaturePublicKey))
+        if (RequiresSignature(settings) && !VerifySignature(record, settings.LicenseSignaturePublicKey))
         {
             return LicenseState.Fail(LicenseStatus.InvalidSignature, string.Empty);
         }
@@ -281,6 +381,15 @@ public sealed class LicenseService
         }
 
         return LicenseState.Active(record.PlanName, record.ExpiresAt, record.Entitlement, record.DeviceLimit, record.DeviceUsed);
+    }
+
+    /// <summary>
+    /// Unsigned answers and records pass only when EnforceLicenseSignature is off and
+    /// AllowUnsignedLicenseResponses is on; the defaults require a signature.
+    /// </summary>
+    private static bool RequiresSignature(LicenseSettings settings)
+    {
+        return settings.EnforceLicenseSignature || !settings.AllowUnsignedLicenseResponses;
     }
 
     private static bool VerifySignature(LicenseRecord record, string publicKey)
@@ -450,7 +559,7 @@ public sealed class LicenseService
     /// Written to a temp file and then moved, as the update policy cache is, so a crash never
     /// leaves a half-written licence. DPAPI protects it where Windows provides it.
     /// </summary>
-    private static void WriteRecord(LicenseRecord record)
+    internal static void WriteRecord(LicenseRecord record)
     {
         byte[] json = JsonSerializer.SerializeToUtf8Bytes(record, JsonOptions);
         byte[] data = OperatingSystem.IsWindows() ? Protect(json) : json;
@@ -514,6 +623,19 @@ public sealed class LicenseService
         public string ActivationCode { get; set; } = string.Empty;
         public string DeviceId { get; set; } = string.Empty;
         public string DeviceName { get; set; } = string.Empty;
+        public string AppVersion { get; set; } = string.Empty;
+        public string ProtocolVersion { get; set; } = string.Empty;
+        public string SignatureAlgorithm { get; set; } = string.Empty;
+        public string SignaturePayloadVersion { get; set; } = string.Empty;
+    }
+
+    private sealed class ValidationRequest
+    {
+        public string ProductId { get; set; } = string.Empty;
+        public string LicenseId { get; set; } = string.Empty;
+        public string LicenseKeyHash { get; set; } = string.Empty;
+        public string Token { get; set; } = string.Empty;
+        public string DeviceId { get; set; } = string.Empty;
         public string AppVersion { get; set; } = string.Empty;
         public string ProtocolVersion { get; set; } = string.Empty;
         public string SignatureAlgorithm { get; set; } = string.Empty;

@@ -1,3 +1,4 @@
+using System.Text.Json;
 using PhotoAny.Models;
 using PhotoAny.Services;
 using PhotoAny.Stubs;
@@ -28,6 +29,27 @@ internal sealed class IsolatedDataRoot : IDisposable
 public class LicenceTests
 {
     private const string Code = "AB-1234-5678-9ABC-DEF0";
+
+    private static LicenseSettings RefusingSettings(LicenseServerStandIn server)
+    {
+        string json = File.ReadAllText(StubFiles.Path("license_settings.refusing.json"))
+            .Replace(LicenseServerStandIn.DefaultAuthority, server.Authority);
+        return JsonSerializer.Deserialize<LicenseSettings>(json, new JsonSerializerOptions { PropertyNameCaseInsensitive = true })!;
+    }
+
+    /// <summary>
+    /// An unsigned licence for this device, confirmed by a server a moment ago.
+    /// </summary>
+    private static void StoreUnsignedRecord()
+    {
+        LicenseService.WriteRecord(new LicenseRecord
+        {
+            LicenseKey = Code,
+            LicenseId = "stored",
+            DeviceId = LicenseService.CurrentDeviceId,
+            LastValidatedAt = DateTimeOffset.UtcNow
+        });
+    }
 
     [Fact]
     public void StartingTheTrialOpensTheProgramForSevenDays()
@@ -84,11 +106,8 @@ public class LicenceTests
     {
         using var root = new IsolatedDataRoot();
         using var server = new LicenseServerStandIn();
-        File.WriteAllText(Path.Combine(ApplicationDataPaths.Config, "license_settings.json"),
-            File.ReadAllText(StubFiles.Path("license_settings.refusing.json"))
-                .Replace(LicenseServerStandIn.DefaultAuthority, server.Authority));
 
-        LicenseState result = await LicenseService.Instance.ActivateAsync(LicenseSettingsService.Load(), Code, CancellationToken.None);
+        LicenseState result = await LicenseService.Instance.ActivateAsync(RefusingSettings(server), Code, CancellationToken.None);
 
         Assert.Equal(1, server.RequestCount);
         Assert.Equal(LicenseStatus.Missing, result.Status);
@@ -103,10 +122,8 @@ public class LicenceTests
     public async Task ActivationWithoutAConfiguredEndpointFailsAsServerUnavailable()
     {
         using var root = new IsolatedDataRoot();
-        // A broken settings file falls back to the defaults, whose endpoints are empty.
-        File.WriteAllText(Path.Combine(ApplicationDataPaths.Config, "license_settings.json"), "{ \"activationEndpoint\": ");
-
-        LicenseState result = await LicenseService.Instance.ActivateAsync(LicenseSettingsService.Load(), Code, CancellationToken.None);
+        // The defaults' endpoints are empty.
+        LicenseState result = await LicenseService.Instance.ActivateAsync(new LicenseSettings(), Code, CancellationToken.None);
 
         // The activation dialog shows this status as "the activation server is unavailable".
         Assert.Equal(LicenseStatus.ServerUnavailable, result.Status);
@@ -133,14 +150,38 @@ public class LicenceTests
     public void DeveloperSwitchesAndRequireLicenseOffDoNotOpenTheProgram()
     {
         using var root = new IsolatedDataRoot();
-        File.WriteAllText(Path.Combine(ApplicationDataPaths.Config, "license_settings.json"),
-            "{ \"requireSubscription\": false, \"allowLocalDeveloperBypass\": true, \"allowUnsignedLicenseResponses\": true }");
-        LicenseSettings settings = LicenseSettingsService.Load();
-        Assert.True(settings.AllowLocalDeveloperBypass);
+        LicenseSettings settings = new() { RequireLicense = false, AllowLocalDeveloperBypass = true, AllowUnsignedLicenseResponses = true };
 
         Assert.Equal(LicenseStatus.Missing, LicenseService.Instance.VerifyCachedLicense(settings).Status);
         AppAccessState access = AppAccessService.Refresh();
         Assert.Equal(AppAccessKind.TrialNotStarted, access.Kind);
         Assert.False(access.CanUseApplication);
+    }
+
+    [Fact]
+    public void AStoredLicenceWithoutAValidSignatureDoesNotOpenTheProgram()
+    {
+        using var root = new IsolatedDataRoot();
+        StoreUnsignedRecord();
+
+        Assert.Equal(LicenseStatus.InvalidSignature, LicenseService.Instance.VerifyCachedLicense(new LicenseSettings()).Status);
+        Assert.False(AppAccessService.Refresh().CanUseApplication);
+    }
+
+    [Fact]
+    public void AStoredLicenceTheServerRefusesAtValidationDoesNotOpenTheProgram()
+    {
+        using var root = new IsolatedDataRoot();
+        using var server = new LicenseServerStandIn();
+        LicenseSettings settings = RefusingSettings(server);
+        settings.AllowUnsignedLicenseResponses = true;
+        StoreUnsignedRecord();
+        Assert.Equal(LicenseStatus.Grace, LicenseService.Instance.GetEffectiveLicenseState(settings).Status);
+
+        LicenseState state = LicenseService.Instance.VerifyCachedLicense(settings);
+
+        Assert.Equal(1, server.RequestCount);
+        Assert.False(state.IsUsable);
+        Assert.Null(LicenseService.Instance.GetLocalLicenseRecordSnapshot());
     }
 }
