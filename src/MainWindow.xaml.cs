@@ -164,6 +164,15 @@ public partial class MainWindow : Window
             ShortcutPage.ShortcutStatusText,
             BindingCapturePanel,
             BindingCaptureText);
+        // Leaving the shortcut page by any route (a tray or dock command too) ends an open capture.
+        ShortcutPage.IsVisibleChanged += (_, _) =>
+        {
+            if (!ShortcutPage.IsVisible)
+            {
+                _shortcutSettingsController.CancelPendingBinding();
+                ResumeGlobalInputHookAfterCapture();
+            }
+        };
 
         _workspaceDetailPageController = new WorkspaceDetailPageController(
             _referenceImageManager,
