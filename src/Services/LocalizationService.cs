@@ -257,7 +257,7 @@ public static partial class LocalizationService
             case MenuItem menuItem:
                 menuItem.Header = localized;
                 return true;
-            case Button button:
+            case Button button when button.Content is null or string:
                 button.Content = localized;
                 return true;
             case HeaderedContentControl headeredControl:
