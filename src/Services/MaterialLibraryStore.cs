@@ -460,10 +460,12 @@ public sealed class MaterialLibraryStore
 
             var currentExtension = Path.GetExtension(filePath);
             var trimmedName = name.Trim();
-            // "photo.jpg" keeps the new extension. A name with no extension, such as "photo",
-            // keeps the current one.
+            // "photo.jpg" keeps the new extension. A name with no image extension, such as "photo"
+            // or "v1.final", keeps the current one.
             var requestedBaseName = Path.GetFileNameWithoutExtension(trimmedName);
-            var requestedExtension = Path.GetExtension(trimmedName);
+            var requestedExtension = SupportedImageExtensions.Contains(Path.GetExtension(trimmedName), StringComparer.OrdinalIgnoreCase)
+                ? Path.GetExtension(trimmedName)
+                : string.Empty;
             var baseName = string.IsNullOrWhiteSpace(requestedExtension)
                 ? trimmedName
                 : requestedBaseName;
