@@ -428,7 +428,17 @@ public sealed class WorkspaceStore
         // The new bitmap is saved only after the snapshot exists, because EnsureOriginalSnapshot
         // copies from the current source file, which SaveBitmapToWorkspace overwrites. Reversing
         // the order would snapshot the edited image.
-        return new ReferenceAssetWriteResult(SaveBitmapToWorkspace(normalizedWorkspaceId, referenceId, source), resolvedOriginalPath);
+        var newSourcePath = SaveBitmapToWorkspace(normalizedWorkspaceId, referenceId, source);
+        // A previous asset stored under another name (for example a copied GIF) is moved to trash,
+        // so it does not linger unreferenced in the image folder.
+        if (!string.IsNullOrWhiteSpace(currentSourcePath)
+            && IsSafeWorkspaceImagePath(normalizedWorkspaceId, currentSourcePath)
+            && !string.Equals(NormalizePath(currentSourcePath), NormalizePath(newSourcePath), StringComparison.OrdinalIgnoreCase)
+            && !string.Equals(NormalizePath(currentSourcePath), NormalizePath(resolvedOriginalPath), StringComparison.OrdinalIgnoreCase))
+        {
+            DeleteManagedImageFile(currentSourcePath);
+        }
+        return new ReferenceAssetWriteResult(newSourcePath, resolvedOriginalPath);
     }
 
     public void DeleteReferenceAsset(WorkspaceReferenceState state)
