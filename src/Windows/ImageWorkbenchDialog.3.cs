@@ -510,7 +510,7 @@ public partial class ImageWorkbenchDialog : Window
             return;
 
         CancelPendingPreviewRender();
-        var items = GetListItems();
+        var items = GetCheckedItems();
         if (items.Count == 0)
         {
             SetWorkbenchStatus("ImageWorkbench.SelectImagesFirst");
