@@ -542,22 +542,22 @@ public partial class ImageWorkbenchDialog
         // Corner handles carry two edge names, so each edge is checked independently.
         if (handle.Contains("Left", StringComparison.Ordinal))
         {
-            left = Math.Clamp(left + dx, 0d, right - minWidth);
+            left = Math.Clamp(left + dx, 0d, Math.Max(0d, right - minWidth));
         }
 
         if (handle.Contains("Right", StringComparison.Ordinal))
         {
-            right = Math.Clamp(right + dx, left + minWidth, 1d);
+            right = Math.Clamp(right + dx, Math.Min(1d, left + minWidth), 1d);
         }
 
         if (handle.Contains("Top", StringComparison.Ordinal))
         {
-            top = Math.Clamp(top + dy, 0d, bottom - minHeight);
+            top = Math.Clamp(top + dy, 0d, Math.Max(0d, bottom - minHeight));
         }
 
         if (handle.Contains("Bottom", StringComparison.Ordinal))
         {
-            bottom = Math.Clamp(bottom + dy, top + minHeight, 1d);
+            bottom = Math.Clamp(bottom + dy, Math.Min(1d, top + minHeight), 1d);
         }
 
         _draftCrop = new Rect(left, top, right - left, bottom - top);
