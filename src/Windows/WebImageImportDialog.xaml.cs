@@ -328,6 +328,7 @@ namespace PhotoAny.Windows
             // Any navigation not pre-approved supersedes the current operation. That bumps the
             // generation, so earlier approvals and scans become stale.
             CancelCurrentOperation();
+            SetBusy(true, L("WebImageImport.BrowserNavigating"), WebImageOperationKind.PageNavigation);
 
             if (!TryCreateSafeHttpUri(e.Uri, out Uri? uri) || uri is null)
             {
@@ -354,6 +355,7 @@ namespace PhotoAny.Windows
                 // and the loop-detection set begin empty.
                 _navigationRedirectCount = 0;
                 _navigationVisited.Clear();
+                Interlocked.Exchange(ref _webResourceRequestCount, 0);
             }
 
             // At most five redirect hops are allowed. Revisiting the same absolute URI within one
@@ -371,8 +373,9 @@ namespace PhotoAny.Windows
             CancellationTokenSource validationCts = new();
             _operationCts = validationCts;
             long generation = _operationGeneration;
-            // The approval is recorded against AbsoluteUri, and NavigationStarting compares raw
-            // URIs ordinally. Navigating to this exact string keeps the two comparable.
+            // The approval is recorded against AbsoluteUri. NavigationStarting compares it with the
+            // raw URI after both take the IDN host form. Navigating to this exact string keeps the
+            // two comparable.
             Uri navigationUri = new(uri.AbsoluteUri, UriKind.Absolute);
             _navigationValidationTask = ValidateAndApproveNavigationAsync(
                 navigationUri,
@@ -466,8 +469,8 @@ namespace PhotoAny.Windows
 
             bool approved = _approvedNavigationGeneration == _operationGeneration
                 && string.Equals(
-                    _approvedNavigationUri,
-                    rawUri,
+                    ToComparableNavigationUri(_approvedNavigationUri),
+                    ToComparableNavigationUri(rawUri),
                     StringComparison.Ordinal);
             if (approved)
             {
@@ -475,6 +478,16 @@ namespace PhotoAny.Windows
             }
             ClearApprovedNavigation();
             return approved;
+        }
+
+        private static string? ToComparableNavigationUri(string? rawUri)
+        {
+            if (!Uri.TryCreate(rawUri, UriKind.Absolute, out Uri? parsed))
+            {
+                return null;
+            }
+
+            return new UriBuilder(parsed) { Host = parsed.IdnHost }.Uri.AbsoluteUri;
         }
 
         private void ClearApprovedNavigation()
@@ -507,7 +520,7 @@ namespace PhotoAny.Windows
 
         /// <summary>
         /// Every request the page makes, subresources included, is deferred until its host passes
-        /// the public-address policy. Any exception, including cancellation on close, turns the
+        /// the public-address policy. Any exception while the dialog is open turns the
         /// request into a 403.
         /// </summary>
         private async void BrowserView_WebResourceRequested(
@@ -541,7 +554,10 @@ namespace PhotoAny.Windows
             }
             catch
             {
-                e.Response = CreateBlockedWebResourceResponse();
+                if (!_isClosed)
+                {
+                    e.Response = CreateBlockedWebResourceResponse();
+                }
             }
             finally
             {
