@@ -195,7 +195,7 @@ internal sealed class ReferenceCreationController
     private async Task<(BitmapSource? Bitmap, bool Handled)> TryGetBitmapSourceFromClipboardWithPolicyAsync(CancellationToken cancellationToken)
     {
         var result = await ClipboardImageService.LoadImageFromClipboardAsync(
-            new ClipboardImageLoadOptions(_generalSettings.AllowClipboardNetworkImages, 20L * 1024 * 1024),
+            new ClipboardImageLoadOptions(_generalSettings.AllowClipboardNetworkImages, ClipboardImageService.DefaultMaxNetworkImageBytes),
             cancellationToken);
         if (result.Image is not null)
         {

@@ -17,7 +17,7 @@ public sealed record ClipboardImageLoadOptions(
     /// </summary>
     public static ClipboardImageLoadOptions AllowAllDefault => new(
         AllowNetworkImages: true,
-        MaxNetworkImageBytes: 20 * 1024 * 1024);
+        MaxNetworkImageBytes: ClipboardImageService.DefaultMaxNetworkImageBytes);
 }
 
 /// <summary>
