@@ -1768,15 +1768,15 @@ public sealed class ReferenceImageManager
             return DeleteCurrentWorkspace(out message);
         }
 
-        var workspaceSummary = _workspaceStore.LoadWorkspace(workspaceId);
-        var workspaceName = GetWorkspaceDisplayName(workspaceSummary?.Name);
+        var targetWorkspace = _workspaceStore.LoadWorkspace(workspaceId);
+        var workspaceName = GetWorkspaceDisplayName(targetWorkspace?.Name);
         var success = _workspaceStore.DeleteWorkspace(workspaceId, out message);
         if (!success)
         {
             return false;
         }
 
-        message = workspaceSummary is null
+        message = targetWorkspace is null
             ? message
             : string.Format(L("Workspace.MovedToTrashFormat"), workspaceName);
 
@@ -2086,13 +2086,13 @@ public sealed class ReferenceImageManager
             break;
         }
 
-        var collapsedState = CurrentWorkspace.References.FirstOrDefault(item =>
+        var storedState = CurrentWorkspace.References.FirstOrDefault(item =>
             string.Equals(item.Id, referenceId, StringComparison.OrdinalIgnoreCase));
-        if (collapsedState is not null &&
-            collapsedState.IsHidden != hidden)
+        if (storedState is not null &&
+            storedState.IsHidden != hidden)
         {
-            collapsedState.IsHidden = hidden;
-            collapsedState.UpdatedAt = DateTime.Now;
+            storedState.IsHidden = hidden;
+            storedState.UpdatedAt = DateTime.Now;
             changed = true;
         }
 
@@ -2759,10 +2759,10 @@ public sealed class ReferenceImageManager
 
         SaveCurrentWorkspace(false);
 
-        var states = visibleWindows
+        var windowsWithState = visibleWindows
             .Where(window => _stateByWindow.ContainsKey(window))
             .ToList();
-        if (states.Count == 0)
+        if (windowsWithState.Count == 0)
         {
             CurrentWorkspace.IsRightDockCollapsed = false;
             ClearRightDockRestoreState();
@@ -2771,7 +2771,7 @@ public sealed class ReferenceImageManager
 
         CurrentWorkspace.IsRightDockCollapsed = false;
         ClearRightDockRestoreState();
-        var arranged = DockWindowsToRightEdge(states, saveAfterChange: false);
+        var arranged = DockWindowsToRightEdge(windowsWithState, saveAfterChange: false);
         if (arranged > 0)
         {
             SaveCurrentWorkspace(false);
