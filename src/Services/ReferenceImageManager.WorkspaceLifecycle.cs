@@ -276,7 +276,7 @@ public sealed class ReferenceImageManager
                 }
 
                 UpdateMaximum(ref maxObservedConcurrency, limiter.MaxObserved);
-                if (decoded[index].Status == WorkspaceReferenceRestoreStatus.Decoded && decoded[index].Item1 is not null)
+                if (decoded[index].Status == WorkspaceReferenceRestoreStatus.Decoded && decoded[index].Source is not null)
                 {
                     await dispatcher.InvokeAsync(() =>
                     {
@@ -291,7 +291,7 @@ public sealed class ReferenceImageManager
                         }
 
                         var window = CreateWindowForState(
-                            decoded[index].Item1!,
+                            decoded[index].Source!,
                             state,
                             false,
                             true);
@@ -299,7 +299,7 @@ public sealed class ReferenceImageManager
                         // whether it really became visible, stayed masked on purpose, or failed at
                         // the native level.
                         decoded[index] = (
-                            decoded[index].Item1,
+                            decoded[index].Source,
                             ValidateRestoredWindow(window, state));
                         if (decoded[index].Status is WorkspaceReferenceRestoreStatus.Visible
                             or WorkspaceReferenceRestoreStatus.OffscreenRecovered)
