@@ -87,11 +87,10 @@ internal static class PublicNetworkAccessPolicy
         };
 
         // No client timeout; callers bound requests through the cancellation token.
-        var client = new HttpClient(handler, disposeHandler: true)
+        return new HttpClient(handler, disposeHandler: true)
         {
             Timeout = Timeout.InfiniteTimeSpan
         };
-        return client;
     }
 
     internal static async Task<ValidatedHttpResponse> SendGetWithRedirectsAsync(HttpClient client, Uri initialUri, Func<Uri, HttpRequestMessage> requestFactory, CancellationToken cancellationToken)
@@ -287,7 +286,7 @@ internal static class PublicNetworkAccessPolicy
             var second = bytes[1];
             // Blocks private, loopback, link-local, shared, documentation, benchmark and other
             // reserved IPv4 ranges, plus everything from multicast upward.
-            var blocked = first is 0 or 10 or 127 ||
+            return first is 0 or 10 or 127 ||
                 (first == 100 && second is >= 64 and <= 127) ||
                 (first == 169 && second == 254) ||
                 (first == 172 && second is >= 16 and <= 31) ||
@@ -298,7 +297,6 @@ internal static class PublicNetworkAccessPolicy
                 (first == 198 && second is 18 or 19) ||
                 (first == 198 && second == 51 && bytes[2] == 100) ||
                 (first == 203 && second == 0 && bytes[2] == 113) || first >= 224;
-            return blocked;
         }
 
         // Any address family other than IPv4 or IPv6 is treated as blocked.

@@ -493,10 +493,9 @@ public sealed class ReferenceImageManager
 
     private void QueueWorkspaceRestore(bool notifyChanged = true)
     {
-        var captureNotify = notifyChanged;
         // Fire-and-forget restore. The continuation runs only on a fault, so that unhandled
         // restore exceptions are logged instead of being lost unobserved.
-        _ = RestoreCurrentWorkspaceAsync(notifyChanged: captureNotify).ContinueWith(task =>
+        _ = RestoreCurrentWorkspaceAsync(notifyChanged: notifyChanged).ContinueWith(task =>
         {
             AppLogService.Error("Workspace restore background task failed.", task.Exception);
         }, CancellationToken.None, TaskContinuationOptions.OnlyOnFaulted, TaskScheduler.Default);
