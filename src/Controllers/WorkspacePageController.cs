@@ -687,11 +687,11 @@ internal sealed class WorkspacePageController
         card.EditRequested += (_, item) => _referenceImageManager.RequestImageWorkbench(item.Id, ImageWorkbenchTab.Edit);
         card.HideRequested += (_, item) =>
         {
-            // targetVisible actually holds the new hidden flag: true when the card was visible and
-            // is now being hidden, which picks the "hidden" status text.
-            var targetVisible = !item.IsHidden;
-            _referenceImageManager.SetReferenceHidden(item.Id, targetVisible);
-            SetStatusText(targetVisible
+            // targetHidden is true when the card was visible and is now being hidden, which picks
+            // the "hidden" status text.
+            var targetHidden = !item.IsHidden;
+            _referenceImageManager.SetReferenceHidden(item.Id, targetHidden);
+            SetStatusText(targetHidden
                 ? L("ReferenceList.RefHidden")
                 : L("ReferenceList.RefVisible"), card);
             _refreshAllUi();
