@@ -812,15 +812,15 @@ internal sealed class WorkspacePageController
             return;
         }
 
-        // When the delete fails, the manager's summary is shown as a blocking dialog instead of a
+        // When the delete fails, the manager's message is shown as a blocking dialog instead of a
         // status line.
-        if (!_referenceImageManager.DeleteReference(reference.Id, out var summary))
+        if (!_referenceImageManager.DeleteReference(reference.Id, out var message))
         {
-            AppDialogService.ShowInfo(_owner, "PhotoAny", summary, L("Buttons.OK"));
+            AppDialogService.ShowInfo(_owner, "PhotoAny", message, L("Buttons.OK"));
             return;
         }
 
-        SetStatusText(summary);
+        SetStatusText(message);
         _refreshAllUi();
     }
 
@@ -1449,9 +1449,9 @@ internal sealed class WorkspacePageController
     /// </summary>
     private void SaveWorkspaceOrder(IReadOnlyList<string> orderedIds)
     {
-        if (!_referenceImageManager.SaveWorkspaceSortOrder(orderedIds, out var summary))
+        if (!_referenceImageManager.SaveWorkspaceSortOrder(orderedIds, out var message))
         {
-            SetStatusText(summary);
+            SetStatusText(message);
             return;
         }
 
