@@ -139,7 +139,7 @@ public partial class WorkspacePageView : UserControl
             var availableWidth = Math.Max(0, WorkspaceHeaderRoot.ActualWidth - 2);
             // This is measured while the overflow button is still collapsed, so the measurement
             // has to force it into layout. See GetElementDesiredWidth.
-            var desiredWidthWithOverflowButton = GetElementDesiredWidth(WorkspaceHeaderOverflowButton, measureWhenCollapsed: true);
+            var overflowButtonWidth = GetElementDesiredWidth(WorkspaceHeaderOverflowButton, measureWhenCollapsed: true);
             if (desiredWidth <= availableWidth)
             {
                 return;
@@ -148,7 +148,7 @@ public partial class WorkspacePageView : UserControl
             WorkspaceHeaderOverflowButton.Visibility = Visibility.Visible;
             // Once anything folds, the overflow button takes room from the same row. For example,
             // 598 available minus a 40px overflow button leaves 558 for the remaining buttons.
-            availableWidth -= desiredWidthWithOverflowButton;
+            availableWidth -= overflowButtonWidth;
 
             // Folding runs from the end of the candidate list. The rightmost buttons go into the
             // menu first and the leading ones stay visible longest.
@@ -331,10 +331,10 @@ public partial class WorkspacePageView : UserControl
     /// </summary>
     private static double GetElementDesiredWidth(FrameworkElement element, bool measureWhenCollapsed = false)
     {
-        var width = element.Margin.Left + element.Margin.Right;
+        var horizontalMargin = element.Margin.Left + element.Margin.Right;
         if (element.Visibility == Visibility.Collapsed && !measureWhenCollapsed)
         {
-            return width;
+            return horizontalMargin;
         }
 
         var originalVisibility = element.Visibility;
@@ -349,7 +349,7 @@ public partial class WorkspacePageView : UserControl
             element.Measure(new Size(double.PositiveInfinity, double.PositiveInfinity));
             // Measuring with infinite width gives the width the content wants. ActualWidth covers
             // an element that is currently laid out wider than that.
-            return Math.Max(element.DesiredSize.Width, element.ActualWidth) + width;
+            return Math.Max(element.DesiredSize.Width, element.ActualWidth) + horizontalMargin;
         }
         finally
         {
