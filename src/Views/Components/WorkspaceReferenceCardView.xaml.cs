@@ -118,7 +118,6 @@ namespace PhotoAny.Views.Components
                 return;
             }
 
-            var requestedPath = thumbnailPath;
             // Decoding runs off the UI thread so scrolling a list of cards does not stall. The UI
             // thread is only touched inside Dispatcher.BeginInvoke.
             _ = Task.Run(() =>
@@ -127,7 +126,7 @@ namespace PhotoAny.Views.Components
                 try
                 {
                     // A thumbnail of size 300 is requested rather than the full file.
-                    bitmap = ThumbnailCacheService.TryLoadThumbnail(requestedPath, 300);
+                    bitmap = ThumbnailCacheService.TryLoadThumbnail(thumbnailPath, 300);
                 }
                 catch
                 {
@@ -146,7 +145,7 @@ namespace PhotoAny.Views.Components
                     // with a different reference. The result is dropped when the path no longer
                     // matches what was requested. Only the path is compared here, not the revision
                     // or the text.
-                    if (!string.Equals(_reference?.SourcePath, requestedPath, StringComparison.OrdinalIgnoreCase))
+                    if (!string.Equals(_reference?.SourcePath, thumbnailPath, StringComparison.OrdinalIgnoreCase))
                     {
                         return;
                     }
