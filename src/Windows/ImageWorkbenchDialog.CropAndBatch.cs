@@ -247,7 +247,7 @@ public partial class ImageWorkbenchDialog : Window
             tiles.Count);
         // Marks the status as already formatted so that localisation does not replace it with a
         // key lookup.
-        WorkbenchStatusText.Tag = "NoLocalize";
+        WorkbenchStatusText.Tag = LocalizationService.NoLocalizeTag;
     }
 
     private void CropAspectRatioComboBox_SelectionChanged(object sender, SelectionChangedEventArgs e)

@@ -357,7 +357,7 @@ public partial class ImageWorkbenchDialog : Window
                 WorkbenchStatusText.Text = string.Format(CultureInfo.CurrentCulture, L("ImageWorkbench.PartialSaveFormat"), succeeded, items.Count - succeeded);
                 // The "NoLocalize" tag marks text that is already localized, so it is not
                 // translated again.
-                WorkbenchStatusText.Tag = "NoLocalize";
+                WorkbenchStatusText.Tag = LocalizationService.NoLocalizeTag;
             }
         }
         catch (Exception ex)
@@ -455,7 +455,7 @@ public partial class ImageWorkbenchDialog : Window
     private void SetWorkbenchStatus(string localizationKey)
     {
         WorkbenchStatusText.Text = L(localizationKey);
-        WorkbenchStatusText.Tag = "NoLocalize";
+        WorkbenchStatusText.Tag = LocalizationService.NoLocalizeTag;
     }
 
     private async void ExecuteSave(Func<object, ImageWorkbenchSaveRequestedEventArgs, Task>? handler)
@@ -466,7 +466,7 @@ public partial class ImageWorkbenchDialog : Window
         if (handler is null)
         {
             WorkbenchStatusText.Text = L("ImageWorkbench.SaveUnavailable");
-            WorkbenchStatusText.Tag = "NoLocalize";
+            WorkbenchStatusText.Tag = LocalizationService.NoLocalizeTag;
             return;
         }
 
@@ -488,7 +488,7 @@ public partial class ImageWorkbenchDialog : Window
                 WorkbenchStatusText.Text = string.IsNullOrWhiteSpace(args.Message)
                     ? L("ImageWorkbench.SaveFailed")
                     : args.Message;
-                WorkbenchStatusText.Tag = "NoLocalize";
+                WorkbenchStatusText.Tag = LocalizationService.NoLocalizeTag;
             }
         }
         finally
