@@ -212,7 +212,7 @@ public partial class App : Application
         TelemetryService.Initialize(generalSettings.EnableAnonymousUsageStatistics, language);
         // startup_source is "auto_start" with --startup, "normal" with no args, and "unknown" for
         // any other args.
-        TelemetryService.Track("app_started", "startup_source", HasStartupArgument(e.Args) ? "auto_start" : e.Args.Length == 0 ? "normal" : "unknown");
+        TelemetryService.Track(Models.TelemetryEventNames.AppStarted, "startup_source", HasStartupArgument(e.Args) ? "auto_start" : e.Args.Length == 0 ? "normal" : "unknown");
         var mainWindow = new MainWindow(safeMode);
         MainWindow = mainWindow;
         // The pipe server starts only after MainWindow is assigned, because forwarded args are
@@ -276,7 +276,7 @@ public partial class App : Application
     }
 
     private static bool HasStartupArgument(string[] args) =>
-        args.Any(arg => string.Equals(arg, "--startup", StringComparison.OrdinalIgnoreCase));
+        args.Any(arg => string.Equals(arg, MainWindowRules.StartupArgument, StringComparison.OrdinalIgnoreCase));
 
     private static bool HasLocalTestArgument(string[] args) =>
         args.Any(arg => string.Equals(arg, "--local-test", StringComparison.OrdinalIgnoreCase));
