@@ -1126,8 +1126,7 @@ public sealed class WorkspaceStore
         }
         workspace.Id = safeWorkspaceId;
         Directory.CreateDirectory(GetWorkspaceFolderPath(workspace.Id));
-        var workspaceSnapshot = JsonSerializer.Serialize(workspace, _jsonOptions);
-        WriteJsonAtomically(GetWorkspaceFilePath(workspace.Id), workspaceSnapshot);
+        WriteJsonAtomically(GetWorkspaceFilePath(workspace.Id), JsonSerializer.Serialize(workspace, _jsonOptions));
     }
 
     private bool RestoreMissingReferencesFromImageFolder(WorkspaceState workspace)
