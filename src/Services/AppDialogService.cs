@@ -410,7 +410,7 @@ public static class AppDialogService
 
         private static Button CreateDialogButton(string text, bool isPrimary)
         {
-            var button = new Button
+            return new Button
             {
                 Content = text,
                 MinWidth = 88,
@@ -422,8 +422,6 @@ public static class AppDialogService
                 Cursor = Cursors.Hand,
                 Style = FindButtonStyle(isPrimary ? "PhotoAny.Button.Primary" : "PhotoAny.Button.Secondary")
             };
-
-            return button;
         }
 
         private static Style? FindButtonStyle(string key)

@@ -780,14 +780,13 @@ public sealed class MaterialLibraryStore
         }
 
         var candidateBaseName = Path.GetFileNameWithoutExtension(fileName);
-        var candidateExtension = safeExtension;
         var suffix = 2;
-        while (File.Exists(Path.Combine(folderPath, $"{candidateBaseName} {suffix}{candidateExtension}")))
+        while (File.Exists(Path.Combine(folderPath, $"{candidateBaseName} {suffix}{safeExtension}")))
         {
             suffix++;
         }
 
-        return Path.Combine(folderPath, $"{candidateBaseName} {suffix}{candidateExtension}");
+        return Path.Combine(folderPath, $"{candidateBaseName} {suffix}{safeExtension}");
     }
 
     private static void SaveBitmapAsPng(BitmapSource source, string path)

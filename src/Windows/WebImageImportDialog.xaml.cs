@@ -620,8 +620,7 @@ namespace PhotoAny.Windows
             }
 
             _pendingDelayedScan = true;
-            long generation = _operationGeneration;
-            _ = RunDelayedScanAsync(generation);
+            _ = RunDelayedScanAsync(_operationGeneration);
         }
 
         private async Task RunDelayedScanAsync(long generation)
