@@ -361,7 +361,7 @@ namespace PhotoAny.Windows
             // At most five redirect hops are allowed. Revisiting the same absolute URI within one
             // chain is treated as a loop and blocked. For example, the sixth redirect makes the
             // count 6 and stops the chain.
-            if (_navigationRedirectCount > 5 || !_navigationVisited.Add(uri.AbsoluteUri))
+            if (_navigationRedirectCount > PublicNetworkAccessPolicy.MaxRedirects || !_navigationVisited.Add(uri.AbsoluteUri))
             {
                 SetBusy(false, L("WebImageImport.BlockedAddress"));
                 return;
