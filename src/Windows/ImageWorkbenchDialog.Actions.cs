@@ -709,7 +709,7 @@ public partial class ImageWorkbenchDialog
         // values are reset. One render is queued at the end instead.
         _isInitializing = true;
         BackgroundToleranceSlider.Value = DefaultBackgroundTolerance;
-        BackgroundFeatherSlider.Value = 1;
+        BackgroundFeatherSlider.Value = DefaultBackgroundFeather;
         RemoveEnclosedBackgroundCheckBox.IsChecked = true;
         _useCustomBackgroundColor = false;
         _customBackgroundColor = Colors.White;

@@ -41,7 +41,7 @@ public partial class ImageWorkbenchDialog : Window
         ContrastSlider.Value = 50;
         SharpenSlider.Value = 0;
         BackgroundToleranceSlider.Value = DefaultBackgroundTolerance;
-        BackgroundFeatherSlider.Value = 1;
+        BackgroundFeatherSlider.Value = DefaultBackgroundFeather;
         RemoveEnclosedBackgroundCheckBox.IsChecked = true;
         _useCustomBackgroundColor = false;
         _customBackgroundColor = Colors.White;
