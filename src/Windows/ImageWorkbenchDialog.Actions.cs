@@ -273,17 +273,17 @@ public partial class ImageWorkbenchDialog
 
     private static void EnsureWorkflowBitmapHasContent(BitmapSource image, string itemName)
     {
-        var bounds = ImageEditProcessor.PrepareSource(image);
-        if (bounds.PixelWidth <= 0 || bounds.PixelHeight <= 0)
+        var prepared = ImageEditProcessor.PrepareSource(image);
+        if (prepared.PixelWidth <= 0 || prepared.PixelHeight <= 0)
         {
             throw new InvalidDataException("Workflow produced invalid dimensions for " + itemName + ".");
         }
 
         // The stride assumes 4 bytes per pixel from PrepareSource. checked makes oversized images
         // throw instead of wrapping around.
-        var stride = checked(bounds.PixelWidth * 4);
-        var pixels = new byte[checked(stride * bounds.PixelHeight)];
-        bounds.CopyPixels(pixels, stride, 0);
+        var stride = checked(prepared.PixelWidth * 4);
+        var pixels = new byte[checked(stride * prepared.PixelHeight)];
+        prepared.CopyPixels(pixels, stride, 0);
         // The alpha value is the fourth byte of each pixel. The scan stops at the first pixel that
         // is not fully transparent.
         for (var alphaIndex = 3; alphaIndex < pixels.Length; alphaIndex += 4)
