@@ -680,21 +680,21 @@ public partial class MaterialLibraryPageView : UserControl
 
     private void RenameFolder(MaterialLibraryFolder folder)
     {
-        var title = AppDialogService.ShowInput(
+        var folderName = AppDialogService.ShowInput(
             Window.GetWindow(this),
             L("MaterialLibrary.RenameFolderTitle"),
             L("MaterialLibrary.RenamePrompt"),
             folder.Name,
             L("Buttons.Confirm"),
             L("Buttons.Cancel"));
-        if (string.IsNullOrWhiteSpace(title))
+        if (string.IsNullOrWhiteSpace(folderName))
         {
             return;
         }
 
         // The store returns the folder id after the rename, which may differ from the old id.
         // Selection follows the returned value, and nothing reloads when it is empty.
-        var folderId = _store.RenameFolder(folder.Id, title);
+        var folderId = _store.RenameFolder(folder.Id, folderName);
         if (!string.IsNullOrWhiteSpace(folderId))
         {
             _selectedFolderId = folderId;
@@ -1055,20 +1055,20 @@ public partial class MaterialLibraryPageView : UserControl
 
     private MaterialLibraryFolder? CreateFolderFromDialog()
     {
-        var title = AppDialogService.ShowInput(
+        var folderName = AppDialogService.ShowInput(
             Window.GetWindow(this),
             L("MaterialLibrary.CreateFolderTitle"),
             L("MaterialLibrary.FolderNamePrompt"),
             initialValue: string.Empty,
             confirmText: L("MaterialLibrary.CreateFolderButton"),
             cancelText: L("Buttons.Cancel"));
-        if (string.IsNullOrWhiteSpace(title))
+        if (string.IsNullOrWhiteSpace(folderName))
         {
             return null;
         }
 
         // Selects the new folder before Reload so that it becomes the one shown.
-        var folder = _store.CreateFolder(title);
+        var folder = _store.CreateFolder(folderName);
         _selectedFolderId = folder.Id;
         Reload();
         return folder;
