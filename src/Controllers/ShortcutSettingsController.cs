@@ -144,7 +144,7 @@ namespace PhotoAny.Controllers
             {
                 textBlock.Text = text;
                 // The tag marks the text as a shortcut name rather than a localizable label.
-                textBlock.Tag = "NoLocalize";
+                textBlock.Tag = LocalizationService.NoLocalizeTag;
                 return;
             }
 
@@ -156,7 +156,7 @@ namespace PhotoAny.Controllers
                     if (string.Equals(child.Name, targetName, StringComparison.Ordinal))
                     {
                         child.Text = text;
-                        child.Tag = "NoLocalize";
+                        child.Tag = LocalizationService.NoLocalizeTag;
                         return;
                     }
                 }

@@ -428,7 +428,7 @@ namespace PhotoAny.Windows {
                         L("ImageWorkbench.ImportingImagesFormat"),
                         index + 1,
                         pending.Length);
-                    WorkbenchStatusText.Tag = "NoLocalize";
+                    WorkbenchStatusText.Tag = LocalizationService.NoLocalizeTag;
                     // Loading runs off the UI thread; a null result counts as a failure and the
                     // rest continue.
                     BitmapSource? loaded = await Task.Run(() => ImageFileService.TryLoadBitmapSourceFromFile(candidate.Path));
@@ -471,7 +471,7 @@ namespace PhotoAny.Windows {
                 L("ImageWorkbench.ImportCompletedFormat"),
                 pending.Length - failed,
                 failed);
-            WorkbenchStatusText.Tag = "NoLocalize";
+            WorkbenchStatusText.Tag = LocalizationService.NoLocalizeTag;
         }
 
         private void WorkbenchImageList_SelectionChanged(object sender, SelectionChangedEventArgs e) {

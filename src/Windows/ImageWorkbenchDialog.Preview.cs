@@ -11,6 +11,7 @@ using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using System.Windows.Shapes;
+using PhotoAny.Services;
 using Path = System.IO.Path;
 
 namespace PhotoAny.Windows;
@@ -107,7 +108,7 @@ public partial class ImageWorkbenchDialog
         _isRendering = true;
         UpdateActionAvailability();
         WorkbenchStatusText.Text = L("ImageWorkbench.RenderingPreview");
-        WorkbenchStatusText.Tag = "NoLocalize";
+        WorkbenchStatusText.Tag = LocalizationService.NoLocalizeTag;
         if (immediate)
         {
             _renderDebounceTimer.Stop();
@@ -213,7 +214,7 @@ public partial class ImageWorkbenchDialog
             Services.AppLogService.Error("Image workbench preview rendering failed.", ex);
             _renderFailed = true;
             WorkbenchStatusText.Text = L("ImageWorkbench.RenderFailed");
-            WorkbenchStatusText.Tag = "NoLocalize";
+            WorkbenchStatusText.Tag = LocalizationService.NoLocalizeTag;
         }
         finally
         {

@@ -196,7 +196,7 @@ public partial class ImageWorkbenchDialog : Window
         if (_renderFailed)
         {
             WorkbenchStatusText.Text = L("ImageWorkbench.RenderFailed");
-            WorkbenchStatusText.Tag = "NoLocalize";
+            WorkbenchStatusText.Tag = LocalizationService.NoLocalizeTag;
             return;
         }
 
@@ -209,7 +209,7 @@ public partial class ImageWorkbenchDialog : Window
             _ => HasUnsavedChanges ? "ImageWorkbench.ModifiedStatus" : "ImageWorkbench.EditReadyStatus"
         };
         WorkbenchStatusText.Text = L(statusKey);
-        WorkbenchStatusText.Tag = "NoLocalize";
+        WorkbenchStatusText.Tag = LocalizationService.NoLocalizeTag;
     }
 
     private void CancelButton_Click(object sender, RoutedEventArgs e)
