@@ -174,7 +174,7 @@ internal sealed class WindowsImageTextRecognitionService : IImageTextRecognition
             pixels[offset + 3] = 255;
         }
 
-        return CreateFrozenBitmap(width, height, bgra.DpiX, bgra.DpiY, pixels, stride);
+        return ImageEditProcessor.CreateFrozen(pixels, width, height, stride, bgra.DpiX, bgra.DpiY);
     }
 
     /// <summary>
@@ -223,7 +223,7 @@ internal sealed class WindowsImageTextRecognitionService : IImageTextRecognition
             pixels[offset + 3] = 255;
         }
 
-        return CreateFrozenBitmap(width, height, bgra.DpiX, bgra.DpiY, pixels, stride);
+        return ImageEditProcessor.CreateFrozen(pixels, width, height, stride, bgra.DpiX, bgra.DpiY);
     }
 
     /// <summary>
@@ -245,27 +245,6 @@ internal sealed class WindowsImageTextRecognitionService : IImageTextRecognition
             if (cumulative >= target) return value;
         }
         return 255;
-    }
-
-    private static WpfBitmapSource CreateFrozenBitmap(
-        int width,
-        int height,
-        double dpiX,
-        double dpiY,
-        byte[] pixels,
-        int stride)
-    {
-        WpfBitmapSource result = WpfBitmapSource.Create(
-            width,
-            height,
-            dpiX > 0 ? dpiX : 96,
-            dpiY > 0 ? dpiY : 96,
-            WpfPixelFormats.Bgra32,
-            null,
-            pixels,
-            stride);
-        result.Freeze();
-        return result;
     }
 
     /// <summary>
