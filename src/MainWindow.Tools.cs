@@ -125,13 +125,7 @@ public partial class MainWindow
     {
         if (_workspaceWebImageImportDialog is { IsLoaded: true } existingDialog)
         {
-            if (existingDialog.WindowState == WindowState.Minimized)
-            {
-                existingDialog.WindowState = WindowState.Normal;
-            }
-
-            existingDialog.Show();
-            existingDialog.Activate();
+            BringToFront(existingDialog);
             return;
         }
 
@@ -192,13 +186,7 @@ public partial class MainWindow
     {
         if (_pdfWorkbenchWindow is { IsLoaded: true } existingWindow)
         {
-            if (existingWindow.WindowState == WindowState.Minimized)
-            {
-                existingWindow.WindowState = WindowState.Normal;
-            }
-
-            existingWindow.Show();
-            existingWindow.Activate();
+            BringToFront(existingWindow);
             return;
         }
 
